@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Couchbase.Lite;
+using Couchbase.Lite.Query;
+using EH.CBL.Models;
+using EH.Common;
+using EH.Models;
+using EH.Models.CBL;
+using CYLAREX.VALRINEX.Hub.CBL.N1ql;
+using CYLAREX.VALRINEX.Hub.Models;
+using CYLAREX.VALRINEX.Hub.N1ql;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace CYLAREX.VALRINEX.Hub.CBL
+{
+    public class AttachmentContentTypeMap
+    {
+        Dictionary<string, int> strToIdx = new();
+        Dictionary<int, string> idxToStr = new();
+
+        public AttachmentContentTypeMap()
+        {
+            // MIME TYPE
+            // TEXT
+            // JSON
+            // XML
+            // IMAGE
+            // VIDEO
+            // AUDIO
+            // BINARY
+            // https://developer.mozilla.org/ja/docs/Web/HTTP/Basics_of_HTTP/MIME_types
+
+            foreach (var (idx, typ) in new (int, string)[] {
+                (1, "image/jpeg"),
+                (2, "image/png"),
+                (3, "image/bmp"),
+                (4, "image/webp"),
+
+                (11, "video/mpeg"),
+                (12, "video/webm"),
+
+                (21, "audio/wav"),
+                (22, "audio/webm"),
+
+                (31, "application/octet-stream"),
+                (32, "application/json"),
+                (33, "application/xml"),
+                (34, "application/zip"),
+                (35, "application/gzip"),
+
+                (41, "text/plain"),
+            })
+            {
+                strToIdx[typ] = idx;
+                idxToStr[idx] = typ;
+            }
+        }
+
+        public int GetIndex(string contentType) => contentType != null && strToIdx.TryGetValue(contentType, out var contentTypeIdx) ? contentTypeIdx : -1;
+        public string GetContentType(int index) => idxToStr.TryGetValue(index, out var contentType) ? contentType : null;
+    }
+
+
+    class CBLNameConfigXX : CBLNameConfigV3
+    {
+        public CBLNameConfigXX(string dirName)
+        {
+            DataDirName = String.IsNullOrEmpty(dirName) ? "data2" : dirName;
+        }
+
+        public override string DataDirName { get; } // "data":通常用  "data2":QT/XP/サーバ用
+    }
+
+    class CBLDBRepository : IDBRepository
+    {
+        ILoggerFactory loggerFactory;
+        ICBLLocationConfig locCfg;
+
+        private CBLDatabase OpenDB(string name, DatabaseConfiguration config)
+        {
+            if (!Database.Exists(name, config.Directory))
+            {
+                throw new EHubException(EHubError.NAME_UNKNOWN);
+            }
+
+            Database db = Utility.OpenDatabase(name, config);
+            return new CBLDatabase(loggerFactory.CreateLogger<CBLDatabase>(), db);
+        }
+
+        public CBLDBRepository(ILoggerFactory loggerFactory, ICBLLocationConfig locCfg)
+        {
+            this.loggerFactory = loggerFactory;
+            this.locCfg = locCfg;
+        }
+
+        public Task<JsonElement> Query(string name, string index, string statement, CancellationToken cancellation)
+        {
+            return Task.Run(() =>
+            {
+                var cfg = new CBLNameConfigXX(name);
+
+                var dbcfg = new DatabaseConfiguration()
+                {
+                    Directory = locCfg.GetDbDirPath(cfg),
+                };
+                var idxcfg = new DatabaseConfiguration()
+                {
+                    Directory = locCfg.GetIndexDirPath(cfg),
+                };
+
+                using (var db = OpenDB(CBLAssetRepositoryCore.DatabaseName, dbcfg))
+                {
+                    using (var viewDB = String.IsNullOrEmpty(index) ? null : OpenDB(db.GetViewDBName(index), idxcfg))
+                    {
+                        var database = viewDB ?? db;
+
+                        LapTimeWatch timeWatch = LapTimeWatch.StartNew();
+
+                        using (IQuery query = database.CreateQuery(statement))
+                        {
+                            string explainRes = query.Explain();
+                            long create = timeWatch.LapMilliseconds();
+
+                            IResultSet rs = query.Execute();
+                            long execute = timeWatch.LapMilliseconds();
+                            var rows = rs.Select(r => r.ToJSON()).ToArray();
+                            long toJson = timeWatch.LapMilliseconds();
+
+                            string rowsStrs = string.Empty;
+                            if (rows.Length > 0)
+                            {
+                                rowsStrs = rows.Aggregate((a, x) => a + "," + x);
+                            }
+
+                            var json = $"{{" +
+                                $"\"result\":[{rowsStrs}]" +
+                                $",\"create\":{create}" +
+                                $",\"execute\":{execute}" +
+                                $",\"tojson\":{toJson}" +
+                                $",\"explain\":{JsonSerializer.Serialize(explainRes)}" +
+                                $"}}";
+
+                            JsonElement ret = json.DeserializeJsonString<JsonElement>();
+                            return ret;
+                        }
+                    }
+                }
+            }, cancellation);
+        }
+
+        public Task<JsonElement> GetJson(string docId, CancellationToken cancellation)
+        {
+            return Task.Run(() =>
+            {
+                var cfg = new CBLNameConfigXX(null);
+
+                var dbcfg = new DatabaseConfiguration()
+                {
+                    Directory = locCfg.GetDbDirPath(cfg),
+                };
+
+                using (var db = OpenDB(CBLAssetRepositoryCore.DatabaseName, dbcfg))
+                {
+                    using (var doc = db.GetDocument(docId))
+                    {
+                        JsonElement ret = doc.ToJSON().DeserializeJsonString<JsonElement>();
+                        return ret;
+                    }
+                }
+            }, cancellation);
+        }
+
+        public Task BlobCompaction(CancellationToken cancellation)
+        {
+            return Task.Run(() =>
+            {
+                var cfg = new CBLNameConfigXX(null);
+
+                var dbcfg = new DatabaseConfiguration()
+                {
+                    Directory = locCfg.GetDbDirPath(cfg),
+                };
+
+                // blob コンパクションのみ
+                using (var db = OpenDB(CBLAssetRepositoryCore.DatabaseName, dbcfg))
+                {
+                    db.RawDB.PerformMaintenance(MaintenanceType.Compact);
+                }
+            }, cancellation);
+        }
+    }
+}

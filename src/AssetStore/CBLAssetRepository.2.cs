@@ -10,7 +10,6 @@ using Couchbase.Lite.Query;
 using Microsoft.Extensions.Logging;
 using CYLAREX.VALRINEX.Hub.Models;
 using CYLAREX.VALRINEX.Hub.Models.Search;
-using CYLAREX.VALRINEX.Hub.Models.CBL;
 using CYLAREX.VALRINEX.Hub.CBL;
 using CYLAREX.VALRINEX.Hub.CBL.N1ql;
 using CYLAREX.VALRINEX.Hub.N1ql;
@@ -84,8 +83,8 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 if (orderBy == null)
                 {
                     orderBy = new List<OrderBy>();
-                    orderBy.Add(new OrderBy() { key = CBLMapView.DocIdName, direction = Direction.inc });
-                    orderBy.Add(new OrderBy() { key = "clip:index", direction = Direction.inc });
+                    orderBy.Add(new OrderBy() { key = CBLMapView.DocIdName, direction = Direction.ASC });
+                    orderBy.Add(new OrderBy() { key = "clip:index", direction = Direction.ASC });
                 }
 
                 var orderings = orderBy.ToOrdering(provider);
@@ -116,17 +115,8 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 
                 var task = Task.Run(() =>
                 {
-                    // The merge flag comes from the argument, or from the stored mergeWithParent
-                    // property when it is resolved that way; otherwise the default overload is
-                    // used.
-                    if (MMUtil.Invoke<bool?, int>(mergeWithParent, () => GetClipInfoProperty<DsMetadata>("mergeWithParent").useMergeWithParent(), out var ret))
-                    {
-                        return Clip.FromRows(viewDB.DB, rows, mergeWithParent: ret);
-                    }
-                    else
-                    {
-                        return Clip.FromRows(viewDB.DB, rows);
-                    }
+                    // The merge flag comes from the argument; FromRows decides when it is null.
+                    return Clip.FromRows(viewDB.DB, rows, mergeWithParent);
                 });
 
                 int? total = null;
@@ -181,7 +171,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
     {
         public static IAttachmentCompactionTask.Suspender ScopedSuspend(this IAttachmentCompactionTask task)
         {
-            return new IAttachmentCompactionTask.Suspender(task);
+            return new IAttachmentCompactionTask.Suspender(task, null);
         }
 
         public static IAttachmentCompactionTask.Suspender ScopedSuspend(this IAttachmentCompactionTask task, int delayTime)

@@ -11,6 +11,17 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 {
 	public partial class CBLAssetRepositoryCore
 	{
+		/// <summary>
+		/// Versions of the map functions; a change rebuilds that view.
+		/// </summary>
+		private static class ViewVersion
+		{
+			public const string Asset = "asset-1";
+			public const string Association = "association-1";
+			public const string Marker = "marker-1";
+			public const string Attachment = "attachment-1";
+		}
+
 		#region create views
 		void _CreateViews( IList<MetadataSchema> allSchemas )
 		{

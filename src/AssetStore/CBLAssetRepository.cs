@@ -1,11 +1,6 @@
 using System.Collections.Concurrent;
 using Couchbase.Lite;
 using CYLAREX.VALRINEX.Hub.CBL;
-using CYLAREX.VALRINEX.Hub.Common.Models.Enums;
-using CYLAREX.VALRINEX.Hub.Common.Repository.Implements;
-using CYLAREX.VALRINEX.Hub.Common.Repository.Implements.Clips;
-using CYLAREX.VALRINEX.Hub.Common.Repository.Implements.Markers;
-using CYLAREX.VALRINEX.Hub.Internals;
 using CYLAREX.VALRINEX.Hub.Models;
 using CYLAREX.VALRINEX.Hub.Models.Search;
 using CYLAREX.VALRINEX.Hub.Repository;
@@ -144,7 +139,7 @@ public class CBLAssetRepository : IAssetRepository, IDisposable, ICBLAssetReposi
         using var suspender = compaction.ScopedSuspend();
 
         var t = core.GetDocument<T>(docId, flags);
-        var dbDoc = t.doc is not null ? new CBLRepoDocument(t.doc, t.jsonInfo) : null;
+        var dbDoc = t.doc is not null ? new CBLRepoDocument(t.doc, t.json) : null;
         return new()
         {
             dbDoc = dbDoc,
@@ -167,7 +162,7 @@ public class CBLAssetRepository : IAssetRepository, IDisposable, ICBLAssetReposi
         var t = await core.GetDocumentsAsync<T>(docIds, flags).ConfigureAwait(false);
         return t.Select(t =>
         {
-            var dbDoc = t.doc is not null ? new CBLRepoDocument(t.doc, t.jsonInfo) : null;
+            var dbDoc = t.doc is not null ? new CBLRepoDocument(t.doc, t.json) : null;
             return new DocumentResult<T>
             {
                 dbDoc = dbDoc,
@@ -226,7 +221,7 @@ public class CBLAssetRepository : IAssetRepository, IDisposable, ICBLAssetReposi
 
     public Task<ClipSearchResult> SearchClipsAsync(ParameterSet searchParams, bool? mergeWithParent, CancellationToken cancellation = default)
     {
-        return core.SearchClipsAsync(searchParams, mergeWithParent, cancellation);
+        return core.SearchClips(searchParams, mergeWithParent);
     }
 
     public Task<ClipSearchGroupResult> SearchClipsGroupByAsync(ParameterSet searchParams, CancellationToken cancellation = default)

@@ -460,7 +460,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
             }
         }
 
-        private (Document dbDoc, CBLConvertJsonInformation json) _GetDbDoc<T>(string docId, GetDocFlags flags)
+        private (Document doc, CBLConvertJsonInformation json) _GetDbDoc<T>(string docId, GetDocFlags flags)
         {
             // AssetId Validation
             if (string.IsNullOrEmpty(docId))
@@ -501,6 +501,8 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 
             return (dbDoc, new CBLConvertJsonInformation(dbDoc));
         }
+
+        private Asset? _convt0(Document doc) => _DbDocToModel<Asset>(new CBLConvertJsonInformation(doc));
 
         private T _DbDocToModel<T>(CBLConvertJsonInformation json) where T : class, IDocument
         {

@@ -2,26 +2,19 @@
 using System.Collections;
 using System.Text.Json;
 using Couchbase.Lite;
-using EH.Models;
-using EH.Models.Json;
 using CYLAREX.VALRINEX.Hub.CBL;
-using CYLAREX.VALRINEX.Hub.CBL.Schema;
 using CYLAREX.VALRINEX.Hub.Models;
 using CYLAREX.VALRINEX.Hub.Repository;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
-using CYLAREX.VALRINEX.Hub.Json;
 using Microsoft.AspNetCore.Http;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Xml.Serialization;
-using EH.Common;
 using CYLAREX.VALRINEX.Hub.CBL;
 using CYLAREX.VALRINEX.Hub.CBL.Query;
-using CYLAREX.VALRINEX.Hub.Infra;
-using CYLAREX.VALRINEX.Hub.Json;
 using CYLAREX.VALRINEX.Hub.Models;
 using CYLAREX.VALRINEX.Hub.Repository;
 using Microsoft.Extensions.Logging;
@@ -159,6 +152,19 @@ public partial class CBLAssetRepositoryCore: IDisposable
 		return result;
 	}
 
+	/// <summary>
+	/// Saves the model through the batch, which also updates the views; the model gets the saved
+	/// revision.
+	/// </summary>
+	private (CBLRepoOperationResult result, T? formerModel) _SaveDocument<T>(ICBLBatchContext context, Document? dbDoc, T? formerModel, T model) where T : class, IDocument
+	{
+		PreprocessModelConversion(model, formerModel);
+		using var mdoc = assetDB.ConvertToDocument(model)!;
+		context.Save(mdoc, formerModel, model, _ => { }, null);
+		model.rev = mdoc.RevisionID;
+		return (new CBLRepoOperationResult(true, mdoc.Sequence), formerModel);
+	}
+
 	internal (CBLRepoOperationResult result, T? formerModel) UpdateDocument<T>(ICBLBatchContext context, DateTime ctxModified, CBLRepoDocument? repoDoc, T model, SaveDocFlags flags) where T : class, IDocument
 	{
 		// The revision check runs only when the model carries a rev; an empty rev updates without
@@ -275,7 +281,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
 			cv.GroupBys = cv.GroupByDocId;
 			cv.Selects = [cv.SelectDocId];
 			cv.Limit ??= AssetRepositoryDefs.DefaultQueryLimit;
-			var ids = cv.ExecuteQuery(q => q.Limit(AssetRepositoryDefs.DefaultQueryLimit))!.Select(x => x[0] as string).ToList();
+			var ids = cv.ExecuteQuery(q => onQueryCreated?.Invoke(q, ""))!.Select(x => x[0] as string).ToList();
 			if (ids.Count > 0)
 			{
 				if (model is Asset asset)

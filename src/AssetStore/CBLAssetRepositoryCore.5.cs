@@ -1,4 +1,6 @@
 using Couchbase.Lite.Query;
+using CYLAREX.VALRINEX.Hub.Models;
+using CYLAREX.VALRINEX.Hub.CBL;
 
 namespace CYLAREX.VALRINEX.Hub.AssetStore;
 

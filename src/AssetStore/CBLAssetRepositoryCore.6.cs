@@ -121,7 +121,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                             // other parts changes, so the values are written to the index. Here
                             // only keyword fields with tag indexing are indexed, and there is no
                             // target document, so only what the operator itself stores is written.
-                            _IndexMetadata(viewOpe, null, "clip", clip, x_meta, null, schema => schema.type.SearchDataType() == SearchDataType.keyword && (schema.isTagIndexed == true));
+                            _IndexMetadata(viewOpe, null, "clip", clip, x_meta, null, schema => schema.type.SearchDataType() == SearchDataType.StringA && (schema.isTagIndexed == true));
                             continue;
                         }
                     }
@@ -311,7 +311,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 var linkedProp = !String.IsNullOrEmpty(schema.linkedPropertyKey) ? mdProps.Find(x => x.key == schema.linkedPropertyKey) : null;
                 try
                 {
-                    _IndexMetadataValue(schema, query_key, md, linkedProp, ref frameSize, ref pixelAspect, ref frameAspect, doc, viewOpe, fullText);
+                    _IndexMetadataValue(schema, query_key, md, linkedProp, ref frameSize, ref pixelAspect, ref frameAspect, doc, viewOpe, fullText, inherited);
 
                     // An array can also have its first element indexed under the ":0" key, using
                     // an element schema. An empty array yields a default element.
@@ -321,13 +321,13 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                         var schema_el = schema.CloneForArrayElement();
                         var key_el = $"{md.key}.0";
                         var md_el = new MetadataProperty { key = key_el, type = schema_el.type, value = md.value.Value.EnumerateArray().FirstOrDefault() };
-                        _IndexMetadataValue(schema_el, $"{query_key}:0", md_el, linkedProp, ref frameSize, ref pixelAspect, ref frameAspect, doc, viewOpe, fullText);
+                        _IndexMetadataValue(schema_el, $"{query_key}:0", md_el, linkedProp, ref frameSize, ref pixelAspect, ref frameAspect, doc, viewOpe, fullText, inherited);
                     }
                 }
                 catch (Exception e) when (e is FormatException || e is JsonException || e is InvalidOperationException)
                 {
                     // Error handling: delete the value.
-                    doc!.SetValue(query_key, null);
+                    doc?.SetValue(query_key, null);
                     logger.LogDebug(e, $"IndexMetadata: key={md.key}, type={md.type}, value={md.value}");
                 }
             }
@@ -370,7 +370,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 }
             }
         }
-        private static void _IndexArray(IMutableDictionary dict, string key, in JsonElement val, Action<MutableArrayObject, JsonElement> @add)
+        private void _IndexArray(IMutableDictionary dict, string key, in JsonElement val, Action<MutableArrayObject, JsonElement> @add)
         {
             var val_list = new MutableArrayObject();
             foreach (var val_el in val.EnumerateArray())

@@ -47,7 +47,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 {
                     case AssetStoreDocType.Asset:
                         return doc.JsonToModel<Asset>(new() { Options = this.convertOpt });
-                    case AssetStoreDocType.Schema:
+                    case AssetStoreDocType.MetadataSchema:
                         return doc.CBLDocToModel<MetadataSchemaDocument>();
                                                                                                                   
                     // Documents without a docType are treated as Assets, per the existing note
@@ -157,7 +157,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 var formerAsset = formerObj as Asset;
                 // The asset acts as its own marker holder here; association and clip markers are
                 // indexed next with a holder kind and id to tell them apart.
-                _IndexMarkers(viewOpe, asset, asset, formerAsset);
+                _IndexMarkers(viewOpe, asset, asset, formerAsset, null, null);
                 foreach (var (association, formerAssociation) in asset.associations.IdZipRestrict1(formerAsset?.associations))
                 {
                     this._IndexMarkers(viewOpe, asset, association, formerAssociation, "association", association.id);
@@ -217,6 +217,27 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
         #endregion
 
         #region Metadata utilities
+
+        /// <summary>
+        /// State shared by the properties of one holder while they are indexed.
+        /// </summary>
+        private struct UpdateAssetIndexContext
+        {
+            public MutableDocument? doc;
+            public CBLMapView.IOperator viewOpe;
+            public StringBuilder? fullText;
+            public IIDHolder? inherited;
+            public Size? frameSize;
+            public Fraction? pixelAspect;
+            public Fraction? frameAspect;
+        }
+
+        private void _IndexMetadataValue(MetadataSchema schema, string key, MetadataProperty md, MetadataProperty linkedProp, ref Size? frameSize, ref Fraction? pixelAspect, ref Fraction? frameAspect, MutableDocument? doc, CBLMapView.IOperator viewOpe, StringBuilder? fullText, IIDHolder? inherited)
+        {
+            var a = new UpdateAssetIndexContext { doc = doc, viewOpe = viewOpe, fullText = fullText, inherited = inherited, frameSize = frameSize, pixelAspect = pixelAspect, frameAspect = frameAspect };
+            _ConvertPropertyToCBLDoc(schema, key, md, linkedProp, ref a);
+            (frameSize, pixelAspect, frameAspect) = (a.frameSize, a.pixelAspect, a.frameAspect);
+        }
 
         private void _ConvertPropertyToCBLDoc(MetadataSchema schema, string key, MetadataProperty md, MetadataProperty linkedProp, ref UpdateAssetIndexContext a)
         {

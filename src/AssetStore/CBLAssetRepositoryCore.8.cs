@@ -3,18 +3,12 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using Couchbase.Lite;
 using Couchbase.Lite.Query;
-using CYLAREX.VALRINEX.Hub.AssetStore.Models;
 using CYLAREX.VALRINEX.Hub.CBL;
 using CYLAREX.VALRINEX.Hub.CBL.N1ql;
-using CYLAREX.VALRINEX.Hub.Converters;
-using CYLAREX.VALRINEX.Hub.ExceptionTypes;
 using CYLAREX.VALRINEX.Hub.Models;
-using CYLAREX.VALRINEX.Hub.Models.AssetStore;
-using CYLAREX.VALRINEX.Hub.Models.Common;
 using CYLAREX.VALRINEX.Hub.Models.Search;
 using CYLAREX.VALRINEX.Hub.N1ql;
 using Microsoft.Extensions.Logging;
-using IN1qlQuery = CYLAREX.VALRINEX.Hub.CBL.N1ql.IN1qlQuery;
 
 namespace CYLAREX.VALRINEX.Hub.AssetStore;
 
@@ -88,11 +82,11 @@ public partial class CBLAssetRepositoryCore : IDisposable
             return this.selectDistinct || (relToJoins != null && relToJoins.Count >= 2);
         }
         
-        public SearchInfoProvider(CBLAssetRepositoryCore core, CBLMapView view, string assetAlias = "asset")
+        public SearchInfoProvider(CBLAssetRepositoryCore core, CBLMapView view, string dbAlias = "asset")
         {
             this.core = core;
             this.view = view;
-            AssetAlias = assetAlias;
+            AssetAlias = dbAlias;
         }
 
         public N1qlSearchInfo GetSearchInfo(string key)

@@ -1,10 +1,7 @@
 using static CYLAREX.VALRINEX.Hub.Repository.AssetRepositoryConstants;
 using Couchbase.Lite;
-using CYLAREX.VALRINEX.Common;
-using CYLAREX.VALRINEX.Hub.Common;
 using CYLAREX.VALRINEX.Hub.Models;
 using CYLAREX.VALRINEX.Hub.Repository;
-using CYLAREX.VALRINEX.Hub.Repository.CBL;
 using Microsoft.Extensions.Options;
 using System;
 using System.Collections.Concurrent;
@@ -14,21 +11,13 @@ using System.Text.Json;
 using System.Text.Unicode;
 using CYLAREX.VALRINEX.Hub.CBL;
 using Couchbase.Lite.Query;
-using CYLAREX.VALRINEX.Hub.Logger;
-using Couchbase.Lite.Logging;
-using Couchbase.Lite.DI;
 using CYLAREX.VALRINEX.Hub.CBL.Query;
-using CYLAREX.VALRINEX.Hub.Repository.Query;
-using Couchbase.Lite.Internal.Serialization;
-using Couchbase.Lite.Sync;
-using CYLAREX.VALRINEX.Hub.Future;
 using CYLAREX.VALRINEX.Hub.CBL.Search;
 using System.Diagnostics.CodeAnalysis;
 using CYLAREX.VALRINEX.Hub.N1ql;
 using CYLAREX.VALRINEX.Hub.CBL.N1ql;
 using static CYLAREX.VALRINEX.Hub.CBL.N1ql.CBLN1qlSearchExtensions;
 using CYLAREX.VALRINEX.Hub.Models.Search;
-using CYLAREX.VALRINEX.Hub.Models.Query;
 
 namespace CYLAREX.VALRINEX.Hub.AssetStore
 {

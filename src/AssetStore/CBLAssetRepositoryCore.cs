@@ -39,9 +39,9 @@ public partial class CBLAssetRepositoryCore : IDisposable
 
     private const int DbDocToModel_Concurrency = 2;
 
-    private static ISelectResult? _SelectDocId;
-    private static ISelectResult? _SelectSubDocId;
-    private static IExpression[]? _GroupByDocId;
+    private static ISelectResult? _SelectDocId = SelectResult.Expression(Expression.Property(CBLMapView.DocIdName));
+    private static ISelectResult? _SelectSubDocId = SelectResult.Expression(Meta.ID);
+    private static IExpression[]? _GroupByDocId = [Expression.Property(CBLMapView.DocIdName)];
 
     #region prop schema handler
 
@@ -85,7 +85,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
 
         return new AssetSearchResult
         {
-            results = assets.Where(x => x != null).ToList()! as IList<IAssetDocument>,
+            results = assets.Where(x => x != null).Cast<IAssetDocument>().ToList(),
             startAt = searchParams.startAt,
             total = total,
         };
@@ -224,7 +224,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
 
         // Replaces any caller-supplied having clause with a count threshold on the aggregate
         // alias.
-        searchParams.having = new Condition { name = provider.AggregateCountAlias, ope = Operator.GreaterThanOrEqualTo, value = 1.ObjectToJsonElement(), };
+        searchParams.having = new Condition { name = provider.AggregateCountAlias, ope = Operator.GreaterThan, value = 1.ObjectToJsonElement(), };
 
         var rows = _SearchGroupBy(searchParams, provider, view, out var total, out _);
 
@@ -307,10 +307,10 @@ public partial class CBLAssetRepositoryCore : IDisposable
     {
         var view = assetDB.GetView("metadata");
         var provider = new SearchInfoProvider(this, view, dbAlias: "asset");
-        var cond = SearchExtensions.ToSearchCondition(Operator.IN, SearchDataSchemaKey.AssetId, sourceIds);
+        var cond = SearchExtensions.ToSearchCondition(Operator.In, SearchDataSchemaKey.AssetId, sourceIds);
         var cond2 = SearchExtensions.ToSearchCondition(Operator.Equal, SearchDataSchemaKey.AssetType, AssetType.Generator);
         // A generator counts as unused when no relation names it as its source.
-        var cond3 = SearchExtensions.ToSearchCondition(Operator.NotValued, "relation:from::type", true);
+        var cond3 = SearchExtensions.ToSearchCondition(Operator.isNull, "relation:from::type", true);
         var exp = SearchExtensions.ToSearchCombination(Operator.AND, new Operation[] { cond, cond2, cond3 }).ToExpression(provider);
 
         exp = provider.GetDocTypeExpr().ConcatAnd(exp);

@@ -1,0 +1,53 @@
+using System.Text;
+using System.Text.Json;
+using CYLAREX.VALRINEX.Hub;
+using CYLAREX.VALRINEX.Hub.AssetStore;
+using CYLAREX.VALRINEX.Hub.Models;
+using CYLAREX.VALRINEX.Hub.Search;
+using CYLAREX.VALRINEX.Hub.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
+
+// The host's part: logging, options, the request accessor, the application lifetime, the
+// services the host provides, and the asset store itself.
+var dataDir = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(Path.GetTempPath(), "asset-store-example-" + Guid.NewGuid().ToString("N"));
+var services = new ServiceCollection()
+    .AddLogging()
+    .AddOptions()
+    .AddHttpContextAccessor()
+    .AddSingleton<IHostApplicationLifetime, ApplicationLifetime>()
+    .AddSingleton<IMetadataSchemaHelper, MetadataSchemaHelper>()
+    .AddSingleton<IAssetSearchDataSchemaHelper, SearchDataSchemaHelper>()
+    .AddSingleton<IMetadataValidator, MetadataValidator>()
+    .AddSingleton<IUriService, UriService>()
+    .AddSingleton<IHashService, HashService>()
+    .AddSingleton<IDateTimeService, DateTimeService>()
+    .AddCouchbaseLite(dataDir);
+
+using var provider = services.BuildServiceProvider();
+var repo = provider.GetRequiredService<IAssetRepository>();
+(repo as ICBLAssetRepository)!.AddQueryEventHandler((query, text) => Console.WriteLine($"query: {text}"));
+await repo.Initialize(new InitializeParams());
+Console.WriteLine($"data folder: {dataDir}");
+
+var main = new Asset
+{
+    id = "clip-001",
+    assetType = AssetType.videoClip,
+    metadata = [new MetadataProperty { key = "name", type = MetadataType.String, value = JsonSerializer.SerializeToElement("Harbour at dawn") }],
+    attachments = [new Attachment { id = "thumb-001", type = AttachmentType.thumbnail, contentType = "image/png", content = Convert.ToBase64String(Encoding.UTF8.GetBytes("not really a png")) }],
+};
+var alias = new Asset { id = "clip-001-alias", aliasOf = "clip-001" };
+await repo.InBatchAsync(ctx =>
+{
+    ctx.CreateDocument(main, SaveDocFlags.None);
+    ctx.CreateDocument(alias, SaveDocFlags.None);
+}, CancellationToken.None);
+
+var byAlias = await repo.GetDocumentAsync<Asset>("clip-001-alias", GetDocFlags.None, CancellationToken.None);
+Console.WriteLine($"read by alias: id={byAlias.model!.id} rev={byAlias.model.rev} aliases={string.Join(",", byAlias.model.aliasIds ?? [])} attachment={byAlias.model.attachments![0].contentLength} bytes");
+
+var ids = await repo.QueryIdsAsync<Asset>(new QueryFromAsset { AssetType = new QueryOpeValue(nameof(AssetType.videoClip)) }, 0, 10, CancellationToken.None);
+Console.WriteLine($"video clips: {string.Join(", ", ids)}");
+repo.Dispose();

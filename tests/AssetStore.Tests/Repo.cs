@@ -1,0 +1,78 @@
+using System.Text;
+using System.Text.Json;
+using CYLAREX.VALRINEX.Hub;
+using CYLAREX.VALRINEX.Hub.AssetStore;
+using CYLAREX.VALRINEX.Hub.Models;
+using CYLAREX.VALRINEX.Hub.Search;
+using CYLAREX.VALRINEX.Hub.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
+
+namespace AssetStore.Tests;
+
+/// <summary>
+/// A repository wired as the example wires it, over a data folder of its own.
+/// </summary>
+public sealed class Repo : IDisposable
+{
+    public string Dir { get; }
+    public ServiceProvider Provider { get; }
+    public IAssetRepository Store { get; }
+    public ICBLAssetRepository Cbl => (ICBLAssetRepository)Store;
+    public List<string> Queries { get; } = [];
+
+    private Repo(string dir, ServiceProvider provider)
+    {
+        Dir = dir;
+        Provider = provider;
+        Store = provider.GetRequiredService<IAssetRepository>();
+        Cbl.AddQueryEventHandler((query, text) => { lock (Queries) Queries.Add(text); });
+    }
+
+    public static async Task<Repo> OpenAsync(string? dir = null, Action<IServiceCollection>? configure = null)
+    {
+        dir ??= Path.Combine(Path.GetTempPath(), "asset-store-tests", Guid.NewGuid().ToString("N"));
+        var services = new ServiceCollection()
+            .AddLogging()
+            .AddOptions()
+            .AddHttpContextAccessor()
+            .AddSingleton<IHostApplicationLifetime, ApplicationLifetime>()
+            .AddSingleton<IMetadataSchemaHelper, MetadataSchemaHelper>()
+            .AddSingleton<IAssetSearchDataSchemaHelper, SearchDataSchemaHelper>()
+            .AddSingleton<IMetadataValidator, MetadataValidator>()
+            .AddSingleton<IUriService, UriService>()
+            .AddSingleton<IHashService, HashService>()
+            .AddSingleton<IDateTimeService, DateTimeService>()
+            .AddCouchbaseLite(dir);
+        configure?.Invoke(services);
+        var repo = new Repo(dir, services.BuildServiceProvider());
+        await repo.Store.Initialize(new InitializeParams());
+        return repo;
+    }
+
+    public Task Batch(Action<IBatchContext> action) => Store.InBatchAsync(action, CancellationToken.None);
+
+    public Task Create(params Asset[] assets) => Batch(ctx =>
+    {
+        foreach (var asset in assets)
+        {
+            ctx.CreateDocument(asset, SaveDocFlags.None);
+        }
+    });
+
+    public async Task<Asset?> Get(string id) => (await Store.GetDocumentAsync<Asset>(id, GetDocFlags.ReturnNull, CancellationToken.None)).model;
+
+    /// <summary>Closes the repository; the data folder stays for a reopen.</summary>
+    public void Close() => Provider.Dispose();
+
+    public void Dispose()
+    {
+        Close();
+        try { Directory.Delete(Dir, true); } catch (IOException) { }
+    }
+
+    public static MetadataProperty Md(string key, object value) => new() { key = key, value = JsonSerializer.SerializeToElement(value) };
+
+    public static Attachment Att(string id, string text) => new() { id = id, type = AttachmentType.thumbnail, contentType = "text/plain", content = Convert.ToBase64String(Encoding.UTF8.GetBytes(text)) };
+}

@@ -70,7 +70,6 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 var viewDB = assetDB.GetView("metadata");
 
                 var provider = new ClipSearchInfoProvider(this, viewDB);
-                var joins = provider.Joins;
                 var alias = provider.Alias;
 
                 var hasFullTextSearch = searchParams.query.FlattenCondition().Exists((x) => (x is ContainsCondition));
@@ -88,6 +87,8 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 }
 
                 var orderings = orderBy.ToOrdering(provider);
+                // The joins are read once the filter and orderings have added theirs.
+                var joins = provider.Joins;
                 
                 // The document type test is added in front of the filter, so only clip rows from
                 // the metadata view can match.

@@ -22,7 +22,8 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore {
                             DBSchemaVersionDefinition.AssetStore.NoBackupVerions)
               .AddSingleton<ICBLFactory, CBLFactory>()
               .AddTransient<IDBDataMigration, CBLDBDataMigration>()
-              .AddSingleton<ISearchDataSchemaHelper, SearchDataSchemaHelper>();
+              .AddSingleton<ISearchDataSchemaHelper, SearchDataSchemaHelper>()
+              .AddSingleton<IDBRepository, CBLDBRepository>();
       // Returns the same collection so calls can be chained.
       return services;
     }

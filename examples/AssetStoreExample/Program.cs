@@ -3,31 +3,16 @@ using System.Text.Json;
 using CYLAREX.VALRINEX.Hub;
 using CYLAREX.VALRINEX.Hub.AssetStore;
 using CYLAREX.VALRINEX.Hub.Models;
-using CYLAREX.VALRINEX.Hub.Search;
-using CYLAREX.VALRINEX.Hub.Services;
+using CYLAREX.VALRINEX.Hub.Models.Search;
+using AssetStoreExample;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Hosting.Internal;
 
-// The host's part: logging, options, the request accessor, the application lifetime, the
-// services the host provides, and the asset store itself.
 var dataDir = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(Path.GetTempPath(), "asset-store-example-" + Guid.NewGuid().ToString("N"));
-var services = new ServiceCollection()
-    .AddLogging()
-    .AddOptions()
-    .AddHttpContextAccessor()
-    .AddSingleton<IHostApplicationLifetime, ApplicationLifetime>()
-    .AddSingleton<IMetadataSchemaHelper, MetadataSchemaHelper>()
-    .AddSingleton<IAssetSearchDataSchemaHelper, SearchDataSchemaHelper>()
-    .AddSingleton<IMetadataValidator, MetadataValidator>()
-    .AddSingleton<IUriService, UriService>()
-    .AddSingleton<IHashService, HashService>()
-    .AddSingleton<IDateTimeService, DateTimeService>()
-    .AddCouchbaseLite(dataDir);
+var services = new ServiceCollection().AddExampleHost(dataDir);
 
 using var provider = services.BuildServiceProvider();
 var repo = provider.GetRequiredService<IAssetRepository>();
-(repo as ICBLAssetRepository)!.AddQueryEventHandler((query, text) => Console.WriteLine($"query: {text}"));
+(repo as ICBLAssetRepository)!.AddQueryEventHandler((query, text) => Console.WriteLine($"query: {(text.Length > 0 ? text : query.Explain().Split('\n')[0])}"));
 await repo.Initialize(new InitializeParams());
 Console.WriteLine($"data folder: {dataDir}");
 
@@ -50,4 +35,7 @@ Console.WriteLine($"read by alias: id={byAlias.model!.id} rev={byAlias.model.rev
 
 var ids = await repo.QueryIdsAsync<Asset>(new QueryFromAsset { AssetType = new QueryOpeValue(nameof(AssetType.videoClip)) }, 0, 10, CancellationToken.None);
 Console.WriteLine($"video clips: {string.Join(", ", ids)}");
+
+var found = await repo.SearchAssetsAsync(new() { query = SearchExtensions.ToSearchCondition(Operator.Equal, "asset:metadata:name", "dawn") });
+Console.WriteLine($"search 'dawn': {string.Join(", ", found.results!.Select(x => x.id))} (total {found.total})");
 repo.Dispose();

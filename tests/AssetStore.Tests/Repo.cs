@@ -1,13 +1,10 @@
 using System.Text;
 using System.Text.Json;
 using CYLAREX.VALRINEX.Hub;
-using CYLAREX.VALRINEX.Hub.AssetStore;
 using CYLAREX.VALRINEX.Hub.Models;
-using CYLAREX.VALRINEX.Hub.Search;
-using CYLAREX.VALRINEX.Hub.Services;
+using AssetStoreExample;
+using CYLAREX.VALRINEX.Hub.AssetStore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Hosting.Internal;
 
 namespace AssetStore.Tests;
 
@@ -33,18 +30,7 @@ public sealed class Repo : IDisposable
     public static async Task<Repo> OpenAsync(string? dir = null, Action<IServiceCollection>? configure = null)
     {
         dir ??= Path.Combine(Path.GetTempPath(), "asset-store-tests", Guid.NewGuid().ToString("N"));
-        var services = new ServiceCollection()
-            .AddLogging()
-            .AddOptions()
-            .AddHttpContextAccessor()
-            .AddSingleton<IHostApplicationLifetime, ApplicationLifetime>()
-            .AddSingleton<IMetadataSchemaHelper, MetadataSchemaHelper>()
-            .AddSingleton<IAssetSearchDataSchemaHelper, SearchDataSchemaHelper>()
-            .AddSingleton<IMetadataValidator, MetadataValidator>()
-            .AddSingleton<IUriService, UriService>()
-            .AddSingleton<IHashService, HashService>()
-            .AddSingleton<IDateTimeService, DateTimeService>()
-            .AddCouchbaseLite(dir);
+        var services = new ServiceCollection().AddExampleHost(dir);
         configure?.Invoke(services);
         var repo = new Repo(dir, services.BuildServiceProvider());
         await repo.Store.Initialize(new InitializeParams());

@@ -316,7 +316,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
 
             if (status.Error != null)
             {
-                logger.LogWarning($"Sync with '{entry.Host}': {state}: {status.Error.Message}");
+                logger.LogWarning(status.Error, $"Sync with '{entry.Host}': {state}: {status.Error.Message}");
             }
             if (save)
             {

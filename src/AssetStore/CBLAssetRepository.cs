@@ -348,7 +348,7 @@ public class CBLAssetRepository : IAssetRepository, IDisposable, ICBLAssetReposi
                 // Blob keys of the new and former attachments are paired by ComparedZip. A new key
                 // is marked in use before a former key is reported removed, so a blob still
                 // referenced after the pull is kept.
-                foreach (var (l, r) in syncChg.Models?.SelectMany(x => (x as Asset).SafeFlattenAttachment().Select(a => (a.blobHolder as ICBLBlobHolder)?.BlobKey)).ComparedZip(syncChg.FormerModels?.SelectMany(x => (x as Asset).SafeFlattenAttachment().Select(a => (a.blobHolder as ICBLBlobHolder)?.BlobKey))))
+                foreach (var (l, r) in (syncChg.Models ?? Enumerable.Empty<object>()).SelectMany(x => (x as Asset).SafeFlattenAttachment().Select(a => (a.blobHolder as ICBLBlobHolder)?.BlobKey)).ComparedZip(syncChg.FormerModels?.SelectMany(x => (x as Asset).SafeFlattenAttachment().Select(a => (a.blobHolder as ICBLBlobHolder)?.BlobKey))))
                 {
                     if (l is not null)
                     {

@@ -366,11 +366,12 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 }
             }).GetAwaiter().GetResult();
 
-            // An upsert is typed by its model, a delete by its former model; documents that have
-            // no model are not reported.
+            // A pulled upsert reports its new model, a pulled delete only the model it deleted (as
+            // its former model); documents that have none are not reported.
             var groups = items
-                .Where(x => (x.ope == ChangeOperation.Upsert ? x.model : x.former) != null)
-                .GroupBy(x => ((x.ope == ChangeOperation.Upsert ? x.model : x.former)!.GetType(), x.ope));
+                .Select(x => (x.ope, model: x.ope == ChangeOperation.Upsert ? x.model : x.former, x.former))
+                .Where(x => x.model != null)
+                .GroupBy(x => (x.model!.GetType(), x.ope));
             foreach (var group in groups)
             {
                 var (type, ope) = group.Key;
@@ -378,7 +379,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 {
                     Type = type,
                     Operation = ope,
-                    Models = ope == ChangeOperation.Upsert ? group.Select(x => x.model!).ToList() : null,
+                    Models = ope == ChangeOperation.Delete ? null : group.Select(x => x.model!).ToList(),
                     FormerModels = group.Where(x => x.former != null).Select(x => x.former!).ToList(),
                 });
             }

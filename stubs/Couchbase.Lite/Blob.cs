@@ -54,9 +54,7 @@ namespace Couchbase.Lite
             }
         }
 
-        public Stream? ContentStream => Content is byte[] c ? new MemoryStream(c, false) : null;
 
-        public IReadOnlyDictionary<string, object?> Properties => MetaData();
 
         internal Dictionary<string, object?> MetaData()
         {

@@ -17,10 +17,6 @@ namespace Couchbase.Lite
     public enum MaintenanceType
     {
         Compact,
-        Reindex,
-        IntegrityCheck,
-        Optimize,
-        FullOptimize,
     }
 
     public class CouchbaseLiteException : Exception
@@ -52,9 +48,6 @@ namespace Couchbase.Lite
         public FullTextIndexConfiguration(params string[] expressions) : base(expressions)
         {
         }
-
-        public bool IgnoreAccents { get; set; }
-        public string? Language { get; set; }
     }
 
     /// <summary>One stored revision state of a document id (live or tombstone). Never changed once stored.</summary>
@@ -65,8 +58,6 @@ namespace Couchbase.Lite
         public required string Name;
         public required bool FullText;
         public required string[] Expressions;
-        public bool IgnoreAccents;
-        public string? Language;
         private List<Expr>? parsed;
 
         public List<Expr> Parsed => parsed ??= Expressions.Select(N1qlParser.ParseExpression).ToList();
@@ -143,8 +134,6 @@ namespace Couchbase.Lite
                         Name = ix.GetProperty("name").GetString()!,
                         FullText = ix.GetProperty("fullText").GetBoolean(),
                         Expressions = ix.GetProperty("expressions").EnumerateArray().Select(x => x.GetString()!).ToArray(),
-                        IgnoreAccents = ix.GetProperty("ignoreAccents").GetBoolean(),
-                        Language = ix.GetProperty("language").GetString(),
                     };
                     indexes[rec.Name] = rec;
                 }
@@ -182,8 +171,6 @@ namespace Couchbase.Lite
                     w.WriteStartArray("expressions");
                     foreach (var e in ix.Expressions) w.WriteStringValue(e);
                     w.WriteEndArray();
-                    w.WriteBoolean("ignoreAccents", ix.IgnoreAccents);
-                    w.WriteString("language", ix.Language);
                     w.WriteEndObject();
                 }
                 w.WriteEndArray();
@@ -246,20 +233,12 @@ namespace Couchbase.Lite
 
         internal Store S => store ?? throw new CouchbaseLiteException($"Database '{Name}' is closed.");
 
-        public ulong Count
-        {
-            get
-            {
-                lock (S.DataLock) return (ulong)S.Docs.Values.Count(d => !d.Deleted);
-            }
-        }
-
         public Document? GetDocument(string id)
         {
             DocRecord? rec;
             lock (S.DataLock) S.Docs.TryGetValue(id, out rec);
             if (rec == null || rec.Deleted) return null;
-            return new Document(rec.Id, rec.Rev, rec.Seq, new DictionaryObject(rec.Body, this));
+            return new Document(rec.Id, rec.Rev, rec.Seq, rec.Body, this);
         }
 
         internal List<DocRecord> Records(bool includeDeleted)
@@ -351,7 +330,7 @@ namespace Couchbase.Lite
         {
             Write(() =>
             {
-                var body = (Dictionary<string, object?>)Materialize(doc.Props.Data)!;
+                var body = (Dictionary<string, object?>)Materialize(doc.Data)!;
                 var s = S;
                 lock (s.DataLock)
                 {
@@ -361,7 +340,7 @@ namespace Couchbase.Lite
                     doc.RevisionID = rec.Rev;
                     doc.Sequence = rec.Seq;
                 }
-                doc.Props.Db = this;
+                doc.Db = this;
             });
         }
 
@@ -410,8 +389,6 @@ namespace Couchbase.Lite
                 Name = name,
                 FullText = config is FullTextIndexConfiguration,
                 Expressions = config.Expressions,
-                IgnoreAccents = (config as FullTextIndexConfiguration)?.IgnoreAccents ?? false,
-                Language = (config as FullTextIndexConfiguration)?.Language,
             };
             _ = rec.Parsed; // a malformed expression throws here
             Write(() =>
@@ -425,18 +402,9 @@ namespace Couchbase.Lite
             lock (S.DataLock) return S.Indexes.Keys.ToList();
         }
 
-        public void DeleteIndex(string name)
-        {
-            Write(() =>
-            {
-                lock (S.DataLock) S.Indexes.Remove(name);
-            });
-        }
-
         /// <summary>Compact deletes blob files that no stored document (live or tombstone) references.</summary>
         public bool PerformMaintenance(MaintenanceType type)
         {
-            if (type != MaintenanceType.Compact) return true;
             lock (S.WriteLock)
             {
                 var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

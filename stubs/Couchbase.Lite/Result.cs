@@ -45,28 +45,13 @@ namespace Couchbase.Lite
         private object? Raw(int index) => index >= 0 && index < values.Count ? values[index] : Values.Missing;
         private object? Raw(string key) => Raw(names.IndexOf(key));
 
-        public int Count => values.Count;
-        public ICollection<string> Keys => names.Distinct().ToList();
-        public bool Contains(string key) => !ReferenceEquals(Raw(key), Values.Missing);
 
         public object? GetValue(int index) => Values.ToPublic(Raw(index), db, false);
         public object? GetValue(string key) => Values.ToPublic(Raw(key), db, false);
         public string? GetString(int index) => Raw(index) as string;
         public string? GetString(string key) => Raw(key) as string;
         public int GetInt(int index) => Values.ToInt(Raw(index));
-        public int GetInt(string key) => Values.ToInt(Raw(key));
-        public long GetLong(int index) => Values.ToLong(Raw(index));
-        public long GetLong(string key) => Values.ToLong(Raw(key));
-        public double GetDouble(int index) => Values.ToDouble(Raw(index));
-        public double GetDouble(string key) => Values.ToDouble(Raw(key));
-        public bool GetBoolean(int index) => Values.ToBool(Raw(index));
-        public bool GetBoolean(string key) => Values.ToBool(Raw(key));
-        public DictionaryObject? GetDictionary(int index) => GetValue(index) as DictionaryObject;
-        public DictionaryObject? GetDictionary(string key) => GetValue(key) as DictionaryObject;
-        public ArrayObject? GetArray(int index) => GetValue(index) as ArrayObject;
-        public ArrayObject? GetArray(string key) => GetValue(key) as ArrayObject;
 
-        public List<object?> ToList() => values.Select(v => Values.ToPlain(v, db)).ToList();
 
         public Dictionary<string, object?> ToDictionary()
         {

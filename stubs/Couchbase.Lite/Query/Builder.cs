@@ -4,25 +4,11 @@ namespace Couchbase.Lite.Query
 {
     public interface IExpression
     {
-        IExpression Add(IExpression expression);
-        IExpression Subtract(IExpression expression);
-        IExpression Multiply(IExpression expression);
-        IExpression Divide(IExpression expression);
-        IExpression Modulo(IExpression expression);
         IExpression EqualTo(IExpression expression);
-        IExpression NotEqualTo(IExpression expression);
         IExpression GreaterThan(IExpression expression);
-        IExpression GreaterThanOrEqualTo(IExpression expression);
-        IExpression LessThan(IExpression expression);
-        IExpression LessThanOrEqualTo(IExpression expression);
         IExpression And(IExpression expression);
         IExpression Or(IExpression expression);
-        IExpression Like(IExpression expression);
-        IExpression Regex(IExpression expression);
-        IExpression Is(IExpression expression);
-        IExpression IsNot(IExpression expression);
         IExpression In(params IExpression[] expressions);
-        IExpression Between(IExpression expression1, IExpression expression2);
         IExpression IsValued();
         IExpression IsNotValued();
     }
@@ -39,16 +25,6 @@ namespace Couchbase.Lite.Query
 
     public interface ISelectResult
     {
-    }
-
-    public interface ISelectResultAs : ISelectResult
-    {
-        ISelectResult As(string alias);
-    }
-
-    public interface ISelectResultFrom : ISelectResult
-    {
-        ISelectResult From(string alias);
     }
 
     public interface IDataSource
@@ -76,12 +52,11 @@ namespace Couchbase.Lite.Query
     public interface ISortOrder : IOrdering
     {
         IOrdering Ascending();
-        IOrdering Descending();
     }
 
     public interface IQuery : IDisposable
     {
-        Parameters Parameters { get; set; }
+        Parameters Parameters { get; }
         IResultSet Execute();
         string Explain();
     }
@@ -106,11 +81,6 @@ namespace Couchbase.Lite.Query
         IGroupBy GroupBy(params IExpression[] expressions);
     }
 
-    public interface IHavingRouter
-    {
-        IHaving Having(IExpression expression);
-    }
-
     public interface IOrderByRouter
     {
         IOrderBy OrderBy(params IOrdering[] orderings);
@@ -118,7 +88,6 @@ namespace Couchbase.Lite.Query
 
     public interface ILimitRouter
     {
-        ILimit Limit(IExpression limit);
         ILimit Limit(IExpression limit, IExpression? offset);
     }
 
@@ -138,11 +107,7 @@ namespace Couchbase.Lite.Query
     {
     }
 
-    public interface IGroupBy : IQuery, IHavingRouter, IOrderByRouter, ILimitRouter
-    {
-    }
-
-    public interface IHaving : IQuery, IOrderByRouter, ILimitRouter
+    public interface IGroupBy : IQuery, IOrderByRouter, ILimitRouter
     {
     }
 
@@ -159,12 +124,7 @@ namespace Couchbase.Lite.Query
     {
         internal readonly Dictionary<string, object?> Values = new();
 
-        public Parameters SetValue(string name, object? value) { Values[name] = Couchbase.Lite.Values.ToRaw(value); return this; }
-        public Parameters SetString(string name, string? value) => SetValue(name, value);
-        public Parameters SetInt(string name, int value) => SetValue(name, value);
-        public Parameters SetLong(string name, long value) => SetValue(name, value);
-        public Parameters SetDouble(string name, double value) => SetValue(name, value);
-        public Parameters SetBoolean(string name, bool value) => SetValue(name, value);
+        public Parameters SetString(string name, string? value) { Values[name] = value; return this; }
     }
 
     public static class QueryBuilder
@@ -183,13 +143,7 @@ namespace Couchbase.Lite.Query
         public static IPropertyExpression Property(string property) => new Prop(null, ParsePath(property), false);
         public static IExpression String(string? value) => new Lit(value);
         public static IExpression Int(int value) => new Lit((long)value);
-        public static IExpression Long(long value) => new Lit(value);
-        public static IExpression Double(double value) => new Lit(value);
-        public static IExpression Boolean(bool value) => new Lit(value);
-        public static IExpression Value(object? value) => new Lit(Couchbase.Lite.Values.ToRaw(value));
         public static IExpression Not(IExpression expression) => new Unary("NOT", Expr.X(expression));
-        public static IExpression Negated(IExpression expression) => new Unary("NOT", Expr.X(expression));
-        public static IExpression Parameter(string name) => new ParamRef(name);
         public static IExpression All() => new StarExpr();
 
         /// <summary>Splits "a.b[0].c" into keys and indexes; "\." keeps a dot inside a key.</summary>
@@ -222,54 +176,37 @@ namespace Couchbase.Lite.Query
     public static class Meta
     {
         public static IMetaExpression ID => new MetaRef(null, "id");
-        public static IMetaExpression Sequence => new MetaRef(null, "sequence");
-        public static IMetaExpression IsDeleted => new MetaRef(null, "deleted");
-        public static IMetaExpression RevisionID => new MetaRef(null, "revisionID");
     }
 
     public static class Function
     {
-        public static IExpression Count(IExpression expression) => new Func("COUNT", [Expr.X(expression)], false);
-        public static IExpression Min(IExpression expression) => new Func("MIN", [Expr.X(expression)], false);
-        public static IExpression Max(IExpression expression) => new Func("MAX", [Expr.X(expression)], false);
-        public static IExpression Sum(IExpression expression) => new Func("SUM", [Expr.X(expression)], false);
-        public static IExpression Avg(IExpression expression) => new Func("AVG", [Expr.X(expression)], false);
-        public static IExpression Lower(IExpression expression) => new Func("LOWER", [Expr.X(expression)], false);
-        public static IExpression Upper(IExpression expression) => new Func("UPPER", [Expr.X(expression)], false);
-        public static IExpression Length(IExpression expression) => new Func("LENGTH", [Expr.X(expression)], false);
-        public static IExpression Contains(IExpression expression, IExpression substring) => new Func("CONTAINS", [Expr.X(expression), Expr.X(substring)], false);
+        public static IExpression Count(IExpression expression) => new Func("COUNT", [Expr.X(expression)]);
+        public static IExpression Length(IExpression expression) => new Func("LENGTH", [Expr.X(expression)]);
     }
 
     public static class SelectResult
     {
-        public static ISelectResultAs Property(string property) => new SelectItem(Expr.X(Query.Expression.Property(property)), null, null);
-        public static ISelectResultAs Expression(IExpression expression) => new SelectItem(Expr.X(expression), null, null);
-        public static ISelectResultFrom All() => new SelectItem(null, null, null);
+        public static ISelectResult Property(string property) => new SelectItem(Expr.X(Query.Expression.Property(property)), null);
+        public static ISelectResult Expression(IExpression expression) => new SelectItem(Expr.X(expression), null);
     }
 
     public static class Join
     {
         public static IJoinOn InnerJoin(IDataSource dataSource) => new JoinItem(false, (SourceItem)dataSource, null);
-        public static IJoinOn LeftJoin(IDataSource dataSource) => new JoinItem(true, (SourceItem)dataSource, null);
-        public static IJoinOn LeftOuterJoin(IDataSource dataSource) => new JoinItem(true, (SourceItem)dataSource, null);
     }
 
     public static class Ordering
     {
         public static ISortOrder Expression(IExpression expression) => new OrderItem(Expr.X(expression), false);
-        public static ISortOrder Property(string property) => new OrderItem(Expr.X(Query.Expression.Property(property)), false);
     }
 
-    /// <summary>A result column: an expression, or * (Expr null) of a source (StarAlias, null = the main one).</summary>
-    internal sealed class SelectItem : ISelectResultAs, ISelectResultFrom
+    /// <summary>A result column: an expression [AS alias].</summary>
+    internal sealed class SelectItem : ISelectResult
     {
-        public readonly Expr? Expr;
-        public readonly string? StarAlias;
+        public readonly Expr Expr;
         public readonly string? Alias;
-        public SelectItem(Expr? expr, string? starAlias, string? alias) { Expr = expr; StarAlias = starAlias; Alias = alias; }
-        public ISelectResult As(string alias) => new SelectItem(Expr, StarAlias, alias);
-        public ISelectResult From(string alias) => new SelectItem(Expr, alias, Alias);
-        public override string ToString() => (Expr?.ToString() ?? (StarAlias != null ? Couchbase.Lite.Query.Expr.Quote(StarAlias) + ".*" : "*")) + (Alias != null ? " AS " + Couchbase.Lite.Query.Expr.Quote(Alias) : "");
+        public SelectItem(Expr expr, string? alias) { Expr = expr; Alias = alias; }
+        public override string ToString() => Expr + (Alias != null ? " AS " + Couchbase.Lite.Query.Expr.Quote(Alias) : "");
     }
 
     internal sealed class SourceItem : IDataSourceAs
@@ -298,12 +235,11 @@ namespace Couchbase.Lite.Query
         public readonly bool Desc;
         public OrderItem(Expr e, bool desc) { E = e; Desc = desc; }
         public IOrdering Ascending() => new OrderItem(E, false);
-        public IOrdering Descending() => new OrderItem(E, true);
         public override string ToString() => E + (Desc ? " DESC" : " ASC");
     }
 
     /// <summary>Every router of the builder; each step returns a new query over a copied definition.</summary>
-    internal sealed class BuilderQuery : QueryImpl, ISelect, IFrom, IJoins, IWhere, IGroupBy, IHaving, IOrderBy, ILimit
+    internal sealed class BuilderQuery : QueryImpl, ISelect, IFrom, IJoins, IWhere, IGroupBy, IOrderBy, ILimit
     {
         public BuilderQuery(QueryDef def) : base(def)
         {
@@ -320,9 +256,7 @@ namespace Couchbase.Lite.Query
         public IJoins Join(params IJoin[] joins) => With(d => d.Joins.AddRange(joins.Cast<JoinItem>()));
         public IWhere Where(IExpression expression) => With(d => d.Where = Expr.X(expression));
         public IGroupBy GroupBy(params IExpression[] expressions) => With(d => d.GroupBy.AddRange(expressions.Select(Expr.X)));
-        public IHaving Having(IExpression expression) => With(d => d.Having = Expr.X(expression));
         public IOrderBy OrderBy(params IOrdering[] orderings) => With(d => d.OrderBy.AddRange(orderings.Cast<OrderItem>()));
-        public ILimit Limit(IExpression limit) => Limit(limit, null);
         public ILimit Limit(IExpression limit, IExpression? offset) => With(d => { d.Limit = Expr.X(limit); d.Offset = offset != null ? Expr.X(offset) : null; });
     }
 }

@@ -28,7 +28,7 @@ namespace Couchbase.Lite.Query
         }
 
         public IEnumerable<Expr> AllExprs() =>
-            Selects.Where(s => s.Expr != null).Select(s => s.Expr!)
+            Selects.Select(s => s.Expr)
                 .Concat(Joins.Where(j => j.On_ != null).Select(j => j.On_!))
                 .Concat(Where != null ? [Where] : [])
                 .Concat(GroupBy)
@@ -70,14 +70,14 @@ namespace Couchbase.Lite.Query
             Def = def;
         }
 
-        public Parameters Parameters { get; set; } = new();
+        public Parameters Parameters { get; } = new();
 
         public void Dispose()
         {
             disposed = true;
         }
 
-        /// <summary>Column names: AS name; a property's last key; META().x gives x; * gives the source alias; else $N (N = column position).</summary>
+        /// <summary>Column names: AS name; a property's last key; META().x gives x; else $N (N = column position).</summary>
         internal static List<string> ColumnNames(QueryDef def)
         {
             var names = new List<string>();
@@ -86,7 +86,6 @@ namespace Couchbase.Lite.Query
                 var s = def.Selects[i];
                 var name = s.Alias ?? s.Expr switch
                 {
-                    null => s.StarAlias ?? def.From!.Name,
                     Prop p => p.Resolve(def.From!.Name, Aliases(def)).path.OfType<string>().LastOrDefault() ?? p.LastKey,
                     MetaRef m => m.Field,
                     _ => "$" + (i + 1),
@@ -140,7 +139,7 @@ namespace Couchbase.Lite.Query
             if (def.Where != null) rows = rows.Where(r => Expr.Truth(def.Where.Eval(NewCtx(r)))).ToList();
 
             // One context per output row: a document row, or a group of rows when aggregating.
-            var aggregate = def.GroupBy.Count > 0 || def.Selects.Where(s => s.Expr != null).Select(s => s.Expr!)
+            var aggregate = def.GroupBy.Count > 0 || def.Selects.Select(s => s.Expr)
                 .Concat(def.Having != null ? [def.Having] : []).Concat(def.OrderBy.Select(o => o.E))
                 .SelectMany(e => e.Walk()).Any(e => e is Func f && f.IsAggregate);
             var ctxs = new List<Ctx>();
@@ -177,12 +176,7 @@ namespace Couchbase.Lite.Query
             var seen = new HashSet<string>();
             foreach (var c in ctxs)
             {
-                var values = new List<object?>();
-                foreach (var s in def.Selects)
-                {
-                    if (s.Expr != null) values.Add(s.Expr.Eval(c));
-                    else values.Add(c.Row.TryGetValue(s.StarAlias ?? main, out var rec) && rec != null ? rec.Body : Values.Missing);
-                }
+                var values = def.Selects.Select(s => s.Expr.Eval(c)).ToList();
                 c.Columns = new();
                 for (int i = 0; i < names.Count; i++) c.Columns.TryAdd(names[i], values[i]);
                 if (def.Having != null && !Expr.Truth(def.Having.Eval(c))) continue;
@@ -254,7 +248,7 @@ namespace Couchbase.Lite.Query
                     .Select(ix => ix.Name).FirstOrDefault();
                 sb.AppendLine($"{kind} {Expr.Quote(db.Name)} AS {Expr.Quote(name)}: {(index != null ? "INDEX " + index : "SCAN")}");
             }
-            foreach (var f in def.AllExprs().SelectMany(e => e.Walk()).OfType<FtsExpr>().Where(f => !f.Rank))
+            foreach (var f in def.AllExprs().SelectMany(e => e.Walk()).OfType<FtsExpr>())
             {
                 sb.AppendLine($"FTS {f.Index}");
             }

@@ -30,25 +30,11 @@ namespace Couchbase.Lite.Query
 
         internal static Expr X(IExpression e) => (Expr)e;
 
-        public IExpression Add(IExpression e) => new Binary("+", this, X(e));
-        public IExpression Subtract(IExpression e) => new Binary("-", this, X(e));
-        public IExpression Multiply(IExpression e) => new Binary("*", this, X(e));
-        public IExpression Divide(IExpression e) => new Binary("/", this, X(e));
-        public IExpression Modulo(IExpression e) => new Binary("%", this, X(e));
         public IExpression EqualTo(IExpression e) => new Binary("=", this, X(e));
-        public IExpression NotEqualTo(IExpression e) => new Binary("!=", this, X(e));
         public IExpression GreaterThan(IExpression e) => new Binary(">", this, X(e));
-        public IExpression GreaterThanOrEqualTo(IExpression e) => new Binary(">=", this, X(e));
-        public IExpression LessThan(IExpression e) => new Binary("<", this, X(e));
-        public IExpression LessThanOrEqualTo(IExpression e) => new Binary("<=", this, X(e));
         public IExpression And(IExpression e) => new Binary("AND", this, X(e));
         public IExpression Or(IExpression e) => new Binary("OR", this, X(e));
-        public IExpression Like(IExpression e) => new Binary("LIKE", this, X(e));
-        public IExpression Regex(IExpression e) => new Func("REGEXP_LIKE", [this, X(e)], false);
-        public IExpression Is(IExpression e) => new Binary("IS", this, X(e));
-        public IExpression IsNot(IExpression e) => new Binary("IS NOT", this, X(e));
         public IExpression In(params IExpression[] e) => new InExpr(this, new ArrayLit(e.Select(X).ToList()), false);
-        public IExpression Between(IExpression a, IExpression b) => new BetweenExpr(this, X(a), X(b), false);
         public IExpression IsValued() => new IsExpr(this, "VALUED", false);
         public IExpression IsNotValued() => new IsExpr(this, "VALUED", true);
 
@@ -223,21 +209,10 @@ namespace Couchbase.Lite.Query
         public override string ToString() => (Alias != null ? Quote(Alias) + "." : "") + PathText(Path);
     }
 
-    /// <summary>Navigation below a computed value: expr.key or expr[index].</summary>
-    internal sealed class Nav : Expr
-    {
-        public readonly Expr Inner;
-        public readonly object Step;
-        public Nav(Expr inner, object step) { Inner = inner; Step = step; }
-        public override IEnumerable<Expr> Children => [Inner];
-        public override object? Eval(Ctx c) => Prop.Walk(Inner.Eval(c), [Step], 0);
-        public override string ToString() => Step is string s ? $"{Inner}.{Quote(s)}" : $"{Inner}[{Step}]";
-    }
-
     internal sealed class MetaRef : Expr, IMetaExpression
     {
         public readonly string? Alias;
-        public readonly string Field; // id, sequence, deleted, revisionID, expiration
+        public readonly string Field; // id, deleted
 
         public MetaRef(string? alias, string field)
         {
@@ -250,14 +225,7 @@ namespace Couchbase.Lite.Query
         public override object? Eval(Ctx c)
         {
             if (!c.Row.TryGetValue(Alias ?? c.MainAlias, out var rec) || rec == null) return Values.Missing;
-            return Field switch
-            {
-                "id" => rec.Id,
-                "sequence" => (long)rec.Seq,
-                "deleted" => rec.Deleted,
-                "revisionID" => rec.Rev,
-                _ => null,
-            };
+            return Field == "id" ? rec.Id : rec.Deleted;
         }
 
         public override string ToString() => $"META({(Alias != null ? Quote(Alias) : "")}).{Field}";
@@ -313,14 +281,6 @@ namespace Couchbase.Lite.Query
                         if (IsMissing(a) || IsMissing(b)) return Values.Missing;
                         return false;
                     }
-                case "IS":
-                case "IS NOT":
-                    {
-                        var a = L.Eval(c);
-                        var b = R.Eval(c);
-                        var same = Compare(a, b) == 0;
-                        return Op == "IS" ? same : !same;
-                    }
             }
             var l = L.Eval(c);
             var r = R.Eval(c);
@@ -334,7 +294,6 @@ namespace Couchbase.Lite.Query
                 case "<=": return Compare(l, r) <= 0;
                 case ">": return Compare(l, r) > 0;
                 case ">=": return Compare(l, r) >= 0;
-                case "||": return l is string ls && r is string rs ? ls + rs : null;
                 case "LIKE": return l is string s && r is string p ? LikeRegex(p).IsMatch(s) : null;
                 default: return Arith(Op, l, r);
             }
@@ -460,37 +419,30 @@ namespace Couchbase.Lite.Query
 
     internal sealed class CaseExpr : Expr
     {
-        public readonly Expr? Subject;
         public readonly List<(Expr when, Expr then)> Whens;
-        public readonly Expr? Else;
-        public CaseExpr(Expr? subject, List<(Expr, Expr)> whens, Expr? @else) { Subject = subject; Whens = whens; Else = @else; }
+        public readonly Expr Else;
+        public CaseExpr(List<(Expr, Expr)> whens, Expr @else) { Whens = whens; Else = @else; }
 
-        public override IEnumerable<Expr> Children =>
-            (Subject != null ? [Subject] : Array.Empty<Expr>()).Concat(Whens.SelectMany(w => new[] { w.when, w.then })).Concat(Else != null ? [Else] : Array.Empty<Expr>());
+        public override IEnumerable<Expr> Children => Whens.SelectMany(w => new[] { w.when, w.then }).Append(Else);
 
         public override object? Eval(Ctx c)
         {
-            var subject = Subject?.Eval(c);
             foreach (var (when, then) in Whens)
             {
-                var w = when.Eval(c);
-                var hit = Subject == null ? Truth(w) : !IsMissing(subject) && subject != null && !IsMissing(w) && w != null && Compare(subject, w) == 0;
-                if (hit) return then.Eval(c);
+                if (Truth(when.Eval(c))) return then.Eval(c);
             }
-            return Else != null ? Else.Eval(c) : null;
+            return Else.Eval(c);
         }
 
-        public override string ToString() =>
-            "CASE " + (Subject != null ? Subject + " " : "") + string.Concat(Whens.Select(w => $"WHEN {w.when} THEN {w.then} ")) + (Else != null ? $"ELSE {Else} " : "") + "END";
+        public override string ToString() => "CASE " + string.Concat(Whens.Select(w => $"WHEN {w.when} THEN {w.then} ")) + $"ELSE {Else} END";
     }
 
-    /// <summary>ANY / EVERY / ANY AND EVERY v IN array SATISFIES condition END.</summary>
+    /// <summary>ANY v IN array SATISFIES condition END.</summary>
     internal sealed class AnyExpr : Expr
     {
-        public readonly string Kind;
         public readonly string Var;
         public readonly Expr Array, Cond;
-        public AnyExpr(string kind, string var, Expr array, Expr cond) { Kind = kind; Var = var; Array = array; Cond = cond; }
+        public AnyExpr(string var, Expr array, Expr cond) { Var = var; Array = array; Cond = cond; }
         public override IEnumerable<Expr> Children => [Array, Cond];
 
         public override object? Eval(Ctx c)
@@ -500,40 +452,28 @@ namespace Couchbase.Lite.Query
             if (arr is not List<object?> items) return false;
             var vars = c.Vars != null ? new Dictionary<string, object?>(c.Vars) : new Dictionary<string, object?>();
             var inner = new Ctx { Run = c.Run, MainAlias = c.MainAlias, Row = c.Row, Group = c.Group, Columns = c.Columns, Vars = vars };
-            int hits = 0;
             foreach (var item in items)
             {
                 vars[Var] = item;
-                if (Truth(Cond.Eval(inner))) hits++;
+                if (Truth(Cond.Eval(inner))) return true;
             }
-            return Kind switch
-            {
-                "ANY" => hits > 0,
-                "EVERY" => hits == items.Count,
-                _ => items.Count > 0 && hits == items.Count,
-            };
+            return false;
         }
 
-        public override string ToString() => $"{Kind} {Var} IN {Array} SATISFIES {Cond} END";
+        public override string ToString() => $"ANY {Var} IN {Array} SATISFIES {Cond} END";
     }
 
-    /// <summary>MATCH(index, text) and RANK(index) over a full-text index of the source's database.</summary>
+    /// <summary>MATCH(index, text) over a full-text index of the source's database.</summary>
     internal sealed class FtsExpr : Expr
     {
-        public readonly bool Rank;
         public readonly string? Alias;
         public readonly string Index;
-        public readonly Expr? Text;
-        public FtsExpr(bool rank, string? alias, string index, Expr? text) { Rank = rank; Alias = alias; Index = index; Text = text; }
-        public override IEnumerable<Expr> Children => Text != null ? [Text] : [];
+        public readonly Expr Text;
+        public FtsExpr(string? alias, string index, Expr text) { Alias = alias; Index = index; Text = text; }
+        public override IEnumerable<Expr> Children => [Text];
 
-        public static List<string> Words(string text, bool ignoreAccents)
+        public static List<string> Words(string text)
         {
-            if (ignoreAccents)
-            {
-                text = new string(text.Normalize(NormalizationForm.FormD)
-                    .Where(ch => CharUnicodeInfo.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark).ToArray());
-            }
             var words = new List<string>();
             var sb = new StringBuilder();
             foreach (var ch in text + " ")
@@ -557,11 +497,10 @@ namespace Couchbase.Lite.Query
             var docCtx = new Ctx { Run = c.Run, MainAlias = alias, Row = new() { [alias] = rec } };
             var texts = new List<string>();
             foreach (var e in ix.Parsed) Collect(e.Eval(docCtx), texts);
-            var words = texts.SelectMany(t => Words(t, ix.IgnoreAccents)).Select(w => w.Replace("*", "")).ToList();
-            var query = Text?.Eval(c) as string ?? "";
-            var terms = Words(query, ix.IgnoreAccents).Where(t => t.Trim('*').Length > 0).ToList();
+            var words = texts.SelectMany(t => Words(t)).Select(w => w.Replace("*", "")).ToList();
+            var query = Text.Eval(c) as string ?? "";
+            var terms = Words(query).Where(t => t.Trim('*').Length > 0).ToList();
             bool Hit(string w, string t) => t.EndsWith('*') ? w.StartsWith(t.TrimEnd('*'), StringComparison.Ordinal) : w == t.Replace("*", "");
-            if (Rank) return (long)terms.Sum(t => words.Count(w => Hit(w, t)));
             return terms.Count > 0 && terms.All(t => words.Any(w => Hit(w, t)));
         }
 
@@ -571,6 +510,6 @@ namespace Couchbase.Lite.Query
             else if (v is List<object?> l) foreach (var x in l) Collect(x, texts);
         }
 
-        public override string ToString() => Rank ? $"RANK({Index})" : $"MATCH({(Alias != null ? Quote(Alias) + "." : "")}{Quote(Index)}, {Text})";
+        public override string ToString() => $"MATCH({(Alias != null ? Quote(Alias) + "." : "")}{Quote(Index)}, {Text})";
     }
 }

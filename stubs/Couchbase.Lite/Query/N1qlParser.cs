@@ -14,9 +14,9 @@ namespace Couchbase.Lite.Query
 
         private static readonly HashSet<string> Reserved = new(StringComparer.OrdinalIgnoreCase)
         {
-            "SELECT", "DISTINCT", "FROM", "AS", "JOIN", "INNER", "LEFT", "OUTER", "CROSS", "ON", "WHERE", "GROUP", "BY",
+            "SELECT", "DISTINCT", "FROM", "AS", "JOIN", "INNER", "LEFT", "OUTER", "ON", "WHERE", "GROUP", "BY",
             "HAVING", "ORDER", "ASC", "DESC", "LIMIT", "OFFSET", "AND", "OR", "NOT", "IS", "IN", "LIKE", "BETWEEN",
-            "CASE", "WHEN", "THEN", "ELSE", "END", "SATISFIES", "ANY", "EVERY", "SOME", "NULL", "MISSING", "VALUED", "TRUE", "FALSE",
+            "CASE", "WHEN", "THEN", "ELSE", "END", "SATISFIES", "ANY", "NULL", "MISSING", "VALUED", "TRUE", "FALSE",
         };
 
         private readonly string text;
@@ -130,7 +130,7 @@ namespace Couchbase.Lite.Query
                 }
                 else
                 {
-                    string[] ops = ["==", "!=", "<>", "<=", ">=", "||", "=", "<", ">", "+", "-", "*", "/", "%", "(", ")", "[", "]", ",", ".", ";", ":", "{", "}"];
+                    string[] ops = ["==", "!=", "<>", "<=", ">=", "=", "<", ">", "+", "-", "*", "/", "%", "(", ")", "[", "]", ",", ".", ";"];
                     var op = ops.FirstOrDefault(o => string.CompareOrdinal(s, i, o, 0, o.Length) == 0)
                         ?? throw new CouchbaseLiteException($"N1QL syntax error at {i}: unexpected '{ch}' in \"{s}\"");
                     i += op.Length;
@@ -192,8 +192,6 @@ namespace Couchbase.Lite.Query
             throw Error($"expected a name but found '{t.Text}'");
         }
 
-        private bool AtName => Cur.Kind == T.Quoted || (Cur.Kind == T.Ident && !Reserved.Contains(Cur.Text));
-
         // ---- query ----
 
         private QueryDef Query(Database db)
@@ -247,26 +245,15 @@ namespace Couchbase.Lite.Query
 
         private SelectItem SelectItem()
         {
-            if (AcceptOp("*")) return new SelectItem(null, null, AcceptKw("AS") ? Name() : null);
-            if (AtName && Peek().Kind == T.Op && Peek().Text == "." && Peek(2).Kind == T.Op && Peek(2).Text == "*")
-            {
-                var alias = Name();
-                pos += 2;
-                return new SelectItem(null, alias, AcceptKw("AS") ? Name() : null);
-            }
             var e = Expr();
-            return new SelectItem(e, null, AcceptKw("AS") ? Name() : null);
+            return new SelectItem(e, AcceptKw("AS") ? Name() : null);
         }
 
-        /// <summary>_ | _default | _default._default | the database name, then [AS] alias.</summary>
+        /// <summary>_ (the database), then [AS alias].</summary>
         private SourceItem Source(Database db)
         {
             Name();
-            while (AcceptOp(".")) Name();
-            string? alias = null;
-            if (AcceptKw("AS")) alias = Name();
-            else if (AtName) alias = Name();
-            return new SourceItem(db, alias);
+            return new SourceItem(db, AcceptKw("AS") ? Name() : null);
         }
 
         // ---- expressions ----
@@ -295,14 +282,14 @@ namespace Couchbase.Lite.Query
 
         private Expr Predicate()
         {
-            var e = Concat();
+            var e = Additive();
             while (true)
             {
                 if (Cur.Kind == T.Op && Cur.Text is "=" or "==" or "!=" or "<>" or "<" or "<=" or ">" or ">=")
                 {
                     var op = Cur.Text switch { "==" => "=", "<>" => "!=", var o => o };
                     pos++;
-                    e = new Binary(op, e, Concat());
+                    e = new Binary(op, e, Additive());
                     continue;
                 }
                 if (AcceptKw("IS"))
@@ -311,14 +298,14 @@ namespace Couchbase.Lite.Query
                     if (AcceptKw("NULL")) e = new IsExpr(e, "NULL", negated);
                     else if (AcceptKw("MISSING")) e = new IsExpr(e, "MISSING", negated);
                     else if (AcceptKw("VALUED")) e = new IsExpr(e, "VALUED", negated);
-                    else e = new Binary(negated ? "IS NOT" : "IS", e, Concat());
+                    else throw Error($"expected NULL, MISSING or VALUED but found '{Cur.Text}'");
                     continue;
                 }
                 var not = IsKw("NOT") && (IsKw("LIKE", 1) || IsKw("IN", 1) || IsKw("BETWEEN", 1));
                 if (not) pos++;
                 if (AcceptKw("LIKE"))
                 {
-                    var like = new Binary("LIKE", e, Concat());
+                    var like = new Binary("LIKE", e, Additive());
                     e = not ? new Unary("NOT", like) : like;
                 }
                 else if (AcceptKw("IN"))
@@ -327,9 +314,9 @@ namespace Couchbase.Lite.Query
                 }
                 else if (AcceptKw("BETWEEN"))
                 {
-                    var lo = Concat();
+                    var lo = Additive();
                     ExpectKw("AND");
-                    e = new BetweenExpr(e, lo, Concat(), not);
+                    e = new BetweenExpr(e, lo, Additive(), not);
                 }
                 else
                 {
@@ -351,14 +338,7 @@ namespace Couchbase.Lite.Query
                 ExpectOp(")");
                 return new ArrayLit(items);
             }
-            return Concat();
-        }
-
-        private Expr Concat()
-        {
-            var e = Additive();
-            while (AcceptOp("||")) e = new Binary("||", e, Additive());
-            return e;
+            return Additive();
         }
 
         private Expr Additive()
@@ -392,31 +372,19 @@ namespace Couchbase.Lite.Query
                 var e = UnaryMinus();
                 return e is Lit { Value: long l } ? new Lit(-l) : e is Lit { Value: double d } ? new Lit(-d) : new Unary("-", e);
             }
-            if (AcceptOp("+")) return UnaryMinus();
             return Postfix(Primary());
         }
 
+        /// <summary>Dotted keys below a property: a.b.`c`.</summary>
         private Expr Postfix(Expr e)
         {
-            while (true)
+            while (e is Prop p && IsOp(".") && (Peek().Kind == T.Ident || Peek().Kind == T.Quoted))
             {
-                object step;
-                if (IsOp(".") && (Peek().Kind == T.Ident || Peek().Kind == T.Quoted))
-                {
-                    pos++;
-                    step = Cur.Text;
-                    pos++;
-                }
-                else if (AcceptOp("["))
-                {
-                    var idx = Expr();
-                    ExpectOp("]");
-                    if (idx is not Lit { Value: long l }) throw Error("array index must be a number");
-                    step = (int)l;
-                }
-                else return e;
-                e = e is Prop p && p.Alias == null ? new Prop(null, [.. p.Path, step], true) : new Nav(e, step);
+                pos++;
+                e = new Prop(null, [.. p.Path, Cur.Text], true);
+                pos++;
             }
+            return e;
         }
 
         private Expr Primary()
@@ -471,14 +439,13 @@ namespace Couchbase.Lite.Query
                 case "NULL": pos++; return new Lit(null);
                 case "MISSING": pos++; return new Lit(Values.Missing);
                 case "CASE": pos++; return Case();
-                case "ANY" or "SOME" or "EVERY": pos++; return Any(word);
+                case "ANY": pos++; return Any();
             }
             if (Peek().Kind == T.Op && Peek().Text == "(")
             {
                 pos += 2;
                 if (word == "META") return Meta();
-                if (word is "MATCH" or "RANK") return Fts(word == "RANK");
-                var distinct = AcceptKw("DISTINCT");
+                if (word == "MATCH") return Fts();
                 var args = new List<Expr>();
                 if (AcceptOp("*")) args.Add(new StarExpr());
                 else if (!IsOp(")"))
@@ -486,7 +453,7 @@ namespace Couchbase.Lite.Query
                     do args.Add(Expr()); while (AcceptOp(","));
                 }
                 ExpectOp(")");
-                return new Func(t.Text, args, distinct);
+                return new Func(t.Text, args);
             }
             if (Reserved.Contains(t.Text)) throw Error($"unexpected '{t.Text}'");
             pos++;
@@ -499,43 +466,29 @@ namespace Couchbase.Lite.Query
             ExpectOp(")");
             ExpectOp(".");
             var field = Name();
-            var known = new[] { "id", "sequence", "deleted", "revisionID", "expiration" }
+            var known = new[] { "id", "deleted" }
                 .FirstOrDefault(f => string.Equals(f, field, StringComparison.OrdinalIgnoreCase))
                 ?? throw Error($"unknown META() property '{field}'");
             return new MetaRef(alias, known);
         }
 
-        private Expr Fts(bool rank)
+        private Expr Fts()
         {
             string? alias = null;
-            string index;
-            if (Cur.Kind == T.String)
+            var index = Name();
+            if (AcceptOp("."))
             {
-                index = Cur.Text;
-                pos++;
-            }
-            else
-            {
+                alias = index;
                 index = Name();
-                if (AcceptOp("."))
-                {
-                    alias = index;
-                    index = Name();
-                }
             }
-            Expr? query = null;
-            if (!rank)
-            {
-                ExpectOp(",");
-                query = Expr();
-            }
+            ExpectOp(",");
+            var query = Expr();
             ExpectOp(")");
-            return new FtsExpr(rank, alias, index, query);
+            return new FtsExpr(alias, index, query);
         }
 
         private Expr Case()
         {
-            Expr? subject = IsKw("WHEN") ? null : Expr();
             var whens = new List<(Expr, Expr)>();
             while (AcceptKw("WHEN"))
             {
@@ -544,26 +497,21 @@ namespace Couchbase.Lite.Query
                 whens.Add((w, Expr()));
             }
             if (whens.Count == 0) throw Error("CASE needs WHEN");
-            Expr? @else = AcceptKw("ELSE") ? Expr() : null;
+            ExpectKw("ELSE");
+            var @else = Expr();
             ExpectKw("END");
-            return new CaseExpr(subject, whens, @else);
+            return new CaseExpr(whens, @else);
         }
 
-        private Expr Any(string word)
+        private Expr Any()
         {
-            var kind = word == "EVERY" ? "EVERY" : "ANY";
-            if (kind == "ANY" && AcceptKw("AND"))
-            {
-                ExpectKw("EVERY");
-                kind = "ANY AND EVERY";
-            }
             var variable = Name();
             ExpectKw("IN");
-            var array = Concat();
+            var array = Additive();
             ExpectKw("SATISFIES");
             var cond = Expr();
             ExpectKw("END");
-            return new AnyExpr(kind, variable, array, cond);
+            return new AnyExpr(variable, array, cond);
         }
     }
 }

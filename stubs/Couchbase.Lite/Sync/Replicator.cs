@@ -361,7 +361,7 @@ namespace Couchbase.Lite.Sync
                 {
                     continue;
                 }
-                if (filter != null && !filter(new Document(rec.Id, rec.Rev, rec.Seq, new DictionaryObject(rec.Body, from)), FlagsOf(rec)))
+                if (filter != null && !filter(new Document(rec.Id, rec.Rev, rec.Seq, rec.Body, from), FlagsOf(rec)))
                 {
                     continue;
                 }

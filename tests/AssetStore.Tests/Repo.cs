@@ -27,13 +27,13 @@ public sealed class Repo : IDisposable
         Cbl.AddQueryEventHandler((query, text) => { lock (Queries) Queries.Add(text); });
     }
 
-    public static async Task<Repo> OpenAsync(string? dir = null, Action<IServiceCollection>? configure = null)
+    public static async Task<Repo> OpenAsync(string? dir = null, Action<IServiceCollection>? configure = null, InitializeParams? init = null)
     {
         dir ??= Path.Combine(Path.GetTempPath(), "asset-store-tests", Guid.NewGuid().ToString("N"));
         var services = new ServiceCollection().AddExampleHost(dir);
         configure?.Invoke(services);
         var repo = new Repo(dir, services.BuildServiceProvider());
-        await repo.Store.Initialize(new InitializeParams());
+        await repo.Store.Initialize(init ?? new InitializeParams());
         return repo;
     }
 

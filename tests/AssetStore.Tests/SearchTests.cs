@@ -138,7 +138,7 @@ public class SearchTests
             new Asset { id = "free-alias", aliasOf = "seq" },
             new Asset { id = "kept-alias", aliasOf = "gen-free" },
             new Asset { id = "user", relations = [new() { uri = "asset://kept-alias", type = RelationType.traced }] });
-        var rev = (await repo.Get("seq"))!.rev;
+        var (rev, modified) = (await repo.Get("seq")) is { } seq ? (seq.rev, seq.modified) : default;
 
         await repo.Batch(ctx =>
         {
@@ -158,15 +158,17 @@ public class SearchTests
                 assets =
                 [
                     new() { id = "seq", rev = rev },
+                    new() { id = "seq", modified = modified },
                     new() { id = "free-alias", rev = "1-old" },
                     new() { uri = "file://disk1/seq.prj" },
                     new() { id = "missing" },
                 ],
             }, true, CancellationToken.None);
             Assert.Equal(("seq", null, "file://disk1/seq.prj"), (check.assets[0]!.id, check.assets[0]!.rev, check.assets[0]!.uri));
-            Assert.Equal(("seq", rev), (check.assets[1]!.id, check.assets[1]!.rev));
-            Assert.Equal(("seq", rev, "file://disk1/seq.prj"), (check.assets[2]!.id, check.assets[2]!.rev, check.assets[2]!.uri));
-            Assert.Null(check.assets[3]);
+            Assert.Null(check.assets[1]!.rev);
+            Assert.Equal(("seq", rev), (check.assets[2]!.id, check.assets[2]!.rev));
+            Assert.Equal(("seq", rev, "file://disk1/seq.prj"), (check.assets[3]!.id, check.assets[3]!.rev, check.assets[3]!.uri));
+            Assert.Null(check.assets[4]);
         });
     }
 }

@@ -23,11 +23,12 @@ public class SyncTests
         using var registration = RemoteHosts.Register("peer-host", peer.Cbl.DB.RawDB);
 
         using var repo = await OpenAsync();
-        await repo.Create(new Asset { id = "l1", assetType = AssetType.image }, new Asset { id = "SYSTEM" });
+        await repo.Create(new Asset { id = "l1", assetType = AssetType.image }, new Asset { id = "SYSTEM" }, new Asset { id = "private" });
         var pulled = new List<PulledDocumentsChange>();
         var states = new List<(SyncState, ChangeOperation)>();
         var context = await repo.Store.CreateSyncContextAsync("peer-host", new SyncContextParams
         {
+            Filter = p => p.DocId != "private",
             OnDocumentsPulled = change => { lock (pulled) pulled.Add(change); },
             OnSyncContextChanged = (ctx, ope) => { lock (states) states.Add((ctx.state, ope)); },
         });
@@ -41,6 +42,7 @@ public class SyncTests
         // the local asset reaches the peer; what the filter rejects stays home
         await Until(() => Task.FromResult(peer.Cbl.DB.RawDB.GetDocument("l1") != null));
         Assert.Null(peer.Cbl.DB.RawDB.GetDocument("SYSTEM"));
+        Assert.Null(peer.Cbl.DB.RawDB.GetDocument("private"));
         Assert.Null(peer.Cbl.DB.RawDB.GetDocument(AssetRepositoryDefs.SyncDocIdPrefix + "peer-host"));
 
         Assert.Equal(["peer-host"], (await repo.Store.EnumSyncContextsAsync()).Select(x => x.targetHost));

@@ -29,6 +29,7 @@ await repo.InBatchAsync(ctx =>
     ctx.CreateDocument(main, SaveDocFlags.None);
     ctx.CreateDocument(alias, SaveDocFlags.None);
 }, CancellationToken.None);
+Console.WriteLine($"saved: {main.id} rev={main.rev}, {alias.id} (alias of {alias.aliasOf}) rev={alias.rev}");
 
 var byAlias = await repo.GetDocumentAsync<Asset>("clip-001-alias", GetDocFlags.None, CancellationToken.None);
 Console.WriteLine($"read by alias: id={byAlias.model!.id} rev={byAlias.model.rev} aliases={string.Join(",", byAlias.model.aliasIds ?? [])} attachment={byAlias.model.attachments![0].contentLength} bytes");

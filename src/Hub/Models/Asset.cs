@@ -103,7 +103,7 @@ namespace CYLAREX.VALRINEX.Hub.Models
 
         public Marker DeepClone()
         {
-            return ModelClone.Clone(this);
+            return ModelClone.Clone(this, x => x.attachments ?? []);
         }
     }
 
@@ -162,7 +162,7 @@ namespace CYLAREX.VALRINEX.Hub.Models
 
         public Asset DeepClone()
         {
-            return ModelClone.Clone(this);
+            return ModelClone.Clone(this, x => x.FlattenAttachment());
         }
 
         /// <summary>
@@ -225,35 +225,14 @@ namespace CYLAREX.VALRINEX.Hub.Models
     /// </summary>
     internal static class ModelClone
     {
-        public static T Clone<T>(T model) where T : class
+        public static T Clone<T>(T model, Func<T, IEnumerable<Attachment>> attachments) where T : class
         {
             var clone = JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(model))!;
-            var from = _Attachments(model).ToList();
-            var to = _Attachments(clone).ToList();
-            for (var i = 0; i < from.Count && i < to.Count; i++)
+            foreach (var (to, from) in attachments(clone).Zip(attachments(model)))
             {
-                to[i].blobHolder = from[i].blobHolder;
+                to.blobHolder = from.blobHolder;
             }
             return clone;
-        }
-
-        private static IEnumerable<Attachment> _Attachments(object? model)
-        {
-            switch (model)
-            {
-                case IEnumerable<object> list:
-                    return list.SelectMany(_Attachments);
-                case Attachment att:
-                    return [att];
-                case null:
-                case string:
-                    return [];
-            }
-            if (!model.GetType().Namespace!.StartsWith("CYLAREX"))
-            {
-                return [];
-            }
-            return model.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && !p.PropertyType.IsValueType).SelectMany(p => _Attachments(p.GetValue(model)));
         }
     }
 }

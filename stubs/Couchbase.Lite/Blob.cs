@@ -9,7 +9,7 @@ namespace Couchbase.Lite
         private byte[]? content;
         private readonly string? dbPath;
 
-        public Blob(string contentType, byte[] content)
+        private Blob(string contentType, byte[] content)
         {
             ContentType = contentType;
             this.content = content;
@@ -53,8 +53,6 @@ namespace Couchbase.Lite
                 return content;
             }
         }
-
-
 
         internal Dictionary<string, object?> MetaData()
         {

@@ -51,7 +51,11 @@ namespace Couchbase.Lite
     }
 
     /// <summary>One stored revision state of a document id (live or tombstone). Never changed once stored.</summary>
-    internal sealed record DocRecord(string Id, string Rev, ulong Seq, bool Deleted, Dictionary<string, object?> Body);
+    internal sealed record DocRecord(string Id, string Rev, ulong Seq, bool Deleted, Dictionary<string, object?> Body)
+    {
+        /// <summary>The number before the '-' of the revision id.</summary>
+        public int Generation => int.Parse(Rev.Substring(0, Rev.IndexOf('-')));
+    }
 
     internal sealed class IndexRecord
     {
@@ -100,6 +104,32 @@ namespace Couchbase.Lite
                 }
                 s.refCount++;
                 return s;
+            }
+        }
+
+        /// <summary>The stored state of a document id (live or tombstone), or null.</summary>
+        public DocRecord? Find(string id)
+        {
+            lock (DataLock) return Docs.TryGetValue(id, out var rec) ? rec : null;
+        }
+
+        /// <summary>Stores the next state of a document id under a new sequence; the caller holds WriteLock.</summary>
+        public DocRecord Put(string id, string rev, bool deleted, Dictionary<string, object?> body)
+        {
+            lock (DataLock)
+            {
+                var rec = new DocRecord(id, rev, ++LastSeq, deleted, body);
+                Docs[id] = rec;
+                return rec;
+            }
+        }
+
+        /// <summary>The last sequence given out (a replicator compares it to see whether the database changed).</summary>
+        public ulong CurrentSeq
+        {
+            get
+            {
+                lock (DataLock) return LastSeq;
             }
         }
 
@@ -235,8 +265,7 @@ namespace Couchbase.Lite
 
         public Document? GetDocument(string id)
         {
-            DocRecord? rec;
-            lock (S.DataLock) S.Docs.TryGetValue(id, out rec);
+            var rec = S.Find(id);
             if (rec == null || rec.Deleted) return null;
             return new Document(rec.Id, rec.Rev, rec.Seq, rec.Body, this);
         }
@@ -306,8 +335,7 @@ namespace Couchbase.Lite
 
         private static string NextRev(DocRecord? old, bool deleted, Dictionary<string, object?> body)
         {
-            var gen = 1;
-            if (old != null) gen = int.Parse(old.Rev.Substring(0, old.Rev.IndexOf('-'))) + 1;
+            var gen = (old?.Generation ?? 0) + 1;
             var hash = SHA1.HashData(Encoding.UTF8.GetBytes((old?.Rev ?? "") + (deleted ? "!" : "") + Values.ToJson(body)));
             return gen + "-" + Convert.ToHexString(hash).ToLowerInvariant();
         }
@@ -331,15 +359,9 @@ namespace Couchbase.Lite
             Write(() =>
             {
                 var body = (Dictionary<string, object?>)Materialize(doc.Data)!;
-                var s = S;
-                lock (s.DataLock)
-                {
-                    s.Docs.TryGetValue(doc.Id, out var old);
-                    var rec = new DocRecord(doc.Id, NextRev(old, false, body), ++s.LastSeq, false, body);
-                    s.Docs[doc.Id] = rec;
-                    doc.RevisionID = rec.Rev;
-                    doc.Sequence = rec.Seq;
-                }
+                var rec = S.Put(doc.Id, NextRev(S.Find(doc.Id), false, body), false, body);
+                doc.RevisionID = rec.Rev;
+                doc.Sequence = rec.Seq;
                 doc.Db = this;
             });
         }
@@ -348,16 +370,12 @@ namespace Couchbase.Lite
         {
             Write(() =>
             {
-                var s = S;
-                lock (s.DataLock)
-                {
-                    if (!s.Docs.TryGetValue(doc.Id, out var old) || old.Deleted) throw new CouchbaseLiteException($"Document '{doc.Id}' not found.");
-                    var body = new Dictionary<string, object?>();
-                    var rec = new DocRecord(doc.Id, NextRev(old, true, body), ++s.LastSeq, true, body);
-                    s.Docs[doc.Id] = rec;
-                    doc.RevisionID = rec.Rev;
-                    doc.Sequence = rec.Seq;
-                }
+                var old = S.Find(doc.Id);
+                if (old == null || old.Deleted) throw new CouchbaseLiteException($"Document '{doc.Id}' not found.");
+                var body = new Dictionary<string, object?>();
+                var rec = S.Put(doc.Id, NextRev(old, true, body), true, body);
+                doc.RevisionID = rec.Rev;
+                doc.Sequence = rec.Seq;
             });
         }
 
@@ -407,8 +425,9 @@ namespace Couchbase.Lite
         {
             lock (S.WriteLock)
             {
-                var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var rec in Records(true)) CollectBlobFiles(rec.Body, used);
+                var used = Records(true).SelectMany(rec => Values.BlobDigests(rec.Body))
+                    .Select(digest => System.IO.Path.GetFileName(Blob.FilePath(Path, digest)))
+                    .ToHashSet(StringComparer.OrdinalIgnoreCase);
                 var dir = System.IO.Path.Combine(Path, "Attachments");
                 if (!Directory.Exists(dir)) return true;
                 foreach (var file in Directory.GetFiles(dir, "*.blob"))
@@ -417,22 +436,6 @@ namespace Couchbase.Lite
                 }
             }
             return true;
-        }
-
-        private void CollectBlobFiles(object? raw, HashSet<string> used)
-        {
-            switch (raw)
-            {
-                case Dictionary<string, object?> d when Values.IsBlobDict(d):
-                    if (d.TryGetValue("digest", out var dg) && dg is string digest) used.Add(System.IO.Path.GetFileName(Blob.FilePath(Path, digest)));
-                    break;
-                case Dictionary<string, object?> d:
-                    foreach (var v in d.Values) CollectBlobFiles(v, used);
-                    break;
-                case List<object?> l:
-                    foreach (var v in l) CollectBlobFiles(v, used);
-                    break;
-            }
         }
 
         public void Close()

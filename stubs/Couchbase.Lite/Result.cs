@@ -45,13 +45,11 @@ namespace Couchbase.Lite
         private object? Raw(int index) => index >= 0 && index < values.Count ? values[index] : Values.Missing;
         private object? Raw(string key) => Raw(names.IndexOf(key));
 
-
         public object? GetValue(int index) => Values.ToPublic(Raw(index), db, false);
         public object? GetValue(string key) => Values.ToPublic(Raw(key), db, false);
         public string? GetString(int index) => Raw(index) as string;
         public string? GetString(string key) => Raw(key) as string;
         public int GetInt(int index) => Values.ToInt(Raw(index));
-
 
         public Dictionary<string, object?> ToDictionary()
         {

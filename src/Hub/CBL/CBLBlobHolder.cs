@@ -23,7 +23,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         {
             ContentType = contentType;
             this.data = data;
-            BlobKey = "sha1-" + Convert.ToBase64String(SHA1.HashData(data));
+            BlobKey = Utility.ToBlobKey(SHA1.HashData(data));
         }
 
         public string? ContentType { get; }

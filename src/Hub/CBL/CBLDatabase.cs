@@ -100,20 +100,43 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             return Task.Run(() =>
             {
                 var context = new CBLBatchContext(this);
-                _InBatchAll(() => action(context));
+                InBatch(() => action(context));
             });
         }
 
-        private void _InBatchAll(Action action)
+        /// <summary>
+        /// Runs action in one batch over this database and all its views' databases.
+        /// </summary>
+        internal void InBatch(Action action)
+        {
+            RawDB.InBatch(_InViewBatches(_Views(), action));
+        }
+
+        /// <summary>
+        /// action wrapped in one batch of each view's database.
+        /// </summary>
+        private static Action _InViewBatches(IEnumerable<CBLMapView> views, Action action)
         {
             var run = action;
-            foreach (var view in _Views())
+            foreach (var view in views)
             {
                 var inner = run;
                 var viewDB = view.DB.RawDB;
                 run = () => viewDB.InBatch(inner);
             }
-            RawDB.InBatch(run);
+            return run;
+        }
+
+        /// <summary>
+        /// The ids (first column) of the rows of a "SELECT META().id FROM _ ..." query;
+        /// setParameters sets its parameters.
+        /// </summary>
+        internal List<string> QueryIds(string n1ql, Action<IQuery>? setParameters = null)
+        {
+            using var query = RawDB.CreateQuery(n1ql);
+            setParameters?.Invoke(query);
+            using var rows = query.Execute();
+            return rows.Select(r => r.GetString(0)!).ToList();
         }
 
         /// <summary>
@@ -197,31 +220,13 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             {
                 viewFilters.Add(filter);
             }
-            return new FilterRegistration(this, filter);
-        }
-
-        private sealed class FilterRegistration : IDisposable
-        {
-            private CBLDatabase? db;
-            private readonly Func<string, bool> filter;
-
-            public FilterRegistration(CBLDatabase db, Func<string, bool> filter)
+            return new ScopedDisposable(() =>
             {
-                this.db = db;
-                this.filter = filter;
-            }
-
-            public void Dispose()
-            {
-                var d = Interlocked.Exchange(ref db, null);
-                if (d != null)
+                lock (viewFilters)
                 {
-                    lock (d.viewFilters)
-                    {
-                        d.viewFilters.Remove(filter);
-                    }
+                    viewFilters.Remove(filter);
                 }
-            }
+            });
         }
 
         private bool _IsViewTarget(string docId)
@@ -275,11 +280,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             {
                 return;
             }
-            List<string> ids;
-            using (var query = RawDB.CreateQuery("SELECT META().id FROM _"))
-            {
-                ids = query.Execute().Select(r => r.GetString(0)!).ToList();
-            }
+            var ids = QueryIds("SELECT META().id FROM _");
             logger.LogInformation($"{RawDB.Name}: rebuilding views {string.Join(", ", targets.Select(v => v.Name))} from {ids.Count} documents.");
 
             const int chunkSize = 200;
@@ -288,12 +289,12 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             foreach (var chunk in ids.Chunk(chunkSize))
             {
                 cancellation.ThrowIfCancellationRequested();
-                Action run = () =>
+                _InViewBatches(targets, () =>
                 {
-                    foreach (var id in chunk)
+                    foreach (var id in chunk.Where(_IsViewTarget))
                     {
                         using var doc = RawDB.GetDocument(id);
-                        if (doc != null && _IsViewTarget(id) && ConvertToModel?.Invoke(doc) is object model)
+                        if (doc != null && ConvertToModel?.Invoke(doc) is object model)
                         {
                             foreach (var view in targets)
                             {
@@ -301,14 +302,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                             }
                         }
                     }
-                };
-                foreach (var view in targets)
-                {
-                    var inner = run;
-                    var viewDB = view.DB.RawDB;
-                    run = () => viewDB.InBatch(inner);
-                }
-                run();
+                })();
                 done += chunk.Length;
                 progress(done, ids.Count);
             }
@@ -323,11 +317,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         /// </summary>
         public int PurgeTombstones()
         {
-            List<string> ids;
-            using (var query = RawDB.CreateQuery("SELECT META().id FROM _ WHERE META().deleted"))
-            {
-                ids = query.Execute().Select(r => r.GetString(0)!).ToList();
-            }
+            var ids = QueryIds("SELECT META().id FROM _ WHERE META().deleted");
             RawDB.InBatch(() =>
             {
                 foreach (var id in ids)

@@ -51,7 +51,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
 
         public string GetIndexDirPath(CBLNameConfigV3 cfg)
         {
-            return Path.Combine(root, cfg.DataDirName, "index");
+            return Path.Combine(GetDbDirPath(cfg), "index");
         }
 
         public DatabaseConfiguration GetDatabaseConfiguration()

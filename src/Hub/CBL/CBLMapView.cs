@@ -138,28 +138,13 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             {
                 preprocFunctions.Add(preproc);
             }
-            return new ScopedRemoval(() =>
+            return new ScopedDisposable(() =>
             {
                 lock (preprocFunctions)
                 {
                     preprocFunctions.Remove(preproc);
                 }
             });
-        }
-
-        private sealed class ScopedRemoval : IDisposable
-        {
-            private Action? onDispose;
-
-            public ScopedRemoval(Action onDispose)
-            {
-                this.onDispose = onDispose;
-            }
-
-            public void Dispose()
-            {
-                Interlocked.Exchange(ref onDispose, null)?.Invoke();
-            }
         }
 
         internal void Preprocess(string docId)
@@ -202,11 +187,9 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             }
         }
 
-        private HashSet<string> _IndexDocIdsOf(string sourceId)
+        private List<string> _IndexDocIdsOf(string sourceId)
         {
-            using var query = DB.CreateQuery($"SELECT META().id FROM _ WHERE `{DocIdName}` = $sourceId");
-            query.Parameters.SetString("sourceId", sourceId);
-            return query.Execute().Select(r => r.GetString(0)!).ToHashSet();
+            return DB.QueryIds($"SELECT META().id FROM _ WHERE `{DocIdName}` = $sourceId", q => q.Parameters.SetString("sourceId", sourceId));
         }
 
         private void _Remove(string id)
@@ -222,10 +205,10 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         {
             private readonly CBLMapView view;
             private readonly string sourceId;
-            private readonly HashSet<string> existing;
+            private readonly List<string> existing;
             private readonly HashSet<string> touched = [];
 
-            public MapOperator(CBLMapView view, string sourceId, HashSet<string> existing)
+            public MapOperator(CBLMapView view, string sourceId, List<string> existing)
             {
                 this.view = view;
                 this.sourceId = sourceId;

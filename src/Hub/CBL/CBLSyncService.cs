@@ -82,8 +82,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 entries.Clear();
 
                 // The saved contexts are the documents under the prefix.
-                using var query = db.CreateQuery("SELECT META().id FROM _");
-                foreach (var id in query.Execute().Select(r => r.GetString(0)!).Where(x => x.StartsWith(docIdPrefix, StringComparison.Ordinal)))
+                foreach (var id in db.QueryIds("SELECT META().id FROM _").Where(x => x.StartsWith(docIdPrefix, StringComparison.Ordinal)))
                 {
                     using var doc = db.GetDocument(id);
                     if (doc?.GetString(TargetHostKey) is string host)
@@ -351,7 +350,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 items.Add((item.Id, ChangeOperation.Upsert, doc == null ? null : db.ConvertToModel(doc), former));
             }
 
-            db.InBatchAsync(context =>
+            db.InBatch(() =>
             {
                 foreach (var (id, _, model, former) in items)
                 {
@@ -364,7 +363,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                         db.UnmapFromViews(id);
                     }
                 }
-            }).GetAwaiter().GetResult();
+            });
 
             // A pulled upsert reports its new model, a pulled delete only the model it deleted (as
             // its former model); documents that have none are not reported.

@@ -9,6 +9,17 @@ namespace CYLAREX.VALRINEX.Hub.CBL
     /// </summary>
     public static class Utility
     {
+        private const string BlobKeyPrefix = "sha1-";
+        private const string BlobDirName = "Attachments";
+
+        /// <summary>
+        /// The key of a blob: "sha1-&lt;base64 of its SHA-1 digest&gt;".
+        /// </summary>
+        internal static string ToBlobKey(byte[] sha1Digest)
+        {
+            return BlobKeyPrefix + Convert.ToBase64String(sha1Digest);
+        }
+
         /// <summary>
         /// Reads a JSON file; a missing file gives a new T.
         /// </summary>
@@ -41,7 +52,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         /// </summary>
         public static IEnumerable<string> EnumerateBlobKeys(string dbPath)
         {
-            var dir = Path.Combine(dbPath, "Attachments");
+            var dir = Path.Combine(dbPath, BlobDirName);
             if (!Directory.Exists(dir))
             {
                 yield break;
@@ -55,7 +66,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 {
                     continue;
                 }
-                yield return "sha1-" + Convert.ToBase64String(digest);
+                yield return ToBlobKey(digest);
             }
         }
 
@@ -76,8 +87,8 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         /// </summary>
         public static string GetBlobFilePath(string dbPath, string blobKey)
         {
-            var b64 = blobKey.StartsWith("sha1-", StringComparison.Ordinal) ? blobKey.Substring(5) : blobKey;
-            return Path.Combine(dbPath, "Attachments", Convert.ToHexString(Convert.FromBase64String(b64)) + ".blob");
+            var b64 = blobKey.StartsWith(BlobKeyPrefix, StringComparison.Ordinal) ? blobKey.Substring(BlobKeyPrefix.Length) : blobKey;
+            return Path.Combine(dbPath, BlobDirName, Convert.ToHexString(Convert.FromBase64String(b64)) + ".blob");
         }
     }
 

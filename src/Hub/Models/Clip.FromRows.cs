@@ -24,10 +24,7 @@ namespace CYLAREX.VALRINEX.Hub.Models
                 }
                 if (!assets.TryGetValue(id, out var asset))
                 {
-                    using (var doc = mainDB.GetDocument(id))
-                    {
-                        asset = doc != null ? mainDB.ConvertToModel(doc) as Asset : null;
-                    }
+                    asset = mainDB.GetAssetsByID([id]).FirstOrDefault();
                     // An alias stands for its main asset.
                     if (!string.IsNullOrEmpty(asset?.aliasOf) && asset.aliasOf != id)
                     {
@@ -47,7 +44,7 @@ namespace CYLAREX.VALRINEX.Hub.Models
                 {
                     continue;
                 }
-                clip.assetId = asset!.id;
+                clip.AddAssetInfo(asset!);
                 if (mergeWithParent == true && LoadAsset(row.sourceId ?? clip.sourceId) is Asset source)
                 {
                     clip._MergeFrom(source);

@@ -133,7 +133,15 @@ namespace CYLAREX.VALRINEX.Hub.Models
         /// </summary>
         public static IEnumerable<Attachment> FlattenAttachment(this Clip clip)
         {
-            return (clip.attachments ?? []).Concat(clip.MergeMarkers().SelectMany(x => x.marker.attachments ?? []));
+            return _OwnAndMarkerAttachments(clip);
+        }
+
+        /// <summary>
+        /// The attachments of the holder and of its markers.
+        /// </summary>
+        private static IEnumerable<Attachment> _OwnAndMarkerAttachments<T>(T holder) where T : IMetadataHolder, IAttachmentHolder
+        {
+            return (holder.attachments ?? []).Concat(holder.MergeMarkers().SelectMany(x => x.marker.attachments ?? []));
         }
 
         /// <summary>
@@ -163,7 +171,7 @@ namespace CYLAREX.VALRINEX.Hub.Models
                 Attachment x => [x],
                 Asset x => x.FlattenAttachment(),
                 Clip x => x.FlattenAttachment(),
-                Association x => (x.attachments ?? []).Concat(x.MergeMarkers().SelectMany(m => m.marker.attachments ?? [])),
+                Association x => _OwnAndMarkerAttachments(x),
                 Marker x => x.attachments ?? [],
                 _ => [],
             };
@@ -233,20 +241,7 @@ namespace CYLAREX.VALRINEX.Hub.Models
         /// </summary>
         public static IEnumerable<(T? a, T? b)> IdZip<T>(this IEnumerable<T>? a, IEnumerable<T>? b) where T : IIDHolder
         {
-            var left = (a ?? []).ToList();
-            var right = _ById(b);
-            var leftIds = left.Select(x => x?.id).OfType<string>().ToHashSet();
-            foreach (var x in left)
-            {
-                yield return (x, x?.id != null && right.TryGetValue(x.id, out var r) ? r.item : default);
-            }
-            foreach (var x in b ?? [])
-            {
-                if (x?.id == null || !leftIds.Contains(x.id))
-                {
-                    yield return (default, x);
-                }
-            }
+            return a.StringZip(b, x => x?.id);
         }
 
         /// <summary>
@@ -254,14 +249,7 @@ namespace CYLAREX.VALRINEX.Hub.Models
         /// </summary>
         public static IEnumerable<(T a, T b)> IdZipNotNull<T>(this IEnumerable<T>? a, IEnumerable<T>? b) where T : IIDHolder
         {
-            var right = _ById(b);
-            foreach (var x in a ?? [])
-            {
-                if (x?.id != null && right.TryGetValue(x.id, out var r))
-                {
-                    yield return (x, r.item);
-                }
-            }
+            return a.IndexedIdZipRestrict1(b).Where(x => x.indexFormer >= 0).Select(x => (x.item, x.former!));
         }
 
         /// <summary>
@@ -269,11 +257,7 @@ namespace CYLAREX.VALRINEX.Hub.Models
         /// </summary>
         public static IEnumerable<(T, T?)> IdZipRestrict1<T>(this IEnumerable<T>? a, IEnumerable<T>? b) where T : IIDHolder
         {
-            var right = _ById(b);
-            foreach (var x in a ?? [])
-            {
-                yield return (x, x?.id != null && right.TryGetValue(x.id, out var r) ? r.item : default);
-            }
+            return a.IndexedIdZipRestrict1(b).Select(x => (x.item, x.former));
         }
 
         /// <summary>

@@ -10,20 +10,23 @@ namespace CYLAREX.VALRINEX.Hub.N1ql
 
         private sealed class N1qlDatabaseSource : IN1qlDataSourceAs
         {
-            public IN1qlDataSource As(string alias) => new N1qlAliasedSource("_ AS " + N1qlExpr.QuoteName(alias));
+            public IN1qlDataSource As(string alias) => new N1qlPartText("_ AS " + N1qlExpr.QuoteName(alias));
         }
+    }
 
-        private sealed class N1qlAliasedSource : IN1qlDataSource
+    /// <summary>A finished query part (source, join, ordering) as its text.</summary>
+    internal sealed class N1qlPartText : IN1qlDataSource, IN1qlJoin, IN1qlOrdering
+    {
+        private readonly string text;
+
+        public N1qlPartText(string text)
         {
-            private readonly string text;
-
-            public N1qlAliasedSource(string text)
-            {
-                this.text = text;
-            }
-
-            public string ToN1ql() => text;
+            this.text = text;
         }
+
+        public string ToN1ql() => text;
+
+        public override string ToString() => text;
     }
 
     public static class N1qlJoin
@@ -49,21 +52,7 @@ namespace CYLAREX.VALRINEX.Hub.N1ql
                 this.source = source;
             }
 
-            public IN1qlJoin On(IN1qlExpr on) => new N1qlJoinText($"{kind} {source.ToN1ql()} ON {on.ToN1ql()}");
-        }
-
-        private sealed class N1qlJoinText : IN1qlJoin
-        {
-            private readonly string text;
-
-            public N1qlJoinText(string text)
-            {
-                this.text = text;
-            }
-
-            public string ToN1ql() => text;
-
-            public override string ToString() => text;
+            public IN1qlJoin On(IN1qlExpr on) => new N1qlPartText($"{kind} {source.ToN1ql()} ON {on.ToN1ql()}");
         }
     }
 
@@ -108,21 +97,9 @@ namespace CYLAREX.VALRINEX.Hub.N1ql
                 this.expression = expression;
             }
 
-            public IN1qlOrdering Ascending() => new N1qlOrderingText(expression.ToN1ql() + " ASC");
+            public IN1qlOrdering Ascending() => new N1qlPartText(expression.ToN1ql() + " ASC");
 
-            public IN1qlOrdering Descending() => new N1qlOrderingText(expression.ToN1ql() + " DESC");
-        }
-
-        private sealed class N1qlOrderingText : IN1qlOrdering
-        {
-            private readonly string text;
-
-            public N1qlOrderingText(string text)
-            {
-                this.text = text;
-            }
-
-            public string ToN1ql() => text;
+            public IN1qlOrdering Descending() => new N1qlPartText(expression.ToN1ql() + " DESC");
         }
     }
 }

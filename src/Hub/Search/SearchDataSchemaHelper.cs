@@ -1,6 +1,6 @@
 using CYLAREX.VALRINEX.Hub.Models;
+using CYLAREX.VALRINEX.Hub.CBL.Search;
 using CYLAREX.VALRINEX.Hub.Models.Search;
-using CYLAREX.VALRINEX.Hub.Search;
 
 namespace CYLAREX.VALRINEX.Hub.Search
 {
@@ -11,8 +11,6 @@ namespace CYLAREX.VALRINEX.Hub.Search
     {
         private const string AssetMetadataPrefix = "asset:metadata:";
         private const string ClipMetadataPrefix = "clip:metadata:";
-        /// <summary>Suffix of the not-exact companion key (string.GetNotExactKey()).</summary>
-        private const string NotExactSuffix = "|nf";
 
         public List<SearchDataSchema> InitAssetSearchDataSchemaList(IList<MetadataSchema> schemas)
         {
@@ -32,7 +30,7 @@ namespace CYLAREX.VALRINEX.Hub.Search
                 type = x.type,
                 isFullText = x.isFullTextIndexed,
                 isTag = x.isTagIndexed,
-                keyPrefix = _IsStoredNotExact(x) ? NotExactSuffix : null,
+                keyPrefix = _IsStoredNotExact(x) ? CBLSearchExtensions.NotExactSuffix : null,
             }).ToList();
         }
 

@@ -86,7 +86,9 @@ namespace CYLAREX.VALRINEX.Hub.Services
             lock (sync)
             {
                 var builtInKeys = builtIn.Where(x => x.key != null).Select(x => x.key!).ToHashSet();
-                var customSchemas = custom.schemas.Select(_Clone).ToList();
+                // The held schemas are private copies and the patches replace them, never change
+                // them, so a new list of the same schemas is enough.
+                List<MetadataSchema> customSchemas = [.. custom.schemas];
                 foreach (var patch in patchReq.patches ?? [])
                 {
                     var key = patch.key ?? patch.value?.key;
@@ -158,7 +160,8 @@ namespace CYLAREX.VALRINEX.Hub.Services
 
             lock (sync)
             {
-                _SetCustom(newDoc);
+                custom = newDoc;
+                _SetMerged(newMerged);
             }
             return GetMetadataSchemaList(isCustom);
         }
@@ -177,7 +180,15 @@ namespace CYLAREX.VALRINEX.Hub.Services
                 modified = doc.modified,
                 schemas = schemas,
             };
-            merged = _Merge(builtIn, schemas);
+            _SetMerged(_Merge(builtIn, schemas));
+        }
+
+        /// <summary>
+        /// Sets the merged schema list and rebuilds the search schema lists from it.
+        /// </summary>
+        private void _SetMerged(List<MetadataSchema> schemas)
+        {
+            merged = schemas;
             searchSchemas = builders.Select(b => b(merged)).ToList();
             searchSchemaMaps = searchSchemas.Select(l =>
             {

@@ -81,12 +81,13 @@ namespace Couchbase.Lite.Query
         internal static List<string> ColumnNames(QueryDef def)
         {
             var names = new List<string>();
+            var aliases = Aliases(def);
             for (int i = 0; i < def.Selects.Count; i++)
             {
                 var s = def.Selects[i];
                 var name = s.Alias ?? s.Expr switch
                 {
-                    Prop p => p.Resolve(def.From!.Name, Aliases(def)).path.OfType<string>().LastOrDefault() ?? p.LastKey,
+                    Prop p => p.Resolve(def.From!.Name, aliases).path.OfType<string>().LastOrDefault() ?? p.LastKey,
                     MetaRef m => m.Field,
                     _ => "$" + (i + 1),
                 };
@@ -159,11 +160,11 @@ namespace Couchbase.Lite.Query
                 foreach (var r in rows)
                 {
                     var key = def.GroupBy.Select(g => g.Eval(NewCtx(r))).ToList();
-                    var text = string.Join("\u0001", key.Select(k => Expr.IsMissing(k) ? "\u0002" : Values.ToJson(k)));
+                    var text = KeyText(key);
                     if (!groups.TryGetValue(text, out var g)) groups[text] = g = (key, new());
                     g.rows.Add(r);
                 }
-                foreach (var g in groups.Values.OrderBy(g => g.key, Comparer<List<object?>>.Create(CompareLists)))
+                foreach (var g in groups.Values.OrderBy(g => g.key, Comparer<List<object?>>.Create(Expr.Compare)))
                 {
                     var c = NewCtx(g.rows[0]);
                     c.Group = g.rows;
@@ -180,7 +181,7 @@ namespace Couchbase.Lite.Query
                 c.Columns = new();
                 for (int i = 0; i < names.Count; i++) c.Columns.TryAdd(names[i], values[i]);
                 if (def.Having != null && !Expr.Truth(def.Having.Eval(c))) continue;
-                if (def.Distinct && !seen.Add(string.Join("\u0001", values.Select(v => Expr.IsMissing(v) ? "\u0002" : Values.ToJson(v))))) continue;
+                if (def.Distinct && !seen.Add(KeyText(values))) continue;
                 output.Add((c, values));
             }
 
@@ -205,14 +206,10 @@ namespace Couchbase.Lite.Query
             return new ResultSet(paged.Select(o => new Result(names, o.values, def.From.Db)).ToList());
         }
 
-        private static int CompareLists(List<object?> a, List<object?> b)
+        /// <summary>Text that tells lists of values apart (GROUP BY keys, DISTINCT rows); MISSING differs from NULL.</summary>
+        private static string KeyText(List<object?> values)
         {
-            for (int i = 0; i < Math.Min(a.Count, b.Count); i++)
-            {
-                var r = Expr.Compare(a[i], b[i]);
-                if (r != 0) return r;
-            }
-            return a.Count.CompareTo(b.Count);
+            return string.Join("\u0001", values.Select(v => Expr.IsMissing(v) ? "\u0002" : Values.ToJson(v)));
         }
 
         /// <summary>The parsed query, then per source the index used (a value index whose first key is tested by = in WHERE) or SCAN.</summary>

@@ -31,9 +31,7 @@ namespace Couchbase.Lite.Query
 
         public static QueryDef ParseQuery(string n1ql, Database db)
         {
-            var p = new N1qlParser(n1ql);
-            var def = p.Query(db);
-            return def;
+            return new N1qlParser(n1ql).Query(db);
         }
 
         /// <summary>A standalone expression (index definitions), properties relative to one document.</summary>
@@ -328,17 +326,19 @@ namespace Couchbase.Lite.Query
 
         private Expr InList()
         {
-            if (AcceptOp("("))
+            return AcceptOp("(") ? new ArrayLit(ExprList(")")) : Additive();
+        }
+
+        /// <summary>Comma-separated expressions (maybe none) up to the closing token, which is consumed.</summary>
+        private List<Expr> ExprList(string close)
+        {
+            var items = new List<Expr>();
+            if (!IsOp(close))
             {
-                var items = new List<Expr>();
-                if (!IsOp(")"))
-                {
-                    do items.Add(Expr()); while (AcceptOp(","));
-                }
-                ExpectOp(")");
-                return new ArrayLit(items);
+                do items.Add(Expr()); while (AcceptOp(","));
             }
-            return Additive();
+            ExpectOp(close);
+            return items;
         }
 
         private Expr Additive()
@@ -413,16 +413,8 @@ namespace Couchbase.Lite.Query
                         return e;
                     }
                 case T.Op when t.Text == "[":
-                    {
-                        pos++;
-                        var items = new List<Expr>();
-                        if (!IsOp("]"))
-                        {
-                            do items.Add(Expr()); while (AcceptOp(","));
-                        }
-                        ExpectOp("]");
-                        return new ArrayLit(items);
-                    }
+                    pos++;
+                    return new ArrayLit(ExprList("]"));
                 case T.Ident:
                     return IdentPrimary(t);
             }
@@ -446,13 +438,13 @@ namespace Couchbase.Lite.Query
                 pos += 2;
                 if (word == "META") return Meta();
                 if (word == "MATCH") return Fts();
-                var args = new List<Expr>();
-                if (AcceptOp("*")) args.Add(new StarExpr());
-                else if (!IsOp(")"))
+                List<Expr> args;
+                if (AcceptOp("*"))
                 {
-                    do args.Add(Expr()); while (AcceptOp(","));
+                    args = [new StarExpr()];
+                    ExpectOp(")");
                 }
-                ExpectOp(")");
+                else args = ExprList(")");
                 return new Func(t.Text, args);
             }
             if (Reserved.Contains(t.Text)) throw Error($"unexpected '{t.Text}'");

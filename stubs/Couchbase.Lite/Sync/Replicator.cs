@@ -34,8 +34,6 @@ namespace Couchbase.Lite.Sync
     public enum ReplicatorType
     {
         PushAndPull,
-        Push,
-        Pull,
     }
 
     [Flags]
@@ -249,7 +247,7 @@ namespace Couchbase.Lite.Sync
             {
                 if (remote == lastRemote)
                 {
-                    if (LastSeq(local) == lastLocalSeq && LastSeq(remote) == lastRemoteSeq)
+                    if (local.S.CurrentSeq == lastLocalSeq && remote.S.CurrentSeq == lastRemoteSeq)
                     {
                         return;
                     }
@@ -282,12 +280,6 @@ namespace Couchbase.Lite.Sync
             }
         }
 
-        private static ulong LastSeq(Database db)
-        {
-            var s = db.S;
-            lock (s.DataLock) return s.LastSeq;
-        }
-
         /// <summary>
         /// Finds (and with apply, copies) the documents each side lacks, both databases locked (in path
         /// order, so two replicators between the same databases cannot deadlock).
@@ -300,12 +292,12 @@ namespace Couchbase.Lite.Sync
             {
                 lock (second.S.WriteLock)
                 {
-                    var pushed = Config.ReplicatorType == ReplicatorType.Pull ? new() : Copy(local, remote, Config.PushFilter, apply);
-                    var pulled = Config.ReplicatorType == ReplicatorType.Push ? new() : Copy(remote, local, Config.PullFilter, apply);
+                    var pushed = Copy(local, remote, Config.PushFilter, apply);
+                    var pulled = Copy(remote, local, Config.PullFilter, apply);
                     if (apply)
                     {
-                        lastLocalSeq = LastSeq(local);
-                        lastRemoteSeq = LastSeq(remote);
+                        lastLocalSeq = local.S.CurrentSeq;
+                        lastRemoteSeq = remote.S.CurrentSeq;
                     }
                     return (pushed, pulled);
                 }
@@ -332,7 +324,7 @@ namespace Couchbase.Lite.Sync
             {
                 return false;
             }
-            var gen = Generation(rec.Rev).CompareTo(Generation(other.Rev));
+            var gen = rec.Generation.CompareTo(other.Generation);
             if (gen != 0)
             {
                 return gen > 0;
@@ -344,20 +336,13 @@ namespace Couchbase.Lite.Sync
             return string.CompareOrdinal(rec.Rev, other.Rev) > 0;
         }
 
-        private static int Generation(string rev)
-        {
-            return int.Parse(rev.Substring(0, rev.IndexOf('-')));
-        }
-
         private static List<ReplicatedDocument> Copy(Database from, Database to, Func<Document, DocumentFlags, bool>? filter, bool apply)
         {
             var target = to.S;
             var copies = new List<DocRecord>();
             foreach (var rec in from.Records(true))
             {
-                DocRecord? other;
-                lock (target.DataLock) target.Docs.TryGetValue(rec.Id, out other);
-                if (!Wins(rec, other))
+                if (!Wins(rec, target.Find(rec.Id)))
                 {
                     continue;
                 }
@@ -374,46 +359,25 @@ namespace Couchbase.Lite.Sync
                     foreach (var rec in copies)
                     {
                         CopyBlobs(rec.Body, from.Path, to.Path);
-                        lock (target.DataLock)
-                        {
-                            var body = (Dictionary<string, object?>)Values.DeepCopy(rec.Body)!;
-                            target.Docs[rec.Id] = new DocRecord(rec.Id, rec.Rev, ++target.LastSeq, rec.Deleted, body);
-                        }
+                        target.Put(rec.Id, rec.Rev, rec.Deleted, (Dictionary<string, object?>)Values.DeepCopy(rec.Body)!);
                     }
                 });
             }
             return copies.Select(x => new ReplicatedDocument(x.Id, FlagsOf(x))).ToList();
         }
 
-        private static void CopyBlobs(object? raw, string fromPath, string toPath)
+        private static void CopyBlobs(Dictionary<string, object?> body, string fromPath, string toPath)
         {
-            switch (raw)
+            foreach (var digest in Values.BlobDigests(body))
             {
-                case Dictionary<string, object?> d when Values.IsBlobDict(d):
-                    if (d.TryGetValue("digest", out var dg) && dg is string digest)
-                    {
-                        var dst = Blob.FilePath(toPath, digest);
-                        var src = Blob.FilePath(fromPath, digest);
-                        if (!File.Exists(dst) && File.Exists(src))
-                        {
-                            Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
-                            File.Copy(src, dst + ".tmp", true);
-                            File.Move(dst + ".tmp", dst, true);
-                        }
-                    }
-                    break;
-                case Dictionary<string, object?> d:
-                    foreach (var v in d.Values)
-                    {
-                        CopyBlobs(v, fromPath, toPath);
-                    }
-                    break;
-                case List<object?> l:
-                    foreach (var v in l)
-                    {
-                        CopyBlobs(v, fromPath, toPath);
-                    }
-                    break;
+                var dst = Blob.FilePath(toPath, digest);
+                var src = Blob.FilePath(fromPath, digest);
+                if (!File.Exists(dst) && File.Exists(src))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
+                    File.Copy(src, dst + ".tmp", true);
+                    File.Move(dst + ".tmp", dst, true);
+                }
             }
         }
     }

@@ -13,7 +13,8 @@ namespace CYLAREX.VALRINEX.Hub.CBL.Search
     /// </summary>
     public static class CBLSearchExtensions
     {
-        private const string NotExactSuffix = "|nf";
+        /// <summary>Suffix of the not-exact companion key (GetNotExactKey); a search schema's keyPrefix.</summary>
+        public const string NotExactSuffix = "|nf";
 
         #region MutableDocument
 
@@ -26,7 +27,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL.Search
         /// <summary>Stores the enum value's name, or removes the key for null.</summary>
         public static MutableDocument SetOrNoneEnum<T>(this MutableDocument doc, string key, T? value) where T : struct, Enum
         {
-            return value.HasValue ? doc.SetString(key, value.Value.ToString()) : doc.Remove(key);
+            return value.HasValue ? doc.SetEnum(key, value.Value) : doc.Remove(key);
         }
 
         public static MutableDocument SetOrNone(this MutableDocument doc, string key, string? value)
@@ -157,12 +158,12 @@ namespace CYLAREX.VALRINEX.Hub.CBL.Search
 
         public static MutableArrayObject StoreAndIndex(this MutableArrayObject array, Position value, Fraction? rate)
         {
-            return array.AddDictionary(new MutableDictionaryObject(_ToDictionary(value)));
+            return array.AddDictionary(_ToDictionaryObject(value));
         }
 
         public static MutableArrayObject StoreAndIndex(this MutableArrayObject array, Range value, Fraction? rate)
         {
-            return array.AddDictionary(new MutableDictionaryObject(_ToDictionary(value)));
+            return array.AddDictionary(_ToDictionaryObject(value));
         }
 
         public static MutableArrayObject StoreAndIndex(this MutableArrayObject array, TimeCode value)
@@ -172,12 +173,12 @@ namespace CYLAREX.VALRINEX.Hub.CBL.Search
 
         public static MutableArrayObject StoreAndIndex(this MutableArrayObject array, LongFraction value, int? decimalPlaces)
         {
-            return array.AddDictionary(new MutableDictionaryObject(_ToDictionary(value)));
+            return array.AddDictionary(_ToDictionaryObject(value));
         }
 
         public static MutableArrayObject StoreAndIndex(this MutableArrayObject array, FrameSize value)
         {
-            return array.AddDictionary(new MutableDictionaryObject(_ToDictionary(value)));
+            return array.AddDictionary(_ToDictionaryObject(value));
         }
 
         #endregion
@@ -257,7 +258,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL.Search
 
         private static MutableDocument _SetWithForm(MutableDocument doc, string key, object value, object? form)
         {
-            doc.SetDictionary(key, new MutableDictionaryObject(_ToDictionary(value)));
+            doc.SetDictionary(key, _ToDictionaryObject(value));
             return form != null ? doc.SetValue(key.GetNotExactKey(), form) : doc.Remove(key.GetNotExactKey());
         }
 
@@ -287,9 +288,9 @@ namespace CYLAREX.VALRINEX.Hub.CBL.Search
         }
 
         /// <summary>A model as the dictionary of its JSON (the models' own property names).</summary>
-        private static Dictionary<string, object?> _ToDictionary(object value)
+        private static MutableDictionaryObject _ToDictionaryObject(object value)
         {
-            return (Dictionary<string, object?>)_FromJson(JsonSerializer.SerializeToElement(value, value.GetType()))!;
+            return new MutableDictionaryObject((Dictionary<string, object?>)_FromJson(JsonSerializer.SerializeToElement(value, value.GetType()))!);
         }
 
         private static object? _FromJson(JsonElement e)

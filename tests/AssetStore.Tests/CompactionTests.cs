@@ -32,15 +32,6 @@ public class CompactionTests
         return Utility.GetBlobFilePath(repo.Cbl.DB.RawDB.Path, key);
     }
 
-    static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++)
-        {
-            await Task.Delay(50);
-        }
-        Assert.True(condition());
-    }
-
     [Fact]
     public async Task InvokeAndAsyncCompactionDeleteOnlyUnreferencedBlobs()
     {

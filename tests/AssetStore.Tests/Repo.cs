@@ -58,6 +58,18 @@ public sealed class Repo : IDisposable
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 
+    /// <summary>Waits up to five seconds for the condition.</summary>
+    public static async Task Until(Func<Task<bool>> condition)
+    {
+        for (var i = 0; i < 100 && !await condition(); i++)
+        {
+            await Task.Delay(50);
+        }
+        Assert.True(await condition());
+    }
+
+    public static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
+
     public static MetadataProperty Md(string key, object value) => new() { key = key, value = JsonSerializer.SerializeToElement(value) };
 
     public static Attachment Att(string id, string text) => new() { id = id, type = AttachmentType.thumbnail, contentType = "text/plain", content = Convert.ToBase64String(Encoding.UTF8.GetBytes(text)) };

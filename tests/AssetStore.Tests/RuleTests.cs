@@ -103,11 +103,7 @@ public class RuleTests
         Assert.True(File.Exists(old));
 
         suspension.Dispose();
-        for (var i = 0; i < 100 && File.Exists(old); i++)
-        {
-            await Task.Delay(50);
-        }
-        Assert.False(File.Exists(old));
+        await Until(() => !File.Exists(old));
     }
 
     [Fact]

@@ -6,15 +6,6 @@ namespace AssetStore.Tests;
 
 public class SyncTests
 {
-    static async Task Until(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 100 && !await condition(); i++)
-        {
-            await Task.Delay(50);
-        }
-        Assert.True(await condition());
-    }
-
     [Fact]
     public async Task SyncWithARegisteredPeer()
     {
@@ -40,7 +31,7 @@ public class SyncTests
         Assert.Contains(pulled, x => x.Type == typeof(Asset) && x.Operation == ChangeOperation.Upsert);
 
         // the local asset reaches the peer; what the filter rejects stays home
-        await Until(() => Task.FromResult(peer.Cbl.DB.RawDB.GetDocument("l1") != null));
+        await Until(() => peer.Cbl.DB.RawDB.GetDocument("l1") != null);
         Assert.Null(peer.Cbl.DB.RawDB.GetDocument("SYSTEM"));
         Assert.Null(peer.Cbl.DB.RawDB.GetDocument("private"));
         Assert.Null(peer.Cbl.DB.RawDB.GetDocument(AssetRepositoryDefs.SyncDocIdPrefix + "peer-host"));

@@ -23,13 +23,23 @@ namespace CYLAREX.VALRINEX.Hub.Models
         public MetadataSchema CloneForArrayElement()
         {
             var clone = (MetadataSchema)MemberwiseClone();
-            var name = type.ToString();
-            if (name.EndsWith("Array"))
+            if (type.IsArray())
             {
-                clone.type = Enum.Parse<MetadataType>(name[..^"Array".Length]);
+                clone.type = Enum.Parse<MetadataType>(type.ToString()[..^"Array".Length]);
             }
             clone.isFirstElementSearchable = null;
             return clone;
+        }
+    }
+
+    public static class MetadataTypeExtensions
+    {
+        /// <summary>
+        /// Whether values of the type are arrays (the types named "...Array").
+        /// </summary>
+        public static bool IsArray(this MetadataType type)
+        {
+            return type.ToString().EndsWith("Array", StringComparison.Ordinal);
         }
     }
 

@@ -64,8 +64,7 @@ namespace CYLAREX.VALRINEX.Hub.Services
 
         private static bool _Fits(MetadataSchema schema, JsonElement value)
         {
-            var name = schema.type.ToString();
-            if (name.EndsWith("Array"))
+            if (schema.type.IsArray())
             {
                 var element = schema.CloneForArrayElement();
                 return value.ValueKind == JsonValueKind.Array && value.EnumerateArray().All(x => _FitsOne(element, x));

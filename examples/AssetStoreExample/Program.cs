@@ -24,11 +24,20 @@ var main = new Asset
     attachments = [new Attachment { id = "thumb-001", type = AttachmentType.thumbnail, contentType = "image/png", content = Convert.ToBase64String(Encoding.UTF8.GetBytes("not really a png")) }],
 };
 var alias = new Asset { id = "clip-001-alias", aliasOf = "clip-001" };
-await repo.InBatchAsync(ctx =>
+// A data folder used before already holds both assets: they are read instead of created again.
+if ((await repo.GetDocumentAsync<Asset>(alias.id, GetDocFlags.ReturnNull | GetDocFlags.AlwaysSpecified, CancellationToken.None)).model is Asset stored)
 {
-    ctx.CreateDocument(main, SaveDocFlags.None);
-    ctx.CreateDocument(alias, SaveDocFlags.None);
-}, CancellationToken.None);
+    main = (await repo.GetDocumentAsync<Asset>(main.id, GetDocFlags.None, CancellationToken.None)).model!;
+    alias = stored;
+}
+else
+{
+    await repo.InBatchAsync(ctx =>
+    {
+        ctx.CreateDocument(main, SaveDocFlags.None);
+        ctx.CreateDocument(alias, SaveDocFlags.None);
+    }, CancellationToken.None);
+}
 Console.WriteLine($"saved: {main.id} rev={main.rev}, {alias.id} (alias of {alias.aliasOf}) rev={alias.rev}");
 
 var byAlias = await repo.GetDocumentAsync<Asset>("clip-001-alias", GetDocFlags.None, CancellationToken.None);

@@ -154,10 +154,12 @@ public partial class CBLAssetRepositoryCore: IDisposable
 
 	/// <summary>
 	/// Saves the model through the batch, which also updates the views; the model gets the saved
-	/// revision.
+	/// revision. Given a stored document, the model is saved into it under its id.
 	/// </summary>
 	private (CBLRepoOperationResult result, T? formerModel) _SaveDocument<T>(ICBLBatchContext context, Document? dbDoc, T? formerModel, T model) where T : class, IDocument
 	{
+		if (dbDoc != null)
+			model.id = dbDoc.Id;
 		PreprocessModelConversion(model, formerModel);
 		using var mdoc = assetDB.ConvertToDocument(model)!;
 		context.Save(mdoc, formerModel, model, _ => { }, null);

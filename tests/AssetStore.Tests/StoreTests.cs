@@ -4,9 +4,11 @@ using CYLAREX.VALRINEX.Hub;
 using CYLAREX.VALRINEX.Hub.AssetStore;
 using CYLAREX.VALRINEX.Hub.CBL;
 using CYLAREX.VALRINEX.Hub.Models;
+using CYLAREX.VALRINEX.Hub.Models.Search;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using static AssetStore.Tests.Repo;
+using static CYLAREX.VALRINEX.Hub.Models.Search.SearchExtensions;
 
 namespace AssetStore.Tests;
 
@@ -85,15 +87,19 @@ public class StoreTests
         await repo.Batch(ctx => purged = ctx.PurgeTombstones());
         Assert.Equal(1, purged!.total);
 
-        // find-or-create: created when nothing matches, found (and updated) when it does
+        // find-or-create: created when nothing matches; when it does, the found asset takes the
+        // incoming content under its own id
         var byFile = new QueryFromAssociation { AssociationUri = new QueryOpeValue("file://disk1/media/c.mov") };
-        Asset NewC() => new() { id = "c", assetType = AssetType.videoClip, associations = [new() { id = "c-orig", type = AssociationType.Asset, uri = "file://disk1/media/c.mov" }] };
+        Asset NewC(string id, string name) => new() { id = id, assetType = AssetType.videoClip, metadata = [Md("name", name)], associations = [new() { id = "c-orig", type = AssociationType.Asset, uri = "file://disk1/media/c.mov" }] };
         List<(IDbOperationResult, Asset, Asset)> first = null!, second = null!;
-        await repo.Batch(ctx => first = ctx.FindOrCreate<Asset>([byFile], NewC(), SaveDocFlags.None));
-        await repo.Batch(ctx => second = ctx.FindOrCreate<Asset>([byFile], NewC(), SaveDocFlags.None));
+        await repo.Batch(ctx => first = ctx.FindOrCreate<Asset>([byFile], NewC("c", "first export"), SaveDocFlags.None));
+        await repo.Batch(ctx => second = ctx.FindOrCreate<Asset>([byFile], NewC("c2", "second export"), SaveDocFlags.None));
         Assert.True(first[0].Item1.Modified);
         Assert.False(second[0].Item1.Modified);
         Assert.Equal("c", second[0].Item3.id);
+        Assert.Equal("second export", (await repo.Get("c"))!.metadata![0].value!.Value.GetString());
+        Assert.Equal(["c"], (await repo.Store.SearchAssetsAsync(new() { query = ToSearchCondition(Operator.Like, "asset:metadata:name", "second%") })).results!.Select(x => x.id));
+        Assert.Empty((await repo.Store.SearchAssetsAsync(new() { query = ToSearchCondition(Operator.Like, "asset:metadata:name", "first%") })).results!);
         Assert.Single(await repo.Store.QueryIdsAsync<Asset>(new QueryFromAsset(), 0, 10, CancellationToken.None));
     }
 

@@ -196,7 +196,8 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore {
     }
 
     /// <summary>
-    /// The journal is created once and reused by later batches. Commit and Rollback only clear it.
+    /// The journal lives from BatchBegin to Commit or Rollback, so changes made outside a batch
+    /// are not journaled.
     /// </summary>
     public void BatchBegin() {
       if (journal == null) {
@@ -205,7 +206,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore {
     }
 
     public void Commit() {
-        journal!.Clear();
+        journal = null;
     }
 
     /// <summary>
@@ -221,7 +222,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore {
           AddLow(j.mainId, j.aliasId);
         }
       }
-      journal!.Clear();
+      journal = null;
     }
 
   }

@@ -305,9 +305,9 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 
         public void InvokeCompaction(bool scanAll)
         {
-            try
+            using (var tokenSource = new CancellationTokenSource())
             {
-                using (var tokenSource = new CancellationTokenSource())
+                try
                 {
                     lock (taskLockObj)
                     {
@@ -350,13 +350,14 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                         }
                     }
                 }
-            }
-            finally
-            {
-                lock (taskLockObj)
+                finally
                 {
-                    // This is cleared so that later cancel calls do not touch the disposed source.
-                    cancelTokenSource = null;
+                    lock (taskLockObj)
+                    {
+                        // This is cleared before the source is disposed, so no cancel call
+                        // touches a disposed source.
+                        cancelTokenSource = null;
+                    }
                 }
             }
         }

@@ -125,8 +125,10 @@ public partial class CBLAssetRepositoryCore: IDisposable
 
 	private (CBLRepoOperationResult result, T? formerModel) _UpdateDocument<T>(ICBLBatchContext context, DateTime ctxModified, Document dbDoc, CBLConvertJsonInformation json, T? formerModel, T model, SaveDocFlags flags) where T : class, IDocument
 	{
-		// The earlier model is converted from the stored JSON when the caller has none cached, so
-		// created, owner and alias can be carried over.
+		// The model is saved into the stored document under its id. The earlier model is converted
+		// from the stored JSON when the caller has none cached, so created, owner and alias can be
+		// carried over.
+		model.id = dbDoc.Id;
 		if (formerModel == null)
 			formerModel = json.JsonToModel<T>(new CBLConvertContext() { Options = convertOpt });
 		if (formerModel.created.HasValue)
@@ -154,12 +156,10 @@ public partial class CBLAssetRepositoryCore: IDisposable
 
 	/// <summary>
 	/// Saves the model through the batch, which also updates the views; the model gets the saved
-	/// revision. Given a stored document, the model is saved into it under its id.
+	/// revision.
 	/// </summary>
 	private (CBLRepoOperationResult result, T? formerModel) _SaveDocument<T>(ICBLBatchContext context, Document? dbDoc, T? formerModel, T model) where T : class, IDocument
 	{
-		if (dbDoc != null)
-			model.id = dbDoc.Id;
 		PreprocessModelConversion(model, formerModel);
 		using var mdoc = assetDB.ConvertToDocument(model)!;
 		context.Save(mdoc, formerModel, model, _ => { }, null);
@@ -293,9 +293,11 @@ public partial class CBLAssetRepositoryCore: IDisposable
 					return ids.Select(x =>
 					{
 						var existing = GetDocument<Asset>(x!, GetDocFlags.None);
-						// Every matched Asset is overwritten with the incoming asset, and the
-						// result reports no creation along with the model read back after saving.
-						_UpdateDocument<Asset>(context, ctxModified, existing.doc, existing.json!, asset.DeepClone(), asset, flags);
+						// Every matched Asset is overwritten with the incoming asset, keeping its
+						// stored model as the former one, and the result reports no creation along
+						// with the model read back after saving.
+						using (existing.doc)
+							_UpdateDocument<Asset>(context, ctxModified, existing.doc, existing.json!, existing.model, asset, flags);
 						return ((IDbOperationResult)new CBLRepoOperationResult(false, null), default(T), _GetModel<T>(x!, GetDocFlags.None));
 					}).ToList();
 				}

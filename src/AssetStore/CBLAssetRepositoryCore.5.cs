@@ -306,8 +306,9 @@ public partial class CBLAssetRepositoryCore : IDisposable
                         {
                             result.AttachmentHolder = result.Asset;
                         }
-                        // SubDocIdx is -1 when the holder has no attachment with this id.
-                        result.SubDocIdx = result.AttachmentHolder.attachments.FindIndex(x => x.id == subDocId);
+                        // SubDocIdx is -1 when the holder is not found or has no attachment with
+                        // this id.
+                        result.SubDocIdx = result.AttachmentHolder?.attachments.FindIndex(x => x.id == subDocId) ?? -1;
                     }
                 }
                 break;

@@ -41,8 +41,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
             try
             {
                 // A missing docType (null) falls through to the Asset case below; any unrecognized
-                // enum value returns null, and so does any conversion failure, because the catch
-                // swallows every exception.
+                // enum value returns null, and so does any conversion failure, which is logged.
                 switch ((doc.GetNullableEnum<AssetStoreDocType>("docType")))
                 {
                     case AssetStoreDocType.Asset:
@@ -60,8 +59,9 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                         break;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                logger.LogWarning(e, $"Document '{doc.Id}' could not be converted to its model.");
             }
             return null;
         }

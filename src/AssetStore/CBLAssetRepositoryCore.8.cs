@@ -77,9 +77,9 @@ public partial class CBLAssetRepositoryCore : IDisposable
 
         public bool IsDistinct()
         {
-            // With two or more relation joins, one asset can match several relation rows in each
-            // join, and the row count multiplies, so ids are de-duplicated.
-            return this.selectDistinct || (relToJoins != null && relToJoins.Count >= 2);
+            // With a relation join, one asset can match several relation rows (for instance under
+            // an OR), so ids are de-duplicated.
+            return this.selectDistinct || (relToJoins != null && relToJoins.Count >= 1);
         }
         
         public SearchInfoProvider(CBLAssetRepositoryCore core, CBLMapView view, string dbAlias = "asset")

@@ -38,13 +38,12 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore {
     }
 
     /// <inheritdoc />
-    public Task InBatchAsync(Action<IBatchContext> action, InBatchEventHandler? onInBatch) {
-      // Compaction is suspended until this method returns. Because the method returns the task
-      // without awaiting it, the suspension may end before the batch completes.
+    public async Task InBatchAsync(Action<IBatchContext> action, InBatchEventHandler? onInBatch) {
+      // Compaction is suspended until the batch completes.
       using var suspendScope = core.compaction.ScopedSuspend();
       // On any exception, including cancellation after the action has run, the alias changes are
       // rolled back and the blob sets are not reported.
-      return core.DB.InBatchAsync((context) => {
+      await core.DB.InBatchAsync((context) => {
         cancellation.ThrowIfCancellationRequested();
         try {
           this.Modified = dateTimeSvc.UtcNow;

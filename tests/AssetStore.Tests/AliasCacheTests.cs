@@ -44,8 +44,10 @@ public class AliasCacheTests
         cache.BatchBegin();
         cache.Add("n", "b");
         cache.Commit();
+        cache.Add("o", "c"); // outside a batch: no later rollback undoes it
         cache.BatchBegin();
         cache.Rollback();
         Assert.Equal("n", cache.FindMainId("b"));
+        Assert.Equal("o", cache.FindMainId("c"));
     }
 }

@@ -93,7 +93,8 @@ public class RuleTests
         await repo.Create(new Asset { id = "d", attachments = [Att("a", "first")] });
         var old = Utility.GetBlobFilePath(repo.Cbl.DB.RawDB.Path, ((ICBLBlobHolder)(await repo.Get("d"))!.attachments![0].blobHolder!).BlobKey!);
 
-        var suspension = repo.Provider.GetRequiredService<IAttachmentCompactionTask>().ScopedSuspend();
+        var compaction = repo.Provider.GetRequiredService<IAttachmentCompactionTask>();
+        var suspension = compaction.ScopedSuspend();
         await repo.Batch(ctx =>
         {
             var d = ctx.GetDocument<Asset>("d", GetDocFlags.None);
@@ -102,7 +103,15 @@ public class RuleTests
         await Task.Delay(400);
         Assert.True(File.Exists(old));
 
-        suspension.Dispose();
+        // a running batch holds compaction off as well: the candidate is neither taken nor deleted
+        var keptInBatch = false;
+        await repo.Batch(_ =>
+        {
+            suspension.Dispose();
+            SpinWait.SpinUntil(() => compaction.CandidateCount == 0, 2000);
+            keptInBatch = File.Exists(old) && compaction.CandidateCount > 0;
+        });
+        Assert.True(keptInBatch);
         await Until(() => !File.Exists(old));
     }
 

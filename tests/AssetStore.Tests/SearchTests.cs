@@ -56,6 +56,11 @@ public class SearchTests
         page = await repo.Store.SearchAssetsAsync(sorted);
         Assert.Equal(["dune", "harbour"], page.results!.Select(x => x.id).Order());
         Assert.Equal(4, page.total);
+
+        // a relation condition in an OR lists an asset with several relations once
+        await repo.Create(new Asset { id = "twice", metadata = [Md("name", "Twice")], relations = [new() { uri = "asset://folder", type = RelationType.root }, new() { uri = "asset://dune", type = RelationType.root }] });
+        var either = ToSearchCombination(Operator.OR, [ToSearchCondition(Operator.isNull, SearchDataSchemaKey.RelationTo + ":folder", true), ToSearchCondition(Operator.Like, "asset:metadata:name", "Twice")]);
+        Assert.Equal(["harbour", "market", "twice"], (await Ids(repo, new() { query = either })).Order());
     }
 
     [Fact]

@@ -41,7 +41,8 @@ public class StoreTests
     {
         using var repo = await OpenAsync();
         var http = repo.Provider.GetRequiredService<IHttpContextAccessor>();
-        http.HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("sid", "user-1")])) };
+        var user = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("sid", "user-1")])) };
+        http.HttpContext = user;
         await repo.Create(Clip("a", "first", Att("t1", "thumbnail bytes")), Clip("b", "second"));
         http.HttpContext = null;
 
@@ -88,16 +89,20 @@ public class StoreTests
         Assert.Equal(1, purged!.total);
 
         // find-or-create: created when nothing matches; when it does, the found asset takes the
-        // incoming content under its own id
+        // incoming content under its own id and keeps its owner and creation time
         var byFile = new QueryFromAssociation { AssociationUri = new QueryOpeValue("file://disk1/media/c.mov") };
         Asset NewC(string id, string name) => new() { id = id, assetType = AssetType.videoClip, metadata = [Md("name", name)], associations = [new() { id = "c-orig", type = AssociationType.Asset, uri = "file://disk1/media/c.mov" }] };
         List<(IDbOperationResult, Asset, Asset)> first = null!, second = null!;
+        http.HttpContext = user;
         await repo.Batch(ctx => first = ctx.FindOrCreate<Asset>([byFile], NewC("c", "first export"), SaveDocFlags.None));
+        http.HttpContext = null;
+        var created = (await repo.Get("c"))!.created;
         await repo.Batch(ctx => second = ctx.FindOrCreate<Asset>([byFile], NewC("c2", "second export"), SaveDocFlags.None));
         Assert.True(first[0].Item1.Modified);
         Assert.False(second[0].Item1.Modified);
         Assert.Equal("c", second[0].Item3.id);
-        Assert.Equal("second export", (await repo.Get("c"))!.metadata![0].value!.Value.GetString());
+        var c = (await repo.Get("c"))!;
+        Assert.Equal(("second export", "user-1", created), (c.metadata![0].value!.Value.GetString(), c.owner, c.created));
         Assert.Equal(["c"], (await repo.Store.SearchAssetsAsync(new() { query = ToSearchCondition(Operator.Like, "asset:metadata:name", "second%") })).results!.Select(x => x.id));
         Assert.Empty((await repo.Store.SearchAssetsAsync(new() { query = ToSearchCondition(Operator.Like, "asset:metadata:name", "first%") })).results!);
         Assert.Single(await repo.Store.QueryIdsAsync<Asset>(new QueryFromAsset(), 0, 10, CancellationToken.None));
@@ -213,6 +218,13 @@ public class StoreTests
         Assert.Equal(("c-1", false, 0), (marker.MetadataHolder!.id, marker.originalMarker, marker.SubDocIdx));
         var att = await repo.Store.FindSubDocumentAsync(SubDocType.Attachment, "att-marker");
         Assert.Equal(("m-clip", 0), (att.AttachmentHolder!.id, att.SubDocIdx));
+        // an attachment entry that names a marker the asset no longer holds is not found
+        var attachments = repo.Cbl.DB.GetView("attachment").DB.RawDB;
+        using (var stale = attachments.GetDocument("att-marker")!.ToMutable())
+        {
+            attachments.Save(stale.SetString("marker:id", "gone"));
+        }
+        Assert.Equal(-1, (await repo.Store.FindSubDocumentAsync(SubDocType.Attachment, "att-marker")).SubDocIdx);
         var content = await repo.Store.FindSubDocumentAsync(SubDocType.Content, "att-asset");
         Assert.Equal("text/plain", content.Attachment!.contentType);
         using (var blob = content.Attachment.blobHolder!.GetBlob())

@@ -198,9 +198,9 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         // 次回呼び出し検討
         public void InvokeCompaction(bool scanAll)
         {
-            try
+            using (var cancelTokenSource = new CancellationTokenSource())
             {
-                using (var cancelTokenSource = new CancellationTokenSource())
+                try
                 {
                     lock (taskLockObj) // キャンセル可能にする
                     {
@@ -237,12 +237,12 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                         }
                     }
                 }
-            }
-            finally
-            {
-                lock (taskLockObj) // キャンセル処理不可とする
+                finally
                 {
-                    cancelTokenSource = null;
+                    lock (taskLockObj) // キャンセル処理不可とする
+                    {
+                        this.cancelTokenSource = null;
+                    }
                 }
             }
         }

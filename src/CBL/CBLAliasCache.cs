@@ -13,8 +13,8 @@ namespace CYLAREX.VALRINEX.Hub.CBL
     public class CBLAliasCache : IAliasCache, IDisposable
     {
         /// <summary>
-        /// Null until the first BatchBegin and never reset to null afterwards, so once it exists
-        /// Add and Remove record every change, including ones made outside a batch.
+        /// Set from BatchBegin to Commit or Rollback, so Add and Remove record only the changes
+        /// made inside a batch.
         /// </summary>
         private List<Journal> journal;
         /// <summary>
@@ -206,15 +206,14 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         }
 
         /// <summary>
-        /// Returns whether the alias had an entry; the main's set is trimmed whatever main that
-        /// alias pointed to.
+        /// Returns whether the alias pointed to this main; only then is the link removed.
         /// </summary>
         public bool RemoveLow(string mainId, string aliasId)
         {
             cacheLock.EnterWriteLock();
             try
             {
-                var result = aliasToMain.Remove(aliasId, out var removedMainId);
+                var result = aliasToMain.TryGetValue(aliasId, out var removedMainId) && removedMainId == mainId && aliasToMain.Remove(aliasId);
                 if (mainToAlias.TryGetValue(mainId, out var aliases))
                 {
                     aliases.Remove(aliasId);
@@ -238,31 +237,36 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             journal ??= new List<Journal>();
         }
 
-        /// <summary>
-        /// Throws if BatchBegin has never run, since the journal is still null.
-        /// </summary>
         public void Commit()
         {
-            journal.Clear();
+            journal = null;
         }
 
         public void Rollback()
         {
-            // Undoes in reverse order so a Remove followed by an Add of the same pair restores the
-            // state before both.
-            journal.Reverse();
-            foreach (var i in journal)
+            cacheLock.EnterWriteLock();
+            try
             {
-                if (i.type == JournalItemType.Add)
+                // Undoes in reverse order so a Remove followed by an Add of the same pair restores the
+                // state before both.
+                journal.Reverse();
+                foreach (var i in journal)
                 {
-                    RemoveLow(i.mainId, i.aliasId);
+                    if (i.type == JournalItemType.Add)
+                    {
+                        RemoveLow(i.mainId, i.aliasId);
+                    }
+                    else if (i.type == JournalItemType.Remove)
+                    {
+                        AddLow(i.mainId, i.aliasId);
+                    }
                 }
-                else if (i.type == JournalItemType.Remove)
-                {
-                    AddLow(i.mainId, i.aliasId);
-                }
+                journal = null;
             }
-            journal.Clear();
+            finally
+            {
+                cacheLock.ExitWriteLock();
+            }
         }
     }
 }

@@ -461,7 +461,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
     {
         if (string.IsNullOrEmpty(docId)) throw new EHubException(EHubError.BadRequest, "'id' is missing.");
         string? matchedId = null; 
-        if (!flags.HasFlag(GetDocFlags.ResolveAlias)) matchedId = aliasCache.FindMainId(docId);
+        if (flags.HasFlag(GetDocFlags.ResolveAlias)) matchedId = aliasCache.FindMainId(docId);
         var doc = assetDB!.GetDocument(matchedId ?? docId);
         if (doc == null)
         {

@@ -166,8 +166,8 @@ public class CBLAssetRepository : IAssetRepository, IDisposable, ICBLAssetReposi
 		wrapParam.OnDocumentsPulled = syncChg => {
 			if (syncChg.Type == typeof(Asset)) {
 				// On a deletion Models may be null, so the former models are used to find which
-				// alias links to drop.
-				var assets = (syncChg.Models ?? syncChg.FormerModels)?.Select(x => x as Asset);
+				// alias links to drop; with neither there is nothing to do.
+				var assets = (syncChg.Models ?? syncChg.FormerModels)?.Select(x => x as Asset) ?? Enumerable.Empty<Asset>();
 				foreach (var asset in assets) {
 					// An alias asset registers itself under the asset it points to; a non-alias
 					// asset instead gets its current alias ids filled in from the cache.

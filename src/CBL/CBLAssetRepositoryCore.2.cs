@@ -303,8 +303,9 @@ public partial class CBLAssetRepositoryCore: IDisposable
             onQueryCreated?.Invoke(query, queryExpr);
         }).Select(x => x[0] as string).ToArray()!;
 
-        // Matches are appended to the shared list in batch order.
-        result.AddRange(aliasList);
+        // The requested IDs that matched no such generator are appended to the shared list in
+        // batch order.
+        result.AddRange(sourceIds.Except(aliasList));
     }
 
     //　アセット、サブアセットが見つかったリストを取得

@@ -349,8 +349,8 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                                 res.AttachmentHolder = res.Asset;
                             }
                             // SubDocIdx indexes the attachments of whichever holder was chosen
-                            // above.
-                            res.SubDocIdx = res.AttachmentHolder.attachments.FindIndex(x => x.id == subDocId);
+                            // above, and is -1 when no holder was found.
+                            res.SubDocIdx = res.AttachmentHolder?.attachments.FindIndex(x => x.id == subDocId) ?? -1;
                         }
                     }
                     break;

@@ -520,10 +520,10 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             }
             
             /// <summary>
-            /// Each inner relation join can match several relation documents per asset. With two or
-            /// more of them the rows multiply, so the asset id is selected distinct.
+            /// Each inner relation join can match several relation documents per asset, so with
+            /// one or more of them the asset id is selected distinct.
             /// </summary>
-            public bool IsDistinct() => selectDistinct || (relToJoins != null && relToJoins.Count >= 2);
+            public bool IsDistinct() => selectDistinct || (relToJoins != null && relToJoins.Count >= 1);
 
             public SearchInfoProvider(
                 CBLAssetRepositoryCore core,

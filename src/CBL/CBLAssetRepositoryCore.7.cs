@@ -74,9 +74,10 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                             relToOuterJoins.Add(relId, tuple);
                         }
                         // The outer join can return one row per matching relation, so results are
-                        // made distinct to keep one row per asset.
+                        // made distinct to keep one row per asset. An asset with an incoming
+                        // relation has RelationTo valued on that alias.
                         selectDistinct = true;
-                        return SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(tuple.alias).IsNotValued();
+                        return SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(tuple.alias).IsValued();
                     }
                 }
                 if (GetRelationToAlias(info.schemaKey, out var relInfo))

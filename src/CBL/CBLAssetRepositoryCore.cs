@@ -94,13 +94,12 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         }
 
         /// <summary>
-        /// Compaction is held off while the batch is being set up, and the using block releases it
-        /// when this method returns the task.
+        /// Compaction is held off until the batch completes.
         /// </summary>
-        public Task InBatchAsync(Action<IBatchContext> action, InBatchEventHandler onInBatch)
+        public async Task InBatchAsync(Action<IBatchContext> action, InBatchEventHandler onInBatch)
         {
             using var suspender = core.compaction.ScopedSuspend();
-            return core.DB.InBatchAsync(context =>
+            await core.DB.InBatchAsync(context =>
             {
                 cancellation.ThrowIfCancellationRequested();
                 try

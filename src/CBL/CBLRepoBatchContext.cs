@@ -17,59 +17,6 @@ using CYLAREX.VALRINEX.Hub.Models.Job;
 
 namespace CYLAREX.VALRINEX.Hub.CBL
 {
-    internal class CBLRepoDocument: IDbDocument, IDisposable
-    {
-        public Document Doc { get; }
-        public CBLConvertJsonInformation Json { get; }
-
-        public IDocument? ModelCache { get; set; } = null;
-
-        public CBLRepoDocument(Document dbDoc, CBLConvertJsonInformation json)
-        {
-            Doc = dbDoc;
-            Json = json;
-        }
-
-        public void Dispose()
-        {
-            Doc?.Dispose();
-        }
-    }
-
-    internal class CBLRepoOperationResult: IDbOperationResult
-    {
-        public bool Modified { get; }
-        public long? SequenceNumber { get; }
-
-        public CBLRepoOperationResult(bool modified, ulong? sequenceNumber = null)
-        {
-            Modified = modified;
-            // The sequence number is cast from ulong to long without a check, so a value above
-            // long.MaxValue comes out negative.
-            SequenceNumber = sequenceNumber.HasValue ? (long)sequenceNumber.Value : null;
-        }
-
-        /// <summary>
-        /// Gives one entry per result in the same order; a result of another type gets null, so
-        /// positions still line up.
-        /// </summary>
-        public void PatchChange(IList<IDbOperationResult> results, Change change)
-        {
-            change.cblSequenceNumbers = new List<long?>(results.Count);
-            foreach (var x in results)
-            {
-                if (x is CBLRepoOperationResult r)
-                {
-                    change.cblSequenceNumbers.Add(r.SequenceNumber);
-                }
-                else
-                {
-                    change.cblSequenceNumbers.Add(null);
-                }
-            }
-        }
-    }
-
     public class CBLRepoBatchContext : IBatchContext
     {
         protected ICBLBatchContext context;

@@ -20,9 +20,9 @@ using Microsoft.Extensions.Options;
 
 namespace CYLAREX.VALRINEX.Hub.CBL
 {
-    class CBLNameConfigXX : CBLNameConfigV3
+    class CBLNameConfigWithDataDir : CBLNameConfigV3
     {
-        public CBLNameConfigXX(string dirName)
+        public CBLNameConfigWithDataDir(string dirName)
         {
             DataDirName = String.IsNullOrEmpty(dirName) ? "data2" : dirName;
         }
@@ -56,7 +56,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         {
             return Task.Run(() =>
             {
-                var cfg = new CBLNameConfigXX(name);
+                var cfg = new CBLNameConfigWithDataDir(name);
 
                 var dbcfg = new DatabaseConfiguration()
                 {
@@ -111,7 +111,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         {
             return Task.Run(() =>
             {
-                var cfg = new CBLNameConfigXX(null);
+                var cfg = new CBLNameConfigWithDataDir(null);
 
                 var dbcfg = new DatabaseConfiguration()
                 {
@@ -133,7 +133,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         {
             return Task.Run(() =>
             {
-                var cfg = new CBLNameConfigXX(null);
+                var cfg = new CBLNameConfigWithDataDir(null);
 
                 var dbcfg = new DatabaseConfiguration()
                 {

@@ -23,7 +23,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 .AddSingleton<IAliasCache, CBLAliasCache>()
                 .AddSingleton<IAttachmentCompactionTask, CBLAssetRepositoryAttachmentCompactionTask>()
                 .AddCBLSyncService()
-                .AddCBLConfig(serviceDataDirName, DBSchemaVersionDefinition.AssetStore.CurrentDataVersions, DBSchemaVersionDefinition.AssetStore.NoBackupVerions)
+                .AddCBLConfig(serviceDataDirName, DBSchemaVersionDefinition.AssetStore.CurrentDataVersions, DBSchemaVersionDefinition.AssetStore.NoBackupVersions)
                 .AddSingleton<ICBLFactory, CBLFactory>()
                 .AddTransient<IDBDataMigration, CBLDBDataMigration>()
                 .AddSingleton<ISearchDataSchemaHelper, SearchDataSchemaHelper>();

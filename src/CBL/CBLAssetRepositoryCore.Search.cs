@@ -53,7 +53,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
         return null;
     }
 
-    private (string[], int?) _Search<T>(ParameterSet searchParams, Action<string[]>? onDocIds, bool reqireTotal) where T : class, IAssetDocument
+    private (string[], int?) _Search<T>(ParameterSet searchParams, Action<string[]>? onDocIds, bool requireTotal) where T : class, IAssetDocument
     {
         var view = assetDB!.GetView(nameof(CBLAssetRepository.metadata))!;
         var provider = new SearchInfoProvider(this, view, "asset");
@@ -84,7 +84,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
         {
             total = searchParams.startAt + docIds.Length;
         }
-        else if (reqireTotal)
+        else if (requireTotal)
         {
             total = _CountRows(view.DB, provider, includeFullText, selects, exp);
         }

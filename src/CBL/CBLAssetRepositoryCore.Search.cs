@@ -187,10 +187,10 @@ public partial class CBLAssetRepositoryCore: IDisposable
         var view = assetDB!.GetView(nameof(CBLAssetRepository.metadata))!;
         var provider = new SearchInfoProvider(this, view, null);
 
-        var (queryKey, cnt) = SearchDataSchemaKey.AssocUri.GetUriPropertyKeys();
+        var (caseIdx, caseOrIdx) = SearchDataSchemaKey.AssocUri.GetUriPropertyKeys();
         // This overwrites the caller's groupBy and having. The count > 1 condition keeps only
         // locations shared by more than one asset.
-        searchParams.groupBy = new() { queryKey, cnt };
+        searchParams.groupBy = new() { caseIdx, caseOrIdx };
         searchParams.having = new Condition()
         {
             name = provider.AggregateCountAlias,

@@ -69,7 +69,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 return null;
             };
 
-            var (uriKey1, uriKey2) = SearchDataSchemaKey.AssocUri.GetUriPropertyKeys();
+            var (caseIdx, caseOrIdx) = SearchDataSchemaKey.AssocUri.GetUriPropertyKeys();
             var allIndexes = new List<CBLDBIndexConfig>
             {
                 new()
@@ -98,7 +98,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 },
                 new()
                 {
-                    keys = [ ViewDocTypeKey, uriKey1, uriKey2 ],  //uri, uri|nf
+                    keys = [ ViewDocTypeKey, caseIdx, caseOrIdx ],  //uri, uri|nf
                     name = "type-uri:caseInsens"
                 },
                 new()
@@ -174,7 +174,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 }
             );
 
-            var (uriKey1_, uriKey2_) = "uri".GetUriPropertyKeys();
+            var (caseIdx2, caseOrIdx2) = "uri".GetUriPropertyKeys();
             // The plain uri index supports exact lookups together with the type; the split uri
             // keys serve the case-insensitive form.
             factory.CreateView(assetDB, "association", locCfg,
@@ -182,7 +182,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 hashSvc.GetHash(4),
                 [
                     new CBLDBIndexConfig() { keys = [ "uri", "type" ] },
-                    new CBLDBIndexConfig() { keys = [ uriKey1_, uriKey2_ ] },
+                    new CBLDBIndexConfig() { keys = [ caseIdx2, caseOrIdx2 ] },
                 ],
                 (obj, formerObj, viewOpe) =>
                 {

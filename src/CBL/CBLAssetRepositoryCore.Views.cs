@@ -56,15 +56,15 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             };
             // Only Asset and MetadataSchemaDocument can be turned into documents; any other model
             // yields null.
-            assetDB.ConvertToDocument = ifPredictModel =>
+            assetDB.ConvertToDocument = model =>
             {
-                if (ifPredictModel is Asset lesson1)
+                if (model is Asset asset)
                 {
-                    return lesson1.ToCBLDocument();
+                    return asset.ToCBLDocument();
                 }
-                else if (ifPredictModel is MetadataSchemaDocument lesson2)
+                else if (model is MetadataSchemaDocument schemaDoc)
                 {
-                    return lesson2.ToCBLDocument();
+                    return schemaDoc.ToCBLDocument();
                 }
                 return null;
             };

@@ -77,7 +77,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
         /// it is a Fraction, which then supplies the time base for positions and ranges.
         /// </summary>
         private void IndexMetadataValue(MetadataSchema schema, string key, MetadataProperty md, 
-            MetadataProperty? linkedProp, ref at state)
+            MetadataProperty? linkedProp, ref UpdateAssetIndexContext state)
         {
             var value = md.value!.Value;
 

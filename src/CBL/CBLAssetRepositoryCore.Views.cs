@@ -193,9 +193,9 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                         // Associations are paired by id with the former asset's associations; an
                         // entry whose content deep-equals its former one is kept without
                         // rewriting.
-                        foreach (var (association, assocationFormer) in asset.associations.IdZipRestrict1(former?.associations))
+                        foreach (var (association, associationFormer) in asset.associations.IdZipRestrict1(former?.associations))
                         {
-                            if (assocationFormer.SafeDeepEquals(association))
+                            if (associationFormer.SafeDeepEquals(association))
                             {
                                 viewOpe.Keep(association.id);
                             }
@@ -230,9 +230,9 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                         // Markers held directly by the asset get no sub-document link, unlike
                         // association and clip markers.
                         _IndexMarkers(viewOpe, asset, asset, former, null, null);
-                        foreach (var (association, assocationFormer) in asset.associations.IdZipRestrict1(former?.associations))
+                        foreach (var (association, associationFormer) in asset.associations.IdZipRestrict1(former?.associations))
                         {
-                            _IndexMarkers(viewOpe, asset, association, assocationFormer, "association", association.id);
+                            _IndexMarkers(viewOpe, asset, association, associationFormer, "association", association.id);
                         }
                         foreach (var (clip, clipFormer) in asset.clips.IdZipRestrict1(former?.clips))
                         {
@@ -346,11 +346,11 @@ namespace CYLAREX.VALRINEX.Hub.CBL
 
             // Pairs current and former markers by id; pairs whose current marker is null are
             // dropped, so only markers still present are kept or saved here.
-            foreach (var ((marker, original), (makerF, originalF)) in markers.StringZip(formerMarkers, x => x.Item1.id).Where(x => x.Item1.Item1 != null))
+            foreach (var ((marker, original), (markerF, originalF)) in markers.StringZip(formerMarkers, x => x.Item1.id).Where(x => x.Item1.Item1 != null))
             {
                 // A marker is kept only when it existed before, its original flag is unchanged and
                 // its content deep-equals the former one; a flag flip alone forces a re-save.
-                if (makerF != null && original == originalF && marker.SafeDeepEquals(makerF))
+                if (markerF != null && original == originalF && marker.SafeDeepEquals(markerF))
                 {
                     viewOpe.Keep(marker.id);
                 }

@@ -120,13 +120,13 @@ public class CBLAssetRepository : IAssetRepository, IDisposable, ICBLAssetReposi
 
 	public Task<CountResult> CountAsync<T>(QueryExpressionSet qe, CancellationToken cancellation) where T : class, CYLAREX.VALRINEX.Hub.Models.IAssetDocument => Task.Run(() => core.Count<T>(qe), cancellation);
 
-	public Task<List<SearchDataSchema>> GetAssetSearchSchemasAsync() => Task.Run(() => metadataSchemaHelper.GetSearchSchemas(0));
+	public Task<List<SearchDataSchema>> GetAssetSearchSchemasAsync() => Task.Run(() => metadataSchemaHelper.GetSearchSchemas((int)SearchSchemaType.Asset));
 
 	public Task<AssetSearchResult> SearchAssetsAsync(CYLAREX.VALRINEX.Hub.Models.Search.ParameterSet searchParams, CancellationToken cancellation) => core.SearchAssetsAsync(searchParams, cancellation);
 
 	public Task<AssetSearchGroupResult> SearchAssetsGroupByAsync(CYLAREX.VALRINEX.Hub.Models.Search.ParameterSet searchParams, CancellationToken cancellation) => Task.Run(() => core.SearchGroupBy(searchParams), cancellation);
 
-	public Task<List<SearchDataSchema>> GetClipSearchSchemasAsync() => Task.Run(() => metadataSchemaHelper.GetSearchSchemas(1));
+	public Task<List<SearchDataSchema>> GetClipSearchSchemasAsync() => Task.Run(() => metadataSchemaHelper.GetSearchSchemas((int)SearchSchemaType.Clip));
 
 	public Task<ClipSearchResult> SearchClipsAsync(CYLAREX.VALRINEX.Hub.Models.Search.ParameterSet searchParams, bool? mergeWithParent, CancellationToken cancellation) => core.SearchClipsAsync(searchParams, mergeWithParent, cancellation);
 

@@ -546,7 +546,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                         docKey = key
                     };
 
-                var schema = core.metadataSchemaHelper.FindSearchSchema(0, key);
+                var schema = core.metadataSchemaHelper.FindSearchSchema((int)SearchSchemaType.Asset, key);
                 var info = new N1ql.N1qlSearchInfo()
                 {
                     schemaKey = key,

@@ -203,12 +203,12 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             {
                 // The aggregate count column has no schema and no alias of its own.
                 if (key == AggregateCountAlias) return new N1qlSearchInfo { schemaKey = key, docKey = key };
-                var schema = core.metadataSchemaHelper.FindSearchSchema((int)SearchSchemaType.clip, key);
+                var schema = core.metadataSchemaHelper.FindSearchSchema((int)SearchSchemaType.Clip, key);
                 // "clip:source:" keys fall back to the asset schema of the stripped key, for
                 // example "clip:source:X" looks up "X".
                 if (schema == null && key.StartsWith("clip:source:"))
                 {
-                    schema = core.metadataSchemaHelper.FindSearchSchema((int)SearchSchemaType.asset, key.Replace("clip:source:", ""));
+                    schema = core.metadataSchemaHelper.FindSearchSchema((int)SearchSchemaType.Asset, key.Replace("clip:source:", ""));
                 }
 
                 var info = new N1qlSearchInfo

@@ -18,7 +18,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
         // converting run in a pipeline. A missing document gives a null model.
         ids.Select(x => _GetDbDoc<T>(x, flags)).PipelineTask(100, (x, i) =>
             result[i] = (x.Item1, x.Item2, x.Item2 == null ? default(T?) : _DbDocToModel<T>(x.Item2))
-        , 2);
+        , DbDocToModel_Concurrency);
         return result.ToList();
     }
 
@@ -27,7 +27,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
         (Document?, CBLConvertJsonInformation?, T?)[] result = new (Document?, CBLConvertJsonInformation?, T?)[ids.Count];
         await ids.Select(x => _GetDbDoc<T>(x, flags)).PipelineTaskAsync(100, (x, i) =>
             result[i] = (x.Item1, x.Item2, x.Item2 == null ? default(T?) : _DbDocToModel<T>(x.Item2))
-        , 2).ConfigureAwait(false);
+        , DbDocToModel_Concurrency).ConfigureAwait(false);
         return result.ToList();
     }
 

@@ -150,9 +150,9 @@ public class CBLAssetRepository : IAssetRepository, IDisposable, ICBLAssetReposi
 
 	public Task<MetadataSchemaList> GetMetadataSchemasAsync(bool? isCustom) => Task.Run(() => metadataSchemaHelper.GetMetadataSchemaList(isCustom));
 
-	public Task<SyncContext> GetSyncContextAsync(string targetHost) => Task.Run(() => ((ISyncService)core.syncSvc).GetSyncContext(targetHost));
+	public Task<SyncContext> GetSyncContextAsync(string targetHost) => Task.Run(() => core.syncSvc.GetSyncContext(targetHost));
 
-	public Task<List<SyncContext>> EnumSyncContextsAsync() => Task.Run(() => ((ISyncService)core.syncSvc).EnumSyncContexts());
+	public Task<List<SyncContext>> EnumSyncContextsAsync() => Task.Run(() => core.syncSvc.EnumSyncContexts());
 
 	public async Task<SyncContext> CreateSyncContextAsync(string targetHost, SyncContextParams param) {
 		var wrapParam = (SyncContextParams)param.Clone();
@@ -240,25 +240,25 @@ public class CBLAssetRepository : IAssetRepository, IDisposable, ICBLAssetReposi
 		// Compaction stays suspended while the context is created, so blobs are not collected
 		// before the new context starts tracking them.
 		using (compaction.ScopedSuspend()) {
-			return await ((ISyncService)core.syncSvc).CreateSyncContextAsync(targetHost, wrapParam);
+			return await core.syncSvc.CreateSyncContextAsync(targetHost, wrapParam);
 		}
 	}
 
 	public Task DeleteSyncContextAsync(string targetHost) => Task.Run(() => {
 		using (compaction.ScopedSuspend()) {
-			((ISyncService)core.syncSvc).DeleteSyncContext(targetHost);
+			core.syncSvc.DeleteSyncContext(targetHost);
 		}
 	});
 
 	public Task<SyncTarget> GetSyncTargetAsync(string targetHost) => Task.Run(() => {
 		using (compaction.ScopedSuspend()) {
-			return ((ISyncService)core.syncSvc).GetSyncTarget(targetHost);
+			return core.syncSvc.GetSyncTarget(targetHost);
 		}
 	});
 
 	public Task<List<SyncTarget>> EnumSyncTargetsAsync() => Task.Run(() => {
 		using (compaction.ScopedSuspend()) {
-			return ((ISyncService)core.syncSvc).EnumSyncTargets();
+			return core.syncSvc.EnumSyncTargets();
 		}
 	});
 }

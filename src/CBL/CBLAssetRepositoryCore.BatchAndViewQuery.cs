@@ -195,13 +195,13 @@ public partial class CBLAssetRepositoryCore : IDisposable
 					cond = cond.ConcatAnd(f.DocId.ToExpression(CBLMapView.DocIdName));
 					cond = cond.ConcatAnd(f.AssetType.ToExpression("asset:type"));
 					cond = cond.ConcatAnd(f.AssociationId.ToExpression(Meta.ID));
-					cond = cond.ConcatAnd(((IExpression)ViewDocTypeKey.ToPropExpr()).EqualTo(ViewDocType.Assoc.ToValueExpr()));
+					cond = cond.ConcatAnd(ViewDocTypeKey.ToPropExpr().EqualTo(ViewDocType.Assoc.ToValueExpr()));
 
 					return new GetViewResult
 					{
 						DB = assetDB.GetView("association").DB,
 						Source = assetDB.GetView("association").DB.Source,
-						Where = cond ?? ((IExpression)CBLMapView.DocIdName.ToPropExpr()).IsValued(),
+						Where = cond ?? CBLMapView.DocIdName.ToPropExpr().IsValued(),
 						SelectDocId = _SelectDocId,
 						SelectSubDocId = _SelectSubDocId,
 						GroupByDocId = _GroupByDocId
@@ -306,7 +306,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
 					{
 						DB = assetDB.GetView("marker").DB,
 						Source = assetDB.GetView("marker").DB.Source,
-						Where = cond ?? ((IExpression)CBLMapView.DocIdName.ToPropExpr()).IsValued(),
+						Where = cond ?? CBLMapView.DocIdName.ToPropExpr().IsValued(),
 						Orders = orders,
 						SelectDocId = _SelectDocId,
 						SelectSubDocId = _SelectSubDocId,

@@ -151,7 +151,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
         if (!string.IsNullOrEmpty(model.rev) && repoDoc.Doc!.RevisionID != model.rev)
             throw new EHubException(EHubError.DocumentRevConflict, $"Revision '{model.rev}' is not matched to '{repoDoc.Doc.RevisionID}'.");
 
-        return _UpdateDocument(context, ctxModified, repoDoc.Doc!, (repoDoc.Json as CBLConvertJsonInformation)!, repoDoc.ModelCache as T, model, flags);
+        return _UpdateDocument(context, ctxModified, repoDoc.Doc!, repoDoc.Json, repoDoc.ModelCache as T, model, flags);
     }
 
     internal CBLRepoOperationResult DeleteDocument<T>(ICBLBatchContext context, Document? dbDoc, T? model, DeleteDocFlags flags) where T : class, IDocument
@@ -306,7 +306,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
                 }
                 else
                     return docIds.Select(x => _GetModel<T>(x, GetDocFlags.ModelCache))
-                        .Select(x => ((IDbOperationResult)new CBLRepoOperationResult(false), default(T)!, (T)x!)).ToList();
+                        .Select(x => ((IDbOperationResult)new CBLRepoOperationResult(false), default(T)!, x!)).ToList();
             }
         }
 

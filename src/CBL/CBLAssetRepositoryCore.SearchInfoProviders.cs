@@ -42,7 +42,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                     // The edit list is compared by its hash, not as an object. A null hash becomes
                     // an empty string, so the rebuilt condition keeps the caller's operator and
                     // name and still has a string value.
-                    var edl = ((JsonElement)cond.value).JsonElementTo<GenericObject>();
+                    var edl = cond.value.JsonElementTo<GenericObject>();
                     var edlHash = core._GetEdlHash(edl) ?? string.Empty;
                     return new Condition { ope = cond.ope, name = cond.name, value = edlHash.ObjectToJsonElement() }
                         .ConditionToExpression(info, this);
@@ -55,7 +55,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 {
                     // Only EXISTS true is handled here. EXISTS false falls through to the
                     // relation-alias check and then to the URI-path handling.
-                    var cval = (JsonElement)cond.value;
+                    var cval = cond.value;
                     if (cval.ValueKind == JsonValueKind.True)
                     {
                         relToOuterJoins ??= new Dictionary<string, (string alias, IN1qlJoin join)>();
@@ -84,7 +84,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 {
                     if (cond.ope == Operator.EXISTS)
                     {
-                        var cval = (JsonElement)cond.value;
+                        var cval = cond.value;
                         // EXISTS false uses the outer-join alias: an asset with no relation to the
                         // given asset has no match there, so RelationTo is unvalued.
                         if (cval.ValueKind == JsonValueKind.False)
@@ -122,7 +122,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                         return SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(relInfo.alias)
                             .EqualTo(N1qlExpr.String(relInfo.assetId))
                             .And(SearchDataSchemaKey.RelationType.ToN1qlPropExpr(relInfo.alias)
-                                .Operate(cond.ope, N1qlExpr.String(((JsonElement)cond.value).GetString())));
+                                .Operate(cond.ope, N1qlExpr.String(cond.value.GetString())));
                     }
                 }
                 return GetSpecialConditionExpression_for_UriPath(this, info, cond);
@@ -392,7 +392,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                     var isNotMissing = (sourceExists == null) ? prop.IsNotMissing() : prop.IsNull().Or(sourceExists);
                     if (cond.ope == Operator.EXISTS)
                     {
-                        var value = (JsonElement)cond.value;
+                        var value = cond.value;
                         if (value.ValueKind == JsonValueKind.True)
                         {
                             return N1qlExpr.Case(new[] { (isNotMissing, prop.IsMissing().Or(prop.IsValued())) },

@@ -308,7 +308,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             switch (typeIndex)
             {
                 case < 0:
-                    doc.SetString("CT:s", (string)att.contentType);
+                    doc.SetString("CT:s", att.contentType);
                     break;
                 default:
                     doc.SetInt("CT:i", typeIndex);

@@ -275,8 +275,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
             qp.Selects = [qp.SelectDocId];
             // The default limit is applied when the view sets none, which caps how many existing
             // matches can be returned.
-            var limit = qp.Limit ?? DefaultQueryLimit;
-            qp.Limit = limit;
+            qp.Limit = qp.Limit ?? DefaultQueryLimit;
             var docIds = qp.ExecuteQuery(q =>
             {
                 var sql = (q as CouchbaseLite.Internal.Query.CouchbaseQueryV2)!.GetQueryString();

@@ -285,13 +285,11 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                             // then the asset itself. An empty id counts as absent.
                             if (!string.IsNullOrEmpty(markerAssocId))
                             {
-                                var assoc = res.Asset.associations.Find(x => x.id == markerAssocId);
-                                res.MetadataHolder = assoc;
+                                res.MetadataHolder = res.Asset.associations.Find(x => x.id == markerAssocId);
                             }
                             else if (!string.IsNullOrEmpty(markerClipId))
                             {
-                                var clip = res.Asset.clips.Find(x => x.id == markerClipId);
-                                res.MetadataHolder = clip;
+                                res.MetadataHolder = res.Asset.clips.Find(x => x.id == markerClipId);
                             }
                             else
                             {
@@ -336,13 +334,11 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                             }
                             else if (!string.IsNullOrEmpty(atchAssocId))
                             {
-                                var assoc = res.Asset.associations.Find(x => x.id == atchAssocId);
-                                res.AttachmentHolder = assoc;
+                                res.AttachmentHolder = res.Asset.associations.Find(x => x.id == atchAssocId);
                             }
                             else if (!string.IsNullOrEmpty(atchClipId))
                             {
-                                var clip = res.Asset.clips.Find(x => x.id == atchClipId);
-                                res.AttachmentHolder = clip;
+                                res.AttachmentHolder = res.Asset.clips.Find(x => x.id == atchClipId);
                             }
                             else
                             {

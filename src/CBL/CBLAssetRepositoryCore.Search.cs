@@ -70,8 +70,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
         {
             provider.GetSelectResult(),
         };
-        var view2 = view.DB;
-        var docIds = view2.DoQuery(provider.AssetAlias, selects, provider.Joins, exp, ord, searchParams.startAt, searchParams.maxResults, (query, queryExpr) =>
+        var docIds = view.DB.DoQuery(provider.AssetAlias, selects, provider.Joins, exp, ord, searchParams.startAt, searchParams.maxResults, (query, queryExpr) =>
         {
             onQueryCreated?.Invoke(query, queryExpr);
         }).Select(x => x[0] as string).ToArray()!;

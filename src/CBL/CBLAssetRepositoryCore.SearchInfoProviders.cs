@@ -55,8 +55,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 {
                     // Only EXISTS true is handled here. EXISTS false falls through to the
                     // relation-alias check and then to the URI-path handling.
-                    var cval = cond.value;
-                    if (cval.ValueKind == JsonValueKind.True)
+                    if (cond.value.ValueKind == JsonValueKind.True)
                     {
                         relToOuterJoins ??= new Dictionary<string, (string alias, IN1qlJoin join)>();
                         // The empty key stands for "from any asset". Later conditions reuse the
@@ -84,10 +83,9 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 {
                     if (cond.ope == Operator.EXISTS)
                     {
-                        var cval = cond.value;
                         // EXISTS false uses the outer-join alias: an asset with no relation to the
                         // given asset has no match there, so RelationTo is unvalued.
-                        if (cval.ValueKind == JsonValueKind.False)
+                        if (cond.value.ValueKind == JsonValueKind.False)
                         {
                             var relOutInfo = GetRelationToOuterAlias(relInfo.assetId);
                             return SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(relOutInfo.alias).IsNotValued();

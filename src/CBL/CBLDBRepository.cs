@@ -99,8 +99,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                                 $",\"explain\":{JsonSerializer.Serialize(explainRes)}" +
                                 $"}}";
 
-                            JsonElement ret = json.DeserializeJsonString<JsonElement>();
-                            return ret;
+                            return json.DeserializeJsonString<JsonElement>();
                         }
                     }
                 }
@@ -122,8 +121,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 {
                     using (var doc = db.GetDocument(docId))
                     {
-                        JsonElement ret = doc.ToJSON().DeserializeJsonString<JsonElement>();
-                        return ret;
+                        return doc.ToJSON().DeserializeJsonString<JsonElement>();
                     }
                 }
             }, cancellation);

@@ -55,7 +55,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
 
     private (string[], int?) _Search<T>(ParameterSet searchParams, Action<string[]>? onDocIds, bool requireTotal) where T : class, IAssetDocument
     {
-        var view = assetDB!.GetView(nameof(CBLAssetRepository.metadata))!;
+        var view = assetDB!.GetView("metadata")!;
         var provider = new SearchInfoProvider(this, view, "asset");
         // SearchInfoProvider provider を渡して condtion を検査してフルテキスト検索が含まれるか取得
         bool includeFullText = searchParams.query.FlattenCondition()
@@ -117,7 +117,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
         // Compaction stays suspended until this method returns, so it cannot run during the query.
         using var dummy = compaction.ScopedSuspend();
 
-        var view = assetDB!.GetView(nameof(CBLAssetRepository.metadata))!;
+        var view = assetDB!.GetView("metadata")!;
         var provider = new SearchInfoProvider(this, view, "asset");
         var list = _SearchGroupBy(searchParams, provider, view, out int total, out string? statement);
 
@@ -183,7 +183,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
     public SearchGroupResult SearchUriConflicts(ParameterSet searchParams)
     {
         using var dummy = AttachmentCompactionTaskExtensions.ScopedSuspend(compaction);
-        var view = assetDB!.GetView(nameof(CBLAssetRepository.metadata))!;
+        var view = assetDB!.GetView("metadata")!;
         var provider = new SearchInfoProvider(this, view, null);
 
         var (caseIdx, caseOrIdx) = SearchDataSchemaKey.AssocUri.GetUriPropertyKeys();
@@ -214,7 +214,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
     // 使われていないエイリアスのリストをつくる
     public (List<string>, int) SearchUnusedAliasIds(ParameterSet searchParams)
     {
-        var view = assetDB!.GetView(nameof(CBLAssetRepository.metadata))!;
+        var view = assetDB!.GetView("metadata")!;
         var assetAlias = "asset";
         var relAlias = "rel";
 
@@ -280,7 +280,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
 
     internal void _SearchUnusedGeneratorIds(IList<string> sourceIds, List<string> result)
     {
-        var view = assetDB!.GetView(nameof(CBLAssetRepository.metadata))!;
+        var view = assetDB!.GetView("metadata")!;
         var provider = new SearchInfoProvider(this, view, "asset");
 
         // Keeps the requested IDs that are generator assets and have a valued relation:from::type.

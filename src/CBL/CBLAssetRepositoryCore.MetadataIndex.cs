@@ -379,7 +379,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 // Exceptions are swallowed here.
                 if (doc.GetNullableEnum<AssetStoreDocType>("docType") == AssetStoreDocType.Asset)
                     return CBLConvertExtensions.JsonToModel<Asset>(new CBLConvertJsonInformation(doc), new CBLConvertContext { Options = convertOpt });
-                else if (doc.GetNullableEnum<AssetStoreDocType>("docType") == AssetStoreDocType.MetadataSchemaList)
+                else if (doc.GetNullableEnum<AssetStoreDocType>("docType") == AssetStoreDocType.MetadataSchema)
                     return CBLConvertExtensions.CBLDocToModel<MetadataSchemaDocument>(doc);
             }
             catch { }

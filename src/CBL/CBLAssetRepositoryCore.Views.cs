@@ -44,10 +44,10 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 {
                     switch (doc.GetNullableEnum<AssetStoreDocType>("docType"))
                     {
-                        case AssetStoreDocType.asset:
+                        case AssetStoreDocType.Asset:
                             return doc.JsonToModel<Asset>(new CBLConvertJsonInformation(doc),
                                 new CBLConvertContext { Options = convertOpt });
-                        case AssetStoreDocType.metadataSchema:
+                        case AssetStoreDocType.MetadataSchema:
                             return doc.CBLDocToModel<MetadataSchemaDocument>();
                     }
                 }
@@ -148,7 +148,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                         var former = formerObj as Asset;
                         using var doc = new MutableDocument(asset.id);
                         doc.SetString(ViewDocTypeKey, ViewDocType.Asset.ToString());
-                        doc.SetEnum("docType", AssetStoreDocType.asset);
+                        doc.SetEnum("docType", AssetStoreDocType.Asset);
                         
                         // An alias asset stores only its aliasOf target; metadata and association
                         // fields are not indexed for it.

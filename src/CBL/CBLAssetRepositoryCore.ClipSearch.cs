@@ -52,12 +52,12 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                 new()
                 {
                     key = CBLMapView.DocIdName,
-                    direction = Direction.asc,
+                    direction = Direction.ASC,
                 },
                 new()
                 {
                     key = "clip:index",
-                    direction = Direction.asc,
+                    direction = Direction.ASC,
                 },
             };
 

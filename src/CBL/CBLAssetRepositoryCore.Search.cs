@@ -223,7 +223,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
         // written back into searchParams.
         searchParams.orderBy ??= new()
         {
-                new() { key = SearchDataSchemaKey.AliasOf, direction = Direction.ascend },
+                new() { key = SearchDataSchemaKey.AliasOf, direction = Direction.ASC },
         };
         IN1qlExpr? exp = searchParams.query?.ToExpression(provider);
         var ord = searchParams.orderBy?.ToOrdering(provider);

@@ -74,8 +74,8 @@ public partial class CBLAssetRepositoryCore : IDisposable
 				}
 
 				// copy file content
-				var assets = inMoving.clip.FlattenAttachment().IdZipNotNull(c0.FlattenAttachment());
-				foreach (var (to, from) in assets)
+				var attachments = inMoving.clip.FlattenAttachment().IdZipNotNull(c0.FlattenAttachment());
+				foreach (var (to, from) in attachments)
 				{
 					if (to.content == null)
 					{

@@ -297,14 +297,14 @@ public partial class CBLAssetRepositoryCore: IDisposable
             provider.GetSelectResult(),
         };
         // The query starts at 0, uses the batch size as its limit, and applies no ordering.
-        var aliasList = view.DB.DoQuery(provider.AssetAlias, selects, provider.Joins, exp, null, 0, sourceIds.Count, (query, queryExpr) =>
+        var generatorIds = view.DB.DoQuery(provider.AssetAlias, selects, provider.Joins, exp, null, 0, sourceIds.Count, (query, queryExpr) =>
         {
             onQueryCreated?.Invoke(query, queryExpr);
         }).Select(x => x[0] as string).ToArray()!;
 
         // The requested IDs that matched no such generator are appended to the shared list in
         // batch order.
-        result.AddRange(sourceIds.Except(aliasList));
+        result.AddRange(sourceIds.Except(generatorIds));
     }
 
     //　アセット、サブアセットが見つかったリストを取得

@@ -61,22 +61,22 @@ namespace CYLAREX.VALRINEX.Hub.CBL
                         // The empty key stands for "from any asset". Later conditions reuse the
                         // one cached outer join instead of adding a second join.
                         var relId = string.Empty;
-                        if (!relToOuterJoins.TryGetValue(relId, out var tuple))
+                        if (!relToOuterJoins.TryGetValue(relId, out var joinInfo))
                         {
-                            tuple.alias = relToOuterAlias;
+                            joinInfo.alias = relToOuterAlias;
                             var on = CBLMapView.DocIdName.ToN1qlPropExpr(AssetAlias)
-                                .EqualTo(SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(tuple.alias))
-                                .And(core.ViewDocTypeKey.ToN1qlPropExpr(tuple.alias).EqualTo(ViewDocType.Relation.ToN1qlExpr()));
+                                .EqualTo(SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(joinInfo.alias))
+                                .And(core.ViewDocTypeKey.ToN1qlPropExpr(joinInfo.alias).EqualTo(ViewDocType.Relation.ToN1qlExpr()));
                             // This is a left outer join, so an asset with no matching relation
                             // document is still kept, with RelationTo unvalued on that alias.
-                            tuple.join = AddJoin(N1qlJoin.LeftOuterJoin(N1qlDataSource.Database().As(tuple.alias)).On(on));
-                            relToOuterJoins.Add(relId, tuple);
+                            joinInfo.join = AddJoin(N1qlJoin.LeftOuterJoin(N1qlDataSource.Database().As(joinInfo.alias)).On(on));
+                            relToOuterJoins.Add(relId, joinInfo);
                         }
                         // The outer join can return one row per matching relation, so results are
                         // made distinct to keep one row per asset. An asset with an incoming
                         // relation has RelationTo valued on that alias.
                         selectDistinct = true;
-                        return SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(tuple.alias).IsValued();
+                        return SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(joinInfo.alias).IsValued();
                     }
                 }
                 if (GetRelationToAlias(info.schemaKey, out var relInfo))

@@ -193,12 +193,12 @@ public partial class CBLAssetRepositoryCore : IDisposable
                     if (retrieveUri && uri == null)
                     {
                         // search the uri of the file association
-                        var aliases = doc.GetArray("associations");
-                        if (aliases != null)
+                        var associations = doc.GetArray("associations");
+                        if (associations != null)
                         {
-                            for (int j = 0, cnt = aliases.Count; j < cnt; j++)
+                            for (int j = 0, cnt = associations.Count; j < cnt; j++)
                             {
-                                var obj = aliases.GetDictionary(j);
+                                var obj = associations.GetDictionary(j);
                                 if (obj != null)
                                 {
                                     // The first association of type File wins.

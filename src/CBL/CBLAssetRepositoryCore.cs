@@ -283,7 +283,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
             for (var i=0; i < bulkCount && candidates.Count > 0; i++) { var v = candidates.First(); candidates.Remove(v); bulkSet.Add(v); }
             // Only keys from this batch that no attachment entry references are deleted.
             // Referenced keys are just dropped from the candidates.
-            var usingCandidates = QueryUsingBlobs(bulkSet); // always a subset of candidates
+            var usingCandidates = QueryUsingBlobs(bulkSet); // always a subset of bulkSet
             foreach (var b in bulkSet.Except(usingCandidates))
             {
                 var path = GetBlobFilePath(databasePath!, b);

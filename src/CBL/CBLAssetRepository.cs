@@ -184,10 +184,10 @@ public class CBLAssetRepository : IAssetRepository, IDisposable, ICBLAssetReposi
 
 				// Blob keys of the pulled versions and of the versions they replaced are paired up
 				// so each attachment is reported once, as still in use or as removed.
-				var newAssets = syncChg.Models?.SelectMany(x => (x as Asset).SafeFlattenAttachment().Select(a => (a.blobHolder as ICBLBlobHolder)?.BlobKey));
-				var oldAssets = syncChg.FormerModels?.SelectMany(x => (x as Asset).SafeFlattenAttachment().Select(a => (a.blobHolder as ICBLBlobHolder)?.BlobKey));
+				var newBlobs = syncChg.Models?.SelectMany(x => (x as Asset).SafeFlattenAttachment().Select(a => (a.blobHolder as ICBLBlobHolder)?.BlobKey));
+				var oldBlobs = syncChg.FormerModels?.SelectMany(x => (x as Asset).SafeFlattenAttachment().Select(a => (a.blobHolder as ICBLBlobHolder)?.BlobKey));
 
-				foreach (var (nu, old) in newAssets.ComparedZip(oldAssets)) {
+				foreach (var (nu, old) in newBlobs.ComparedZip(oldBlobs)) {
 					// A key present in the new version wins, so a blob kept across the update is
 					// never reported as removed.
 					if (nu is not null) {

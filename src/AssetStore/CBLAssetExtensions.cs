@@ -19,7 +19,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore {
               .AddCBLSyncService()  //must before AddCBLConfig
               .AddCBLConfig(serviceDataDirName,
                             DBSchemaVersionDefinition.AssetStore.CurrentDataVersions,
-                            DBSchemaVersionDefinition.AssetStore.NoBackupVerions)
+                            DBSchemaVersionDefinition.AssetStore.NoBackupVersions)
               .AddSingleton<ICBLFactory, CBLFactory>()
               .AddTransient<IDBDataMigration, CBLDBDataMigration>()
               .AddSingleton<ISearchDataSchemaHelper, SearchDataSchemaHelper>()

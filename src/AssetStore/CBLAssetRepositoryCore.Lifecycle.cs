@@ -502,7 +502,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
             return (dbDoc, new CBLConvertJsonInformation(dbDoc));
         }
 
-        private Asset? _convt0(Document doc) => _DbDocToModel<Asset>(new CBLConvertJsonInformation(doc));
+        private Asset? _DbDocToAsset(Document doc) => _DbDocToModel<Asset>(new CBLConvertJsonInformation(doc));
 
         private T _DbDocToModel<T>(CBLConvertJsonInformation json) where T : class, IDocument
         {

@@ -78,10 +78,10 @@ public partial class CBLAssetRepositoryCore : IDisposable
     {
         // The id callback does nothing here; the total is required so paging clients get a count
         // even on full pages.
-        var (ids, total) = _Search<Asset>(searchParams, (item) => { }, reqireTotal: true);
+        var (ids, total) = _Search<Asset>(searchParams, (item) => { }, requireTotal: true);
         // Documents are fetched in query order, and ids whose document is gone come back null and
         // are dropped below.
-        var assets = ids.Length > 0 ? await assetDB.GetDocuments_ordered_async(ids.ToList(), _convt0, failIfNotFound: false) : Array.Empty<Asset?>();
+        var assets = ids.Length > 0 ? await assetDB.GetDocuments_ordered_async(ids.ToList(), _DbDocToAsset, failIfNotFound: false) : Array.Empty<Asset?>();
 
         return new AssetSearchResult
         {
@@ -91,7 +91,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
         };
     }
 
-    ValueTuple<string[], int?> _Search<T>(ParameterSet searchParams, Action<string[]> onDocIds, bool reqireTotal) where T : class, IAssetDocument
+    ValueTuple<string[], int?> _Search<T>(ParameterSet searchParams, Action<string[]> onDocIds, bool requireTotal) where T : class, IAssetDocument
     {
         var view = assetDB.GetView("metadata");
 
@@ -123,7 +123,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
         // query; e.g. startAt 40 with 7 ids gives 47.
         if (docIds.Length < searchParams.maxResults)
             total = searchParams.startAt + docIds.Length;
-        else if (reqireTotal)
+        else if (requireTotal)
             total = _CountRows(view.DB, provider, needFts, selects, exp);
 
         return (docIds!, total);
@@ -328,7 +328,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
     public List<string> SearchAssetIds(ParameterSet searchParams)
     {
         // Totals are not needed here, so no count query runs even on a full page.
-        var (ids, _) = _Search<Asset>(searchParams, (item) => { }, reqireTotal: false);
+        var (ids, _) = _Search<Asset>(searchParams, (item) => { }, requireTotal: false);
 
         return ids.ToList();
     }

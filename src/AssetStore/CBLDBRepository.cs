@@ -6,9 +6,9 @@ using CBLUtility = CYLAREX.VALRINEX.Hub.CBL.Utility;
 
 namespace CYLAREX.VALRINEX.Hub.AssetStore
 {
-    class CBLNameConfigXX : CBLNameConfigV3
+    class CBLNameConfigWithDataDir : CBLNameConfigV3
     {
-        public CBLNameConfigXX(string dirName)
+        public CBLNameConfigWithDataDir(string dirName)
         {
             // A null or empty name falls back to "data2".
             DataDirName = string.IsNullOrEmpty(dirName) ? "data2" : dirName;
@@ -45,7 +45,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
         {
             return Task.Run(() =>
             {
-                var nameCfg = new CBLNameConfigXX(name);
+                var nameCfg = new CBLNameConfigWithDataDir(name);
 
                 var dbCfg = new DatabaseConfiguration()
                 {
@@ -106,7 +106,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
         {
             return Task.Run(() =>
             {
-                var nameCfg = new CBLNameConfigXX(null);
+                var nameCfg = new CBLNameConfigWithDataDir(null);
 
                 var dbCfg = new DatabaseConfiguration()
                 {
@@ -128,7 +128,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
         {
             return Task.Run(() =>
             {
-                var nameCfg = new CBLNameConfigXX(null);
+                var nameCfg = new CBLNameConfigWithDataDir(null);
 
                 var dbCfg = new DatabaseConfiguration()
                 {

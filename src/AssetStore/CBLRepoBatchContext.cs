@@ -95,10 +95,10 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore {
       }).ToList();
     }
 
-    public void PreprocessToBatch<T>(IList<(string docId, IDbDocument? doc, T depMp)> toBeUpdated) where T : class, IDocument {
+    public void PreprocessToBatch<T>(IList<(string docId, IDbDocument? doc, T model)> toBeUpdated) where T : class, IDocument {
       // Only Asset documents need preprocessing. The call does nothing for other document types.
       if (typeof(T) == typeof(Asset)) {
-        core.PreprocessToBatch(this.context, toBeUpdated.Cast<(string docId, IDbDocument? doc, Asset depMp)>());
+        core.PreprocessToBatch(this.context, toBeUpdated.Cast<(string docId, IDbDocument? doc, Asset model)>());
       }
     }
 

@@ -13,7 +13,7 @@ namespace CYLAREX.VALRINEX.Hub.CBL
             public static string[] CurrentDataVersions { get; } = ["rev1"];
 
             /// <summary>Data versions whose data needs no backup before a migration.</summary>
-            public static string[] NoBackupVerions { get; } = [];
+            public static string[] NoBackupVersions { get; } = [];
         }
     }
 

@@ -186,7 +186,7 @@ namespace CYLAREX.VALRINEX.Hub.Models
 
         List<DocumentResult<T>> GetDocuments<T>(IList<string> docIds, GetDocFlags flags) where T : class, IDocument;
 
-        void PreprocessToBatch<T>(IList<(string docId, IDbDocument? doc, T depMp)> toBeUpdated) where T : class, IDocument;
+        void PreprocessToBatch<T>(IList<(string docId, IDbDocument? doc, T model)> toBeUpdated) where T : class, IDocument;
 
         void CheckRelationTo(string docId);
 

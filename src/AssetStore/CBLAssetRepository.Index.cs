@@ -136,16 +136,16 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 						// 實體 asset 索引
 						if ( string.IsNullOrEmpty( asset.aliasOf ) )
 						{
-							var keyword = new StringBuilder();
-							_IndexAssetMetadata( viewOpe, doc, asset, formerAsset, keyword );
+							var fullText = new StringBuilder();
+							_IndexAssetMetadata( viewOpe, doc, asset, formerAsset, fullText );
 
 							// association analytics data
 							foreach ( AssociationType assocType in Enum.GetValues( typeof( AssociationType ) ) )
 							{
-								bool hasFlag = assocType != AssociationType.None;
+								bool includeMetadata = assocType != AssociationType.None;
 								_IndexAssociationMetadata(
 									viewOpe,
-									doc, asset, assocType, hasFlag, keyword
+									doc, asset, assocType, includeMetadata, fullText
 								);
 							}
 						}
@@ -336,10 +336,10 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 
 			// store content type in int-coding
 			// if not found, store content type in raw format
-			var storeByContentType = contentTypeMap.GetIndex( att.contentType );
-			if ( storeByContentType >= 0 )
+			var contentTypeIndex = contentTypeMap.GetIndex( att.contentType );
+			if ( contentTypeIndex >= 0 )
 			{
-				newDoc.SetInt( "CT:i", storeByContentType );
+				newDoc.SetInt( "CT:i", contentTypeIndex );
 			}
 			else
 			{

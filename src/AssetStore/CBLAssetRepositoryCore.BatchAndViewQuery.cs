@@ -34,10 +34,10 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                         // as the previous model.
                         old.ModelCache = old.Json.JsonToModel<Asset>(new() { Options = convertOpt });
                     }
-                    var diff = (old?.ModelCache as Asset)?.clips;
+                    var oldClips = (old?.ModelCache as Asset)?.clips;
                     // Clips are paired by id. A null on the new side means the clip left this
                     // asset, and a null on the old side means it arrived.
-                    foreach (var (newClip, oldClip) in (x.asset?.clips).IdZip(diff))
+                    foreach (var (newClip, oldClip) in (x.asset?.clips).IdZip(oldClips))
                     {
                         // Detect moving clips
                         if (newClip == null)
@@ -60,25 +60,25 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 .ToArray();
 
             Dictionary<string, List<Clip>> movings = new();
-            foreach (var (oldUri, (newUri, oldClip)) in removings)
+            foreach (var (clipId, (oldUri, oldClip)) in removings)
             {
                 // A clip id that was removed from one asset and added to another in the same batch
                 // counts as moved. The entry is keyed by the uri that held it before, so that
                 // document's views get redone.
-                if (addings.TryGetValue(oldUri, out var clipping))
+                if (addings.TryGetValue(clipId, out var movedIn))
                 {
-                    if (movings.TryGetValue(newUri, out var clipAdding))
+                    if (movings.TryGetValue(oldUri, out var movedClips))
                     {
-                        clipAdding.Add(oldClip);
+                        movedClips.Add(oldClip);
                     }
                     else
                     {
-                        movings.Add(newUri, [ oldClip ]);
+                        movings.Add(oldUri, [ oldClip ]);
                     }
                     // Only attachments present in both the moved-in clip and its earlier copy are
                     // paired by id; when the new one carries no content, the old blob is read and
                     // inlined as Base64, so the content survives the clip leaving its old asset.
-                    foreach (var (newAtt, oldAtt) in clipping.Item2.FlattenAttachment().IdZipNotNull(oldClip.FlattenAttachment()))
+                    foreach (var (newAtt, oldAtt) in movedIn.Item2.FlattenAttachment().IdZipNotNull(oldClip.FlattenAttachment()))
                     {
                         // Copy blobs
                         if (newAtt.content == null)
@@ -254,7 +254,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                         GroupByDocId = [ CBLMapView.DocIdName.ToPropExpr("clip") ],
                     };
                 case QueryFromMarker marker:
-                    IOrdering[] orders3 = null;
+                    IOrdering[] markerOrders = null;
                     // A marker id on its own is enough to pick the markers. The owner filters and
                     // the ordering by in position apply only when no marker id is given.
                     if (marker.MarkerId?.hasValue ?? false)
@@ -272,7 +272,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                             .ConcatAnd(marker.AssociationId.ToExpression("association:id", true))
                             .ConcatAnd(marker.ClipId.ToExpression("clip:id", true))
                             ;
-                        orders3 = [ Ordering.Expression("marker:range:in:pos".ToPropExpr()).Ascending() ];
+                        markerOrders = [ Ordering.Expression("marker:range:in:pos".ToPropExpr()).Ascending() ];
                     }
                     filter = filter
                         .ConcatAnd(marker.AssetType.ToExpression("asset:type"))
@@ -284,13 +284,13 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                         DB = assetDB.GetView("marker").DB,
                         Source = assetDB.GetView("marker").DB.Source,
                         Where = filter ?? CBLMapView.DocIdName.ToPropExpr().IsValued(),
-                        Orders = orders3,
+                        Orders = markerOrders,
                         SelectDocId = _SelectDocId,
                         SelectSubDocId = _SelectSubDocId,
                         GroupByDocId = _GroupByDocId,
                     };
                 case QueryFromRelation relation:
-                    IJoin[] joins2 = null;
+                    IJoin[] relationJoins = null;
                     db = assetDB.GetView("metadata").DB;
 
                     // Every asset id in the uris is widened to all its related alias ids, and each
@@ -365,7 +365,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                         filter = filter
                             .ConcatAnd(relation.AssetType.ToExpression("asset:type".ToPropExpr("asset")))
                             ;
-                        joins2 = [
+                        relationJoins = [
                             Join.InnerJoin(db.DataSource("asset")).On(CBLMapView.DocIdName.ToPropExpr("rel").EqualTo(Meta.ID.ToPropExpr("asset")))
                             ];
                     }
@@ -376,7 +376,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                     {
                         DB = db,
                         Source = db.DataSource("rel"),
-                        Joins = joins2,
+                        Joins = relationJoins,
                         Where = filter,
                         SelectDocId = SelectResult.Expression(CBLMapView.DocIdName.ToPropExpr("rel")),
                         GroupByDocId = [ CBLMapView.DocIdName.ToPropExpr("rel") ],

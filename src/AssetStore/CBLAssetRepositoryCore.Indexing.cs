@@ -79,9 +79,9 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 // If there is no former asset, the former source list is empty, so every source id
                 // is indexed as a new traced relation.
                 var sourceIdsFormer = _ExtractClipSourceId(former?.clips!) ?? [];
-                foreach (var (sourceId, former_clip) in sourceIds.StringZipRestrict1(sourceIdsFormer, x => x))
+                foreach (var (sourceId, formerSourceId) in sourceIds.StringZipRestrict1(sourceIdsFormer, x => x))
                 {
-                    if (former_clip != null)
+                    if (formerSourceId != null)
                     {
                         // When a source id was already traced in the former asset, its existing
                         // relation document is kept and not rewritten.

@@ -78,7 +78,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
         return new Models.CountResult() { total = count };
     }
 
-    #region barcode
+    #region Sub-documents
 
     /// <summary>
     /// Each result row carries the sub-item id first and its owning asset's document id second;

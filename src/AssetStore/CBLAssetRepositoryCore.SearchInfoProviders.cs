@@ -35,27 +35,27 @@ public partial class CBLAssetRepositoryCore : IDisposable
         RelationJoinInfo GetRelationToOuterAlias(string assetId)
         {
             relToOuterJoins ??= new();
-            if (!relToOuterJoins.TryGetValue(assetId, out var handler))
+            if (!relToOuterJoins.TryGetValue(assetId, out var joinInfo))
             {
                 // The alias suffix is the cache size before insertion, so the first id gets suffix
                 // 0, the third distinct id gets suffix 2, and so on.
-                handler.Item1 = $"{relToOuterAlias}{relToOuterJoins.Count}";
+                joinInfo.Item1 = $"{relToOuterAlias}{relToOuterJoins.Count}";
                 var on = N1qlMeta.ID.ToN1qlPropExpr(AssetAlias)
-                    .EqualTo(CBLMapView.DocIdName.ToN1qlPropExpr(handler.Item1))
-                    .And(core.ViewDocTypeKey.ToN1qlPropExpr(handler.Item1).EqualTo(ViewDocType.Relation.ToN1qlExpr()))
-                    .And(SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(handler.Item1).EqualTo(N1qlExpr.String(assetId)));
+                    .EqualTo(CBLMapView.DocIdName.ToN1qlPropExpr(joinInfo.Item1))
+                    .And(core.ViewDocTypeKey.ToN1qlPropExpr(joinInfo.Item1).EqualTo(ViewDocType.Relation.ToN1qlExpr()))
+                    .And(SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(joinInfo.Item1).EqualTo(N1qlExpr.String(assetId)));
                 // Left outer, so an asset with no matching relation still yields a row and the
                 // caller can test the relation-to field for absence.
-                handler.Item2 = AddJoin(N1qlJoin.LeftOuterJoin(N1qlDataSource.Database().As(handler.Item1)).On(on));
+                joinInfo.Item2 = AddJoin(N1qlJoin.LeftOuterJoin(N1qlDataSource.Database().As(joinInfo.Item1)).On(on));
 
-                relToOuterJoins.Add(assetId, handler);
+                relToOuterJoins.Add(assetId, joinInfo);
             }
 
             return new()
             {
                 assetId = assetId,
-                alias = handler.Item1,
-                join = handler.Item2
+                alias = joinInfo.Item1,
+                join = joinInfo.Item2
             };
         }
         
@@ -203,25 +203,25 @@ public partial class CBLAssetRepositoryCore : IDisposable
                         // The empty string is only a cache slot for this unfiltered join. It is
                         // not compared with data.
                         string virtualRootAssetId = string.Empty;
-                        if (!relToOuterJoins.TryGetValue(virtualRootAssetId, out var handler))
+                        if (!relToOuterJoins.TryGetValue(virtualRootAssetId, out var joinInfo))
                         {
                             // This join uses the alias without a numeric suffix.
-                            handler.Item1 = relToOuterAlias;
+                            joinInfo.Item1 = relToOuterAlias;
 
                             var on = CBLMapView.DocIdName.ToN1qlPropExpr(AssetAlias)
-                                .EqualTo(SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(handler.Item1))
-                                .And(core.ViewDocTypeKey.ToN1qlPropExpr(handler.Item1).EqualTo(ViewDocType.Relation.ToN1qlExpr()));
+                                .EqualTo(SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(joinInfo.Item1))
+                                .And(core.ViewDocTypeKey.ToN1qlPropExpr(joinInfo.Item1).EqualTo(ViewDocType.Relation.ToN1qlExpr()));
 
-                            handler.Item2 = AddJoin(N1qlJoin.LeftOuterJoin(N1qlDataSource.Database().As(handler.Item1)).On(on));
+                            joinInfo.Item2 = AddJoin(N1qlJoin.LeftOuterJoin(N1qlDataSource.Database().As(joinInfo.Item1)).On(on));
                             
-                            relToOuterJoins.Add(virtualRootAssetId, handler);
+                            relToOuterJoins.Add(virtualRootAssetId, joinInfo);
                         }
 
                         // When matching relation records exist, one asset can produce several
                         // rows, so the result is de-duplicated.
                         selectDistinct = true;
                         
-                        return SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(handler.Item1).IsNotValued();
+                        return SearchDataSchemaKey.RelationTo.ToN1qlPropExpr(joinInfo.Item1).IsNotValued();
                     }
                 }
                 

@@ -234,12 +234,12 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 
         private void _IndexMetadataValue(MetadataSchema schema, string key, MetadataProperty md, MetadataProperty linkedProp, ref Size? frameSize, ref Fraction? pixelAspect, ref Fraction? frameAspect, MutableDocument? doc, CBLMapView.IOperator viewOpe, StringBuilder? fullText, IIDHolder? inherited)
         {
-            var a = new UpdateAssetIndexContext { doc = doc, viewOpe = viewOpe, fullText = fullText, inherited = inherited, frameSize = frameSize, pixelAspect = pixelAspect, frameAspect = frameAspect };
-            _ConvertPropertyToCBLDoc(schema, key, md, linkedProp, ref a);
-            (frameSize, pixelAspect, frameAspect) = (a.frameSize, a.pixelAspect, a.frameAspect);
+            var state = new UpdateAssetIndexContext { doc = doc, viewOpe = viewOpe, fullText = fullText, inherited = inherited, frameSize = frameSize, pixelAspect = pixelAspect, frameAspect = frameAspect };
+            _ConvertPropertyToCBLDoc(schema, key, md, linkedProp, ref state);
+            (frameSize, pixelAspect, frameAspect) = (state.frameSize, state.pixelAspect, state.frameAspect);
         }
 
-        private void _ConvertPropertyToCBLDoc(MetadataSchema schema, string key, MetadataProperty md, MetadataProperty linkedProp, ref UpdateAssetIndexContext a)
+        private void _ConvertPropertyToCBLDoc(MetadataSchema schema, string key, MetadataProperty md, MetadataProperty linkedProp, ref UpdateAssetIndexContext state)
         {
             // This reads md.value.Value without a check, so callers must only pass properties
             // whose value is present.
@@ -253,37 +253,37 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                         // document below.
                         if (schema.isFullTextIndexed == true && !String.IsNullOrEmpty(stringValue))
                         {
-                            a.fullText?.AppendLine(stringValue);
+                            state.fullText?.AppendLine(stringValue);
                         }
                         // Choice lists and exact-match-only fields are stored as plain strings;
                         // other fields go through StoreAndIndex for searchable indexing.
                         if (schema.choices != null || schema.isOnlyExactMatch == true)
                         {
-                            a.doc.SetString(key, stringValue);
+                            state.doc.SetString(key, stringValue);
                         }
                         else
                         {
-                            a.doc.StoreAndIndex(key, stringValue);
+                            state.doc.StoreAndIndex(key, stringValue);
                         }
                     }
                     break;
                 case SearchDataType.Bool:
-                    a.doc.SetBoolean(key, value.GetBoolean());
+                    state.doc.SetBoolean(key, value.GetBoolean());
                     break;
                 case SearchDataType.Int:
-                    a.doc.SetInt(key, value.GetInt32());
+                    state.doc.SetInt(key, value.GetInt32());
                     break;
                 case SearchDataType.Uint:
-                    a.doc.StoreAndIndex(key, value.GetUInt32());
+                    state.doc.StoreAndIndex(key, value.GetUInt32());
                     break;
                 case SearchDataType.Int64:
-                    a.doc.SetLong(key, value.GetInt64());
+                    state.doc.SetLong(key, value.GetInt64());
                     break;
                 case SearchDataType.Uint64:
-                    a.doc.StoreAndIndex(key, value.GetUInt64());
+                    state.doc.StoreAndIndex(key, value.GetUInt64());
                     break;
                 case SearchDataType.Double:
-                    a.doc.SetDouble(key, value.GetDouble());
+                    state.doc.SetDouble(key, value.GetDouble());
                     break;
                 case SearchDataType.Date:
                     // A date that cannot be parsed is skipped silently, leaving the key unset. A
@@ -291,54 +291,54 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                     // the same instant store the same value.
                     if (DateTime.TryParse(value.GetString(), out DateTime dt))
                     {
-                        a.doc.SetDate(key, new DateTimeOffset(dt.ToUniversalTime()));
+                        state.doc.SetDate(key, new DateTimeOffset(dt.ToUniversalTime()));
                     }
                     break;
                 case SearchDataType.DAR:
                     {
                         // The linked property is used as the second fraction only when it is a
                         // FAR; otherwise null is passed.
-                        Fraction fr2 = linkedProp?.type.SearchDataType() == SearchDataType.FAR ? linkedProp.value.JsonElementTo<Fraction>() : null;
+                        Fraction linkedFar = linkedProp?.type.SearchDataType() == SearchDataType.FAR ? linkedProp.value.JsonElementTo<Fraction>() : null;
                         Position pos = value.JsonElementTo<Position>();
-                        a.doc.StoreAndIndex(key, pos, fr2);
+                        state.doc.StoreAndIndex(key, pos, linkedFar);
                     }
                     break;
                 case SearchDataType.DR:
                     {
-                        Fraction fr2 = linkedProp?.type.SearchDataType() == SearchDataType.FAR ? linkedProp.value.JsonElementTo<Fraction>() : null;
+                        Fraction linkedFar = linkedProp?.type.SearchDataType() == SearchDataType.FAR ? linkedProp.value.JsonElementTo<Fraction>() : null;
                         Range range = value.JsonElementTo<Range>();
-                        a.doc.StoreAndIndex(key, range, fr2);
+                        state.doc.StoreAndIndex(key, range, linkedFar);
                     }
                     break;
                 case SearchDataType.TimeCode:
                     {
                         TimeCode timeCode = value.JsonElementTo<TimeCode>();
-                        a.doc.StoreAndIndex(key, timeCode);
+                        state.doc.StoreAndIndex(key, timeCode);
                     }
                     break;
                 case SearchDataType.FAR:
                     {
                         LongFraction far = value.JsonElementTo<LongFraction>();
-                        a.doc.StoreAndIndex(key, far, schema.decimalPlaces);
+                        state.doc.StoreAndIndex(key, far, schema.decimalPlaces);
                         // The pixel and frame aspect ratios are captured in the context by
                         // property key, so later steps can use them alongside frameSize.
                         if (md.key == "video.pixelAspectRatio")
                         {
-                            a.pixelAspect = far;
+                            state.pixelAspect = far;
                         }
                         else if (md.key == "video.frameAspectRatio")
                         {
-                            a.frameAspect = far;
+                            state.frameAspect = far;
                         }
                     }
                     break;
                 case SearchDataType.Size:
                     {
                         FrameSize size = value.JsonElementTo<FrameSize>();
-                        a.doc.StoreAndIndex(key, size);
+                        state.doc.StoreAndIndex(key, size);
                         if (md.key == "video.frameSize")
                         {
-                            a.frameSize = size;
+                            state.frameSize = size;
                         }
                     }
                     break;
@@ -366,16 +366,16 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                                     tagDoc.StoreAndIndexTag(taggedKey, stringValue);
                                     // Tags from a clip record the clip id; tags from other holders
                                     // carry no holder reference.
-                                    if (a.inherited is Clip clip)
+                                    if (state.inherited is Clip clip)
                                     {
                                         tagDoc.SetOrNone("tag:clip:id", clip.id);
                                     }
-                                    a.viewOpe.Save(tagDoc, "tag");
+                                    state.viewOpe.Save(tagDoc, "tag");
                                 }
 
                                 if (schema.isFullTextIndexed == true)
                                 {
-                                    a.fullText?.AppendLine(stringValue);
+                                    state.fullText?.AppendLine(stringValue);
                                 }
                             }
 
@@ -391,49 +391,49 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                             return;
                         }
 
-                        // a.doc may be null in this branch only, so tags can be emitted without an
+                        // state.doc may be null in this branch only, so tags can be emitted without an
                         // owning document.
-                        a.doc?.StoreAndIndex(key, children, keywords);
+                        state.doc?.StoreAndIndex(key, children, keywords);
                     }
                     break;
                 case SearchDataType.UintA:
-                    this._IndexArray(a.doc, key, in value, (children, element) =>
+                    this._IndexArray(state.doc, key, in value, (children, element) =>
                     {
                         children.StoreAndIndex(element.GetUInt32());
                     });
                     break;
                 case SearchDataType.IntA:
-                    this._IndexArray(a.doc, key, in value, (children, element) =>
+                    this._IndexArray(state.doc, key, in value, (children, element) =>
                     {
                         children.AddInt(element.GetInt32());
                     });
                     break;
                 case SearchDataType.Uint64A:
-                    this._IndexArray(a.doc, key, in value, (children, element) =>
+                    this._IndexArray(state.doc, key, in value, (children, element) =>
                     {
                         children.StoreAndIndex(element.GetUInt64());
                     });
                     break;
                 case SearchDataType.Int64A:
-                    this._IndexArray(a.doc, key, in value, (children, element) =>
+                    this._IndexArray(state.doc, key, in value, (children, element) =>
                     {
                         children.AddLong(element.GetInt64());
                     });
                     break;
                 case SearchDataType.BoolA:
-                    this._IndexArray(a.doc, key, in value, (children, element) =>
+                    this._IndexArray(state.doc, key, in value, (children, element) =>
                     {
                         children.AddBoolean(element.GetBoolean());
                     });
                     break;
                 case SearchDataType.DoubleA:
-                    this._IndexArray(a.doc, key, in value, (children, element) =>
+                    this._IndexArray(state.doc, key, in value, (children, element) =>
                     {
                         children.AddDouble(element.GetDouble());
                     });
                     break;
                 case SearchDataType.DateA:
-                    this._IndexArray(a.doc, key, in value, (children, element) =>
+                    this._IndexArray(state.doc, key, in value, (children, element) =>
                     {
                         children.AddDate(element.ToDateTimeOffsetAsUTC());
                     });
@@ -442,43 +442,43 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                     {
                         // The fraction is resolved once, before the loop, and shared by every
                         // element of the array.
-                        Fraction frS2 = linkedProp?.type.SearchDataType() == SearchDataType.FAR ? linkedProp.value.JsonElementTo<Fraction>() : null;
-                        this._IndexArray(a.doc, key, in value, (children, element) =>
+                        Fraction linkedFar = linkedProp?.type.SearchDataType() == SearchDataType.FAR ? linkedProp.value.JsonElementTo<Fraction>() : null;
+                        this._IndexArray(state.doc, key, in value, (children, element) =>
                         {
                             Position pos = element.JsonElementTo<Position>();
-                            children.StoreAndIndex(pos, frS2);
+                            children.StoreAndIndex(pos, linkedFar);
                         });
                     }
                     break;
                 case SearchDataType.DRA:
                     {
-                        Fraction frS2 = linkedProp?.type.SearchDataType() == SearchDataType.FAR ? linkedProp.value.JsonElementTo<Fraction>() : null;
-                        this._IndexArray(a.doc, key, in value, (children, element) =>
+                        Fraction linkedFar = linkedProp?.type.SearchDataType() == SearchDataType.FAR ? linkedProp.value.JsonElementTo<Fraction>() : null;
+                        this._IndexArray(state.doc, key, in value, (children, element) =>
                         {
                             Range range = element.JsonElementTo<Range>();
-                            children.StoreAndIndex(range, frS2);
+                            children.StoreAndIndex(range, linkedFar);
                         });
                     }
                     break;
                 case SearchDataType.TimeCodeA:
-                    this._IndexArray(a.doc, key, in value, (children, element) =>
+                    this._IndexArray(state.doc, key, in value, (children, element) =>
                     {
                         TimeCode timeCode = element.JsonElementTo<TimeCode>();
                         children.StoreAndIndex(timeCode);
                     });
                     break;
                 case SearchDataType.FARA:
-                    this._IndexArray(a.doc, key, in value, (children, element) =>
+                    this._IndexArray(state.doc, key, in value, (children, element) =>
                     {
                         LongFraction far = element.JsonElementTo<LongFraction>();
                         children.StoreAndIndex(far, schema.decimalPlaces);
                     });
                     break;
                 case SearchDataType.SizeA:
-                    this._IndexArray(a.doc, key, in value, (children, element) =>
+                    this._IndexArray(state.doc, key, in value, (children, element) =>
                     {
-                        FrameSize far = element.JsonElementTo<FrameSize>();
-                        children.StoreAndIndex(far);
+                        FrameSize size = element.JsonElementTo<FrameSize>();
+                        children.StoreAndIndex(size);
                     });
                     break;
             }

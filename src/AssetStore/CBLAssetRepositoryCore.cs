@@ -217,10 +217,10 @@ public partial class CBLAssetRepositoryCore : IDisposable
         var view = assetDB.GetView("metadata");
         var provider = new SearchInfoProvider(this, view, dbAlias: null);
 
-        var (sub, __) = SearchDataSchemaKey.AssocUri.GetUriPropertyKeys();
+        var (caseIdx, caseOrIdx) = SearchDataSchemaKey.AssocUri.GetUriPropertyKeys();
         // Groups on the two URI property keys together, which makes each group one storage
         // location shared by its count of assets.
-        searchParams.groupBy = new() { sub, __ };
+        searchParams.groupBy = new() { caseIdx, caseOrIdx };
 
         // Replaces any caller-supplied having clause with a count threshold on the aggregate
         // alias.

@@ -84,14 +84,14 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore {
     public DateTime Modified { get; set; }
 
     public DocumentResult<T> GetDocument<T>(string docId, GetDocFlags flags) where T : class, IDocument {
-      var (doc, json, req) = core.GetDocument<T>(docId, flags);
-      return new() { dbDoc = doc is not null ? new CBLRepoDocument(doc, json) : null, model = req };
+      var (doc, json, model) = core.GetDocument<T>(docId, flags);
+      return new() { dbDoc = doc is not null ? new CBLRepoDocument(doc, json) : null, model = model };
     }
 
     public List<DocumentResult<T>> GetDocuments<T>(IList<string> docIds, GetDocFlags flags) where T : class, IDocument {
       return core.GetDocuments<T>(docIds, flags).Select(t => {
-        var (doc, json, req) = t;
-        return new DocumentResult<T>() { dbDoc = doc is not null ? new CBLRepoDocument(doc, json) : null, model = req };
+        var (doc, json, model) = t;
+        return new DocumentResult<T>() { dbDoc = doc is not null ? new CBLRepoDocument(doc, json) : null, model = model };
       }).ToList();
     }
 

@@ -29,7 +29,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
 		var result = new (Document doc, CBLConvertJsonInformation? json, T? model)[ids.Count];
 		// Results are written by index, so the returned order matches ids whatever order the
 		// parallel tasks finish in. Documents are left open, and the caller must dispose them.
-		ids.Select(x => _GetDbDoc<T>(x, flags)).PipelineTask(100, (x, i) => result[i] = (x.doc, x.json, x.json == null ? null : _DbDocToModel<T>(x.json)), 2);
+		ids.Select(x => _GetDbDoc<T>(x, flags)).PipelineTask(100, (x, i) => result[i] = (x.doc, x.json, x.json == null ? null : _DbDocToModel<T>(x.json)), DbDocToModel_Concurrency);
 
 		return result.ToList();
 	}
@@ -37,7 +37,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
 	private async Task<List<(Document doc, CBLConvertJsonInformation? json, T? model)>> _GetDocsAsync<T>(IList<string> ids, GetDocFlags flags) where T : class, IDocument
 	{
 		var result = new (Document doc, CBLConvertJsonInformation? json, T? model)[ids.Count];
-		await ids.Select(x => _GetDbDoc<T>(x, flags)).PipelineTaskAsync(100, (x, i) => result[i] = (x.doc, x.json, x.json == null ? null : _DbDocToModel<T>(x.json)), 2).ConfigureAwait(false);
+		await ids.Select(x => _GetDbDoc<T>(x, flags)).PipelineTaskAsync(100, (x, i) => result[i] = (x.doc, x.json, x.json == null ? null : _DbDocToModel<T>(x.json)), DbDocToModel_Concurrency).ConfigureAwait(false);
 
 		return result.ToList();
 	}

@@ -99,7 +99,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
                     docKey = key,
                 };
             }
-            var schema = core.metadataSchemaHelper.FindSearchSchema(0, key);
+            var schema = core.metadataSchemaHelper.FindSearchSchema((int)SearchSchemaType.Asset, key);
             var info = new N1qlSearchInfo()
             {
                 schemaKey = key,
@@ -329,12 +329,12 @@ public partial class CBLAssetRepositoryCore : IDisposable
                     docKey = key,
                 };
             }
-            var schema = core.metadataSchemaHelper.FindSearchSchema(1, key);
+            var schema = core.metadataSchemaHelper.FindSearchSchema((int)SearchSchemaType.Clip, key);
             // A clip:source: key missing from the clip schema falls back to the asset schema under
             // the key without the prefix.
             if (schema == null && key.StartsWith("clip:source:"))
             {
-                schema = core.metadataSchemaHelper.FindSearchSchema(0, key.Replace("clip:source:", ""));
+                schema = core.metadataSchemaHelper.FindSearchSchema((int)SearchSchemaType.Asset, key.Replace("clip:source:", ""));
             }
             var info = new N1qlSearchInfo()
             {

@@ -84,7 +84,7 @@ public partial class CBLAssetRepositoryCore: IDisposable
 			// A new asset's owner always comes from the request's token, whatever the model held.
 			assetDoc.owner = httpContextAccessor.HttpContext.GetSidFromJwt();
 			_UpdateAlias(assetDoc);
-			metadataValidator.ValidateAssetDocument<IAssetDocument>(assetDoc, (IAssetDocument?)null);
+			metadataValidator.ValidateAssetDocument<IAssetDocument>(assetDoc, null);
 		}
 
 		return _SaveDocument<T>(context, null, null, model).Item1;

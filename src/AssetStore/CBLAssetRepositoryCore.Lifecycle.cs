@@ -73,7 +73,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                     var view = assetDB.GetView("association");
                     // Falls back to a plain equality on uri when no uri-specific expression is
                     // available.
-                    var filter = CBLN1qlSearchExtensions.GetUriEqualExpression((N1qlSearchInfo)null, item.uri, "uri") ??
+                    var filter = CBLN1qlSearchExtensions.GetUriEqualExpression(null, item.uri, "uri") ??
                         N1qlExpr.Property("uri").EqualTo(N1qlExpr.String(item.uri));    // Asset.Uri
                     filter = filter.And(N1qlExpr.Property("type").EqualTo(AssociationType.Asset.ToN1qlExpr()));    // Association.type
                     // Association ids are ordered ascending so the first, which is loaded, is
@@ -508,7 +508,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
         {
             var model = json?.JsonToModel<T>(new CBLConvertContext { Options = convertOpt });
             if (model is IAssetDocument asset)
-                asset.aliasIds = aliasCache.FindAliasIds(((IIDHolder)model).id);
+                asset.aliasIds = aliasCache.FindAliasIds(model.id);
 
             return model;
         }

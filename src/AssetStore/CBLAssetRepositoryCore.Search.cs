@@ -98,7 +98,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                         x[0] as string, // CBLMapView.DocIdName
                         x[1] as string, // N1qlMeta.ID
                         x[2] as string, // SearchDataSchemaKey.ClipSourceId
-                        x[3] as object // "clip:index"
+                        x[3] // "clip:index"
                         ))
                     .ToArray()
                     ;

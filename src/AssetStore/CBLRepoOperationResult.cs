@@ -22,7 +22,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore {
       Modified = modified;
       // The cast from ulong to long wraps values above long.MaxValue into negative numbers in an
       // unchecked context.
-      SequenceNumber = sequenceNumber == null ? null : (long)(ulong)sequenceNumber;
+      SequenceNumber = sequenceNumber == null ? null : (long)sequenceNumber;
     }
 
     /// <summary>

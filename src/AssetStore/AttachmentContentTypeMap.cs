@@ -36,11 +36,8 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 (41, "text/plain"),
             };
 
-            foreach (var elem in elems)
+            foreach (var (index, value) in elems)
             {
-                var index = elem.Item1;
-                var value = elem.Item2;
-
                 strToIdx[value] = index;
                 idxToStr[index] = value;
             }

@@ -183,28 +183,23 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 						// Pairs each current association with the former one of the same id; with
 						// no former asset, every association is paired with null and is indexed
 						// anew.
-						var assocZiper = asset.associations.IdZipRestrict1( formerAsset?.associations );
-
-						foreach ( (Association, Association) assocZip in assocZiper )
+						foreach ( var ( assoc, formerAssoc ) in asset.associations.IdZipRestrict1( formerAsset?.associations ) )
 						{
-							var doc = assocZip.Item1;
-							var formerDoc = assocZip.Item2;
-
 							// check same model
-							if ( doc.SafeDeepEquals( formerDoc ) )
+							if ( assoc.SafeDeepEquals( formerAssoc ) )
 							{
-								viewOpe.Keep( doc.id );
+								viewOpe.Keep( assoc.id );
 								continue;
 							}
 
 							// insert new index doc
-							using var newDoc = new MutableDocument( doc.id );
+							using var newDoc = new MutableDocument( assoc.id );
 							newDoc.SetString( ViewDocTypeKey, ViewDocType.Assoc.ToString() );
 
-							newDoc.StoreAndIndexUriForEq( "uri", doc.uri );
-							newDoc.SetOrNoneEnum<AssociationType>( "type", doc.type );
-							newDoc.SetOrNone( "fileId", doc.fileId );
-							newDoc.SetOrNone( "diskId", doc.diskId );
+							newDoc.StoreAndIndexUriForEq( "uri", assoc.uri );
+							newDoc.SetOrNoneEnum<AssociationType>( "type", assoc.type );
+							newDoc.SetOrNone( "fileId", assoc.fileId );
+							newDoc.SetOrNone( "diskId", assoc.diskId );
 
 							newDoc.SetOrNoneEnum<AssetType>( "asset:type", asset.assetType );
 
@@ -268,8 +263,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 						// Only holders that carry attachments are zipped, and each one is matched
 						// to the former holder with the same id so its attachments can be compared
 						// one by one.
-						var attachmentHolderZip = asset.FlattenNotEmptyAttachmentHolder().IdZipRestrict1( formerAsset?.FlattenNotEmptyAttachmentHolder() );
-						foreach ( var (holder, formerHolder) in attachmentHolderZip )
+						foreach ( var (holder, formerHolder) in asset.FlattenNotEmptyAttachmentHolder().IdZipRestrict1( formerAsset?.FlattenNotEmptyAttachmentHolder() ) )
 						{
 							string subDocName = null;
 							string subDocId = null;

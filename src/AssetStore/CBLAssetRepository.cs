@@ -321,10 +321,8 @@ public class CBLAssetRepository : IAssetRepository, IDisposable, ICBLAssetReposi
             if (syncChg.Type == typeof(Asset))
             {
                 // Deletes may carry only FormerModels, so those are used when Models is null. If
-                // both are null, editModels is null and the foreach throws.
-                var repModels = syncChg.Models ?? syncChg.FormerModels;
-                var editModels = repModels?.Select(x => x as Asset);
-                foreach (var model in editModels)
+                // both are null, the foreach throws.
+                foreach (var model in (syncChg.Models ?? syncChg.FormerModels)?.Select(x => x as Asset))
                 {
                     // An alias asset is registered under its aliasOf target, or removed on delete;
                     // a non-alias asset gets its aliasIds refilled from the cache instead.

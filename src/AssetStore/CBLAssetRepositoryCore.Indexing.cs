@@ -23,8 +23,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
         private void _IndexAssetMetadata(CBLMapView.IOperator viewOpe, MutableDocument doc, Asset asset, Asset? former, StringBuilder fullText)
         {
             // 1. props
-            var assetPropertyEnumerable = asset.MergeAssetProperties().ToList();
-            _IndexMetadata(viewOpe, doc, "asset", null, assetPropertyEnumerable, fullText, null);
+            _IndexMetadata(viewOpe, doc, "asset", null, asset.MergeAssetProperties().ToList(), fullText, null);
 
             doc.SetOrNoneEnum(SearchDataSchemaKey.AssetType, asset.assetType);
             doc.SetOrNoneEnum(SearchDataSchemaKey.AssetCategory, asset.category);
@@ -177,9 +176,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 
         private void _IndexClipMetadata(CBLMapView.IOperator viewOpe, MutableDocument doc, Clip clip, int index, string? clipProjectId)
         {
-            var clipPropertyEnumerable = clip.FlattenProperties().ToList();
-
-            _IndexMetadata(viewOpe, doc, "clip", clip, clipPropertyEnumerable, null, null);
+            _IndexMetadata(viewOpe, doc, "clip", clip, clip.FlattenProperties().ToList(), null, null);
 
             doc.SetOrNone("clip:modified", clip.modified);
             doc.SetOrNoneEnum("clip:type", clip.clipType);
@@ -193,7 +190,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
             var prefix = $"association:{assocType}";
             var assoc = asset.associations?.Find(x => x.type == assocType);
             // If the asset has no association of this type, nothing is written under the prefix.
-            if (assoc == null || assoc == null) return;
+            if (assoc == null) return;
 
             doc.SetEnum($"{prefix}:state", assoc.state.GetValueOrDefault())
                 .StoreAndIndexUri($"{prefix}:uri", assoc.uri)
@@ -251,8 +248,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 
             if (includeMetadata)
             {
-                var metaExList = assoc.FlattenProperties().ToList();
-                _IndexMetadata(viewOpe, doc, prefix, null, metaExList, fullText, null);
+                _IndexMetadata(viewOpe, doc, prefix, null, assoc.FlattenProperties().ToList(), fullText, null);
             }
             _IndexAttachment(doc, prefix, assoc.attachments);
         }
@@ -393,15 +389,13 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
         #region MetadataSchema
         private string _FindMainId<T>(string x) where T : IAssetDocument
         {
-            var id = aliasCache.FindMainId(x);
             // If no alias is known, the id itself is returned.
-            return id ?? x;
+            return aliasCache.FindMainId(x) ?? x;
         }
         private string[] _FindRelatedIds<T>(string x) where T : IAssetDocument
         {
-            var ids = aliasCache.FindRelatedIds(x);
             // If no related ids are known, the result is just the id itself.
-            return ids?.ToArray() ?? [x];
+            return aliasCache.FindRelatedIds(x)?.ToArray() ?? [x];
         }
         private string _AssetIdToUri<T>(string x) where T : IAssetDocument
         {

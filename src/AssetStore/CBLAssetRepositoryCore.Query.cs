@@ -129,9 +129,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
     {
         var view = _GetView<Models.Asset>(qe);
         view.Selects = [view.SelectSubDocId];
-        int count = view.CountRows();
-
-        return new Models.CountResult() { total = count };
+        return new Models.CountResult() { total = view.CountRows() };
     }
 
     internal List<Models.Association> QueryAssociations(QueryFromAssociation qe, int? start, int? count)
@@ -254,13 +252,11 @@ public partial class CBLAssetRepositoryCore : IDisposable
                         // then the asset itself. Only the first non-empty id decides.
                         if (!string.IsNullOrEmpty(assocId))
                         {
-                            var assoc = result.Asset.associations.Find(x => x.id == assocId);
-                            result.MetadataHolder = assoc;
+                            result.MetadataHolder = result.Asset.associations.Find(x => x.id == assocId);
                         }
                         else if (!string.IsNullOrEmpty(clipId))
                         {
-                            var clip = result.Asset.clips.Find(x => x.id == clipId);
-                            result.MetadataHolder = clip;
+                            result.MetadataHolder = result.Asset.clips.Find(x => x.id == clipId);
                         }
                         else
                         {

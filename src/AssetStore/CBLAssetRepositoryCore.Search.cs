@@ -35,19 +35,16 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 {
                     task = Task.Run(() =>
                     {
-                        var q = assetDB.GetAssetsByID(rowIDs);
-                        return q.ToList();
+                        return assetDB.GetAssetsByID(rowIDs).ToList();
                     });
                 }, true);
 
-                var result = new AssetSearchResult
+                return new AssetSearchResult
                 {
                     assets = await task,
                     startAt = searchParams.startAt,
                     total = total
                 };
-
-                return result;
 
             }
         }
@@ -127,14 +124,12 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                     total = viewDB.DB.DoCountRows(alias, joins, filter);
 				}
 
-                var searchResult = new ClipSearchResult
+                return new ClipSearchResult
                 {
                     clips = await task,
                     startAt = searchParams.startAt,
                     total = total
                 };
-
-                return searchResult;
             }
         }
 

@@ -100,7 +100,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                         // Every association type except Original is indexed as detail, so each
                         // enum value produces one pass over the same document and full-text
                         // buffer.
-                        bool isDetail = (type == AssociationType.Original ? false : true);
+                        bool isDetail = type != AssociationType.Original;
                         this._IndexAssociationMetadata(viewOpe, mutableDoc, asset, type, isDetail, fullText);
                     }
                 }

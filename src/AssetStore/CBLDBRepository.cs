@@ -95,8 +95,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                             ",\"explain\":" + JsonSerializer.Serialize(planInfo) +
                             "}";
 
-                        var content = contentStr.DeserializeJsonString<JsonElement>();
-                        return content;
+                        return contentStr.DeserializeJsonString<JsonElement>();
                     }
                 }
             }, cancellation);
@@ -117,8 +116,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 {
                     using (var doc = docDB.GetDocument(docId))
                     {
-                        var content = doc.ToJSON().DeserializeJsonString<JsonElement>();
-                        return content;
+                        return doc.ToJSON().DeserializeJsonString<JsonElement>();
                     }
                 }
             }, cancellation);

@@ -131,8 +131,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore {
     /// <inheritdoc />
     public List<string> SearchAssetIds(ParameterSet searchParams) {
       cancellation.ThrowIfCancellationRequested();
-      var r = core.SearchAssetIds(searchParams);
-      return r;
+      return core.SearchAssetIds(searchParams);
     }
 
     public (List<string>, int) SearchUnusedAliasIds(ParameterSet searchParams) {

@@ -8,16 +8,9 @@ using CYLAREX.VALRINEX.Hub.Repository;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Http;
-using System.Collections;
-using System.Collections.Concurrent;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Xml.Serialization;
-using CYLAREX.VALRINEX.Hub.CBL;
 using CYLAREX.VALRINEX.Hub.CBL.Query;
-using CYLAREX.VALRINEX.Hub.Models;
-using CYLAREX.VALRINEX.Hub.Repository;
-using Microsoft.Extensions.Logging;
 using JsonElement = System.Text.Json.JsonElement;
 
 namespace CYLAREX.VALRINEX.Hub.AssetStore;

@@ -299,7 +299,7 @@ public class CBLAssetRepository : IAssetRepository, IDisposable, ICBLAssetReposi
 
         var newParam = param.Clone();
 
-        // Inalidate system documents and files
+        // Invalidate system documents and files
         newParam.Filter = delegate (SyncFilterParams sfp)
         {
             if (sfp.DocId == "SYSTEM")

@@ -23,9 +23,8 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
 {
     public partial class CBLAssetRepositoryCore
         : IDisposable
-
-    #region GetViewResult
     {
+        #region GetViewResult
         /// <summary>
         /// Query parameters for a view query: select items for the document id and the sub-document
         /// id, plus the expressions used to group rows by document id.

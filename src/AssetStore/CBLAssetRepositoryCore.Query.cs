@@ -113,9 +113,7 @@ public partial class CBLAssetRepositoryCore : IDisposable
                 asset = _GetModel<Models.Asset>(docId, GetDocFlags.RETURN_RESULTDOC);
                 cacheByDocId[docId] = asset;
             }
-            {
-                list.Add(getSubDoc(asset, subDocId));
-            }
+            list.Add(getSubDoc(asset, subDocId));
         }
 
         return list;

@@ -22,8 +22,8 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
     /// <para>
     /// Responsibilities:
     /// - Convert between CBL documents and VALRINEX model objects (Asset, MetadataSchemaDocument).
-    /// - Create search-friendly index documents with an explicit <c>viewDocType</c> discriminator. All view documents
-    ///   written by the map handlers carry a <c>viewDocType</c> property (see CBLAssetRepositoryCore.ViewDocType).
+    /// - Create search-friendly index documents with an explicit <c>_type</c> discriminator. All view documents
+    ///   written by the map handlers carry a <c>_type</c> property (see CBLAssetRepositoryCore.ViewDocType).
     /// </para>
     /// <para>
     /// Index documents:

@@ -8,7 +8,7 @@ using static AssetStore.Tests.Repo;
 namespace AssetStore.Tests;
 
 /// <summary>
-/// The rules and error paths the jobs rest on.
+/// The rules and error paths the repository's operations rest on.
 /// </summary>
 public class RuleTests
 {

@@ -180,7 +180,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                     // The setting is read on every pass, so a changed value takes effect at the
                     // next batch.
                     var bulkCount = configOpt.Value.CompactionBulkCount ?? AttachmentCompactionTaskSettings.Default.CompactionBulkCount.Value;
-                    var restored = new List<string>(bulkCount);
+                    var bulkKeys = new List<string>(bulkCount);
 
                     // Takes up to bulkCount keys out of the candidate set before checking them, so
                     // each pass shrinks the set. Keys that turn out to be in use are dropped and
@@ -189,15 +189,15 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                     {
                         var key = candidates.First();
                         candidates.Remove(key);
-                        restored.Add(key);
+                        bulkKeys.Add(key);
                     }
 
                     // One query per batch returns the keys still referenced by an attachment; its
                     // result limit equals the batch size because each key appears at most once
                     // after Distinct.
-                    var inUsed = QueryUsingBlobs(restored);
+                    var inUse = QueryUsingBlobs(bulkKeys);
 
-                    foreach (var remove in restored.Except(inUsed))
+                    foreach (var remove in bulkKeys.Except(inUse))
                     {
                         var blobFilePath = Utility.GetBlobFilePath(databasePath, remove);
 

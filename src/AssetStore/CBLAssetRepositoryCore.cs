@@ -57,14 +57,14 @@ public partial class CBLAssetRepositoryCore : IDisposable
             if (path.IndexOf('\\') >= 0)
             {
                 path = path.Replace('\\', '/');
-                var cond2 = new Condition
+                var pathCond = new Condition
                 {
                     ope = cond.ope,
                     name = cond.name,
                     value = path.ObjectToJsonElement()!,
                 };
 
-                return cond2.ConditionToExpression(info, provider);
+                return pathCond.ConditionToExpression(info, provider);
             }
         }
         return null;
@@ -307,11 +307,11 @@ public partial class CBLAssetRepositoryCore : IDisposable
     {
         var view = assetDB.GetView("metadata");
         var provider = new SearchInfoProvider(this, view, dbAlias: "asset");
-        var cond = SearchExtensions.ToSearchCondition(Operator.In, SearchDataSchemaKey.AssetId, sourceIds);
-        var cond2 = SearchExtensions.ToSearchCondition(Operator.Equal, SearchDataSchemaKey.AssetType, AssetType.Generator);
+        var idCond = SearchExtensions.ToSearchCondition(Operator.In, SearchDataSchemaKey.AssetId, sourceIds);
+        var typeCond = SearchExtensions.ToSearchCondition(Operator.Equal, SearchDataSchemaKey.AssetType, AssetType.Generator);
         // A generator counts as unused when no relation names it as its source.
-        var cond3 = SearchExtensions.ToSearchCondition(Operator.isNull, "relation:from::type", true);
-        var exp = SearchExtensions.ToSearchCombination(Operator.AND, new Operation[] { cond, cond2, cond3 }).ToExpression(provider);
+        var unusedCond = SearchExtensions.ToSearchCondition(Operator.isNull, "relation:from::type", true);
+        var exp = SearchExtensions.ToSearchCombination(Operator.AND, new Operation[] { idCond, typeCond, unusedCond }).ToExpression(provider);
 
         exp = provider.GetDocTypeExpr().ConcatAnd(exp);
         var selects = new[] { provider.GetSelectResult(), };

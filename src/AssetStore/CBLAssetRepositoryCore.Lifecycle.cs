@@ -270,7 +270,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
                 var filter = searchParams.query.ToExpression(provider);
 
                 var groupByInfo = searchParams.groupBy.FlattenGroupBy(provider);
-                var having = (searchParams.having).ToExpression(provider);
+                var having = searchParams.having.ToExpression(provider);
 
                 // Documents are kept only if at least one group-by field exists on them, so groups
                 // built from entirely missing values are left out.

@@ -42,7 +42,7 @@ namespace CYLAREX.VALRINEX.Hub.AssetStore
             {
                 // A missing docType (null) falls through to the Asset case below; any unrecognized
                 // enum value returns null, and so does any conversion failure, which is logged.
-                switch ((doc.GetNullableEnum<AssetStoreDocType>("docType")))
+                switch (doc.GetNullableEnum<AssetStoreDocType>("docType"))
                 {
                     case AssetStoreDocType.Asset:
                         return doc.JsonToModel<Asset>(new() { Options = this.convertOpt });

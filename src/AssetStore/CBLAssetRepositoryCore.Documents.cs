@@ -281,8 +281,6 @@ public partial class CBLAssetRepositoryCore: IDisposable
 			{
 				if (model is Asset asset)
 				{
-					var latestAssoc = asset.associations?.Find(x => x.type == AssociationType.Cut);
-
 					return ids.Select(x =>
 					{
 						var existing = GetDocument<Asset>(x!, GetDocFlags.None);
